@@ -1,0 +1,14 @@
+namespace Drasalix.Core.Licensing;
+
+/// <summary>
+/// Outcome of asking the service to admit another activation (SCOPE §15.1).
+/// </summary>
+public enum AdmitResult
+{
+    /// <summary>
+    /// Full and TrialOver both refuse the activation, for different reasons.
+    /// </summary>
+    Ok        = 0,
+    Full      = 1,
+    TrialOver = 2,
+}
