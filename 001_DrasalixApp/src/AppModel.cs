@@ -76,6 +76,8 @@ public sealed class AppModel
     /// <summary>Fired from <see cref="Load"/>: anything holding per-document state must let go.</summary>
     public event Action? DocumentReplaced;
 
+    public AppModel() : this(Drasalix.Editor.EditorDocument.New()) { }
+
     public AppModel(Drasalix.Editor.EditorDocument doc)
     {
         Doc = doc;

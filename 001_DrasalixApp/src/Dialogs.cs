@@ -33,7 +33,7 @@ public static class Dialogs
         ("Business card (3.5 × 2 in)", 3.5, 2.0),
     };
 
-    static Window Make(string title, double width) => new()
+    internal static Window Make(string title, double width) => new()
     {
         Title = title, Width = width, SizeToContent = SizeToContent.Height, CanResize = false,
         WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false,
@@ -50,7 +50,7 @@ public static class Dialogs
         return d;
     }
 
-    static StackPanel Buttons(params Button[] b)
+    internal static StackPanel Buttons(params Button[] b)
     {
         var panel = new StackPanel
         {

@@ -10,6 +10,7 @@ using Drasalix.Writers.Rendering;
 using SkiaSharp;
 using Color = Drasalix.Core.Ir.Color;
 using DashStyle = Drasalix.Core.Ir.DashStyle;
+using Page = Drasalix.Core.Ir.Page;
 
 namespace Drasalix.App;
 

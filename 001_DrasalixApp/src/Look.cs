@@ -9,6 +9,9 @@ using Avalonia.Styling;
 
 namespace Drasalix.App;
 
+// Avalonia's Styles, not the global namespace Styles of the writers.
+using Styles = Avalonia.Styling.Styles;
+
 /// <summary>
 /// Theme palette and shared control looks in the style of a classic office
 /// ribbon: mid-blue chrome, a light workspace and a warm contextual tab color.

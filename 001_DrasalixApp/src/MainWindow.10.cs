@@ -9,14 +9,10 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using static Drasalix.App.Theme;
 using Drasalix.Core.Engine;
 using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using Drasalix.Readers.Pub;
-using Drasalix.Writers.Html;
-using Drasalix.Writers.PptxText;
-using Drasalix.Writers.SlideShow;
 
 namespace Drasalix.App;
 

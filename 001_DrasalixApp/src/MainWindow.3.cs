@@ -10,7 +10,6 @@ using Avalonia.Platform.Storage;
 using Drasalix.Core;
 using Drasalix.Core.Engine;
 using Drasalix.Core.Ir;
-using Drasalix.Core.Render;
 using Drasalix.Editor;
 using Drasalix.Readers;
 using Drasalix.Writers;

@@ -23,6 +23,7 @@ using Avalonia.Threading;
 using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using Drasalix.Readers.Pub;
+using Page = Drasalix.Core.Ir.Page;
 
 namespace Drasalix.App;
 
@@ -515,7 +516,7 @@ private static List<string> DroppedFiles(DragEventArgs e) =>
             return true;
         }
         var answer = await Ui.Ask(this, "DrasaLix", $"Save changes to {DocName()}?",
-            "Save", "Don't Save", cancelable: true);
+            "Save", "Don't Save", allowCancel: true);
         if (answer == Ui.Answer.Cancel)
             return false;
         if (answer == Ui.Answer.Yes)

@@ -7,7 +7,6 @@ using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using Drasalix.Readers.Pub;
 using Drasalix.Writers.Rendering;
-using PublicationWriter = Drasalix.Writers.Pub.PublicationWriter;
 
 namespace Drasalix.App;
 
@@ -195,7 +194,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         try
         {
             // The document snapshot is taken on the UI thread (it may be mid-edit).
-            var doc = _m.Doc; Action<string>? addDoc = withDoc.IsChecked == true ? zip => { doc.Save(zip); } : null;
+            var doc = _m.Doc; Action<string>? addDoc = withDoc.IsChecked == true ? zip => NativeFile.Save(doc.Doc, zip) : null;
             string? docImportedFrom = withDoc.IsChecked == true ? doc.ImportedFrom : null;
 
             // An empty description is sent as "(no description)" rather than blank. The screenshot

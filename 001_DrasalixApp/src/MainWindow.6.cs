@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Drasalix.Core.Diagnostics;
 using Drasalix.Core.Ir;
 using Drasalix.Editor;
 
@@ -444,22 +443,9 @@ public sealed partial class MainWindow : Window
         _mergePreview = true;
         UpdateMergeUi();
 
-        // Merge and render on the thread pool.
-        var sheets = await Task.Run(() =>
-        {
-            var merged = MailMerge.MergedPublication(_m.Doc, _merge);
-            var list = new List<Drasalix.Editor.Sheet>();
-            foreach (var page in merged.Pages)
-            {
-                // The layout slots, clipped to the sheet.
-                var ws = page.Width / (double)Units.PerInch;
-                var hs = page.Height / (double)Units.PerInch;
-                foreach (var r in Drasalix.Editor.PrintPlanner.LabelRects(_print.Labels, LabelRotate.None, sheet: (ws, hs)))
-                    list.Add(Drasalix.Editor.Sheet.Make(page, r.X, r.Y, r.W, r.H,
-                        (int)new PageRenderer(91).DpiToFitPixels(r.W, r.H, 120_000_000L)));
-            }
-            return list;
-        });
+        // Merge and lay out on the thread pool, with the print settings (labels on their sheet).
+        var merge = _merge;
+        var sheets = await Task.Run(() => Drasalix.Editor.PrintPlanner.Plan(MailMerge.MergedPages(_m.Doc, merge), _print));
         // Nothing to show when no slot fits, so no empty dialog opens.
         if (sheets.Count == 0) return;
         int at = 0;
@@ -471,9 +457,9 @@ public sealed partial class MainWindow : Window
             TextAlignment = Avalonia.Media.TextAlignment.Center };
         void Show()
         {
-            image.Source = Drasalix.App.Render.WriteableBitmap(sheets[at].Pixels, sheets[at].W, sheets[at].H);
-            caption.Text = string.Format(sheets.Count == 1 ? Strings.SheetCaption : Strings.SheetCaptions,
-                at + 1, sheets.Count);
+            using var bmp = Drasalix.Editor.PrintPlanner.RenderPreview(sheets[at], 736, 760);
+            image.Source = Ui.ToBitmap(bmp);
+            caption.Text = $"Sheet {at + 1} of {sheets.Count}";
         }
         var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center,
             Spacing = 8, Margin = new(0, 0, 0, 12) };

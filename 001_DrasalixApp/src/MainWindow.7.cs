@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Drasalix.Core.Formats;
 using Drasalix.Editor;
 using SkiaSharp;
 
@@ -114,7 +113,6 @@ public sealed partial class MainWindow : Window
 
     Control PrintPage()
     {
-        static TextBlock Label(string s) => new() { Text = s, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 8, 0, 0) };
         _m.EndTextEditing();
         var pages = PrintPages();
         var sheets = PrintPlanner.Plan(pages, _print);
@@ -249,11 +247,11 @@ public sealed partial class MainWindow : Window
     string PrintAdvice() => (_print.Layout, _print.Sides) switch
     {
         (PrintLayout.Labels, _) => "Print at 100% (Actual size, no 'fit to page') so each item lands on its label. Try one sheet on plain paper first and hold it against a label sheet.",
-        (PrintLayout.Booklet, PrintSides.Manual) => "Print the fronts file, put the printed stack back in the paper tray (turned over the way your printer needs), then print the backs file. Fold the stack in the middle.",
+        (PrintLayout.Booklet, PrintSides.ManualBothSides) => "Print the fronts file, put the printed stack back in the paper tray (turned over the way your printer needs), then print the backs file. Fold the stack in the middle.",
         (PrintLayout.Booklet, _) => "Prints on both sides, flipping on the short edge, at 100%. Fold the stack in the middle; pages come out in reading order. If your printer can't print both sides, choose Manual both sides.",
-        (_, PrintSides.Manual) => "Prints the fronts first; then DrasaLix asks you to put the stack back in the tray and prints the backs.",
-        (_, PrintSides.TurnOnShortEdge) => "Prints on both sides, flipping on the short edge.",
-        (_, PrintSides.TurnOnLongEdge) => "Prints on both sides, flipping on the long edge (like a book).",
+        (_, PrintSides.ManualBothSides) => "Prints the fronts first; then DrasaLix asks you to put the stack back in the tray and prints the backs.",
+        (_, PrintSides.BothSidesShortEdge) => "Prints on both sides, flipping on the short edge.",
+        (_, PrintSides.BothSidesLongEdge) => "Prints on both sides, flipping on the long edge (like a book).",
         _ => "Pages print at 100% (actual size).",
     };
 
@@ -279,7 +277,7 @@ public sealed partial class MainWindow : Window
         var title = Path.GetFileNameWithoutExtension(DocName());
         // Manual duplex is only split when there are at least two sides; a single sheet has no
         // back, so it prints as an ordinary one-sided job.
-        bool manual = _print.Sides == PrintSides.Manual && sheets.Count > 1;
+        bool manual = _print.Sides == PrintSides.ManualBothSides && sheets.Count > 1;
         // Even indexes are fronts and odd indexes are backs, so sheets [F1, B1, F2, B2, F3] send
         // fronts F1, F2, F3 first.
         var fronts = manual ? sheets.Where((_, i) => i % 2 == 0).ToList() : sheets;

@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Drasalix.Core.Archive;
 using Drasalix.Core.Ir;
 using Drasalix.Editor;
 
@@ -106,6 +105,15 @@ public sealed partial class MainWindow : Window
             if (ch == 0) bleed.SelectedIndex = 1;
         };
         var checker = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
+        // The check follows the chosen quality and bleed; its findings go into the READ ME for the printer.
+        void RefreshChecker()
+        {
+            issues = Editor.DesignChecker.Run(_m.Doc, new Editor.DesignChecker.Options { CommercialPrinting = true,
+                BleedPt = bleed.SelectedIndex switch { 0 => 0, 2 => 18, _ => 9 },
+                MinPictureDpi = Editor.PrintShopPackage.Quality.All[Math.Max(0, quality.SelectedIndex)].Dpi });
+            checker.Text = issues.Count == 0 ? "Design Validator: no problems found for this quality and bleed."
+                : $"Design Validator: {issues.Count} item(s) to look at before you send this (Review Problems lists them).";
+        }
         quality.SelectionChanged += (_, _) => RefreshChecker();
         bleed.SelectionChanged += (_, _) => RefreshChecker();
         RefreshChecker();
@@ -188,14 +196,13 @@ public sealed partial class MainWindow : Window
                     _settings.Save();
                 }
                 colour = new CmykPdf.Options { Profile = prof,
-                    PdfX = pdfx.IsChecked == true && prof is not null ? CmykPdf.PdfX.X1a : CmykPdf.PdfX.Off,
+                    PdfX = pdfx.IsChecked == true && prof is not null ? CmykPdf.PdfX.X1a : CmykPdf.PdfX.None,
                     Separations = seps.IsChecked == true };
             }
             // The write runs off the UI thread; a failure anywhere in it is logged and shown to
             // the user by the handler below.
-            var r = await Task.Run(() => Editor.PrintShopPackage.Write(_m.Doc.Doc, folder!,
-                chosen, new ArchiveBuilder(), null, new Editor.FoldAxis?[] { null },
-                doc, marks, colour, asZip: pack));
+            var r = await Task.Run(() => Editor.PrintShopPackage.Write(_m.Doc, folder!,
+                chosen, doc, pack, issues, marks, colour));
             Say(pack
                 ? $"Ready for the printer: {Path.GetFileName(r.Zip)} in {folder}."
                 : "Ready for the printer: " + r.Folder + ".");

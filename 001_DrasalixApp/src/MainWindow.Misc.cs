@@ -64,7 +64,7 @@ public sealed partial class MainWindow
     // changed.
     if (await Ui.Ask(this, "Deactivate your licence",
       "This removes the licence from this computer, and DrasaLix here goes back to needing a licence. Then you can enter the same code on another computer (up to 5 times in a year).",
-      "Deactivate", null, danger: true) != 0) return;
+      "Deactivate", null, dangerous: true) != 0) return;
     (bool ok, string reason) = await Drasalix.Core.Licensing.LicenseSync.DeactivateAsync();
     // The status is refreshed before the message, whether or not deactivation succeeded. reason
     // explains either outcome.
@@ -82,7 +82,7 @@ public sealed partial class MainWindow
   }
 
   /// <summary>Every place a font is used, so one can be replaced with another everywhere at once.</summary>
-  async void ChangeFont(object? sender, RoutedEventArgs e)
+  async Task FontsAsync()
   {
     string? selected = null;
     StackPanel list = new() { Spacing = 3 };
@@ -155,11 +155,11 @@ public sealed partial class MainWindow
 
     var addPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 10, 0, 0) };
     addPanel.Children.Add(replaceWith);
-    addPanel.Children.Add(new Button { Content = "Use this font instead", Padding = new Thickness(14, 8), Background = Look.AccentDeep, Foreground = Brushes.White });
+    addPanel.Children.Add(new Button { Content = "Use this font instead", Padding = new Thickness(14, 8), Background = Look.AccentDark, Foreground = Brushes.White });
 
     var panel = new StackPanel { Spacing = 8 };
     panel.Children.Add(new TextBlock { Text = "The publication uses these fonts. For each one, shown as below, see the number of text boxes that use it and whether the font is installed on this computer.", Foreground = Look.BodyText, TextWrapping = TextWrapping.Wrap });
-    panel.Children.Add(new Border { BorderBrush = Look.Border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(5), MaxHeight = 260, Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list } });
+    panel.Children.Add(new Border { BorderBrush = Look.RibbonLine, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(5), MaxHeight = 260, Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list } });
     panel.Children.Add(chosen);
     panel.Children.Add(new StackPanel { Spacing = 3, Children = { Label("Choose a replacement:"), addPanel } });
     panel.Children.Add(result);
@@ -191,12 +191,12 @@ public sealed partial class MainWindow
     CheckBox seps = new() { Content = "And separation proofs for checking the colours before printing (PDF and PNG)", IsEnabled = false };
     ComboBox bleed = new() { Width = 200, SelectedIndex = 1, ItemsSource = new[] { "Without bleed", "3 mm", "7.5 mm" } };
     List<Drasalix.Editor.DesignIssue> issues = new();
-    var checker = Look.Note("");
+    var checker = Backstage.Note("");
 
     // The CMYK profiles installed on this computer (the folder Windows uses)
     try
     {
-      string sys = Drasalix.Editor.CmykPdf.WindowsSystem;
+      string sys = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "spool", "drivers", "color");
       if (System.IO.Directory.Exists(sys))
         foreach (string p in System.IO.Directory.GetFiles(sys, "*.icc")
                                 .Concat(System.IO.Directory.GetFiles(sys, "*.icm")))
@@ -274,7 +274,7 @@ public sealed partial class MainWindow
     };
     var panel = new StackPanel { Spacing = 4 };
     panel.Children.Add(colours);
-    panel.Children.Add(Look.Note("\"Simple conversion\" is how this program converts colours by itself (an ICC device transform when missing, then its own numbers) — fine for checking colour on screen. The other two list the CMYK profiles installed on this computer (the folder Windows uses): the second is what most commercial print shops want: the profile matched to their paper. For anything more specialised than the list, choose \"Ask for a profile file of the print shop's…\"."));
+    panel.Children.Add(Backstage.Note("\"Simple conversion\" is how this program converts colours by itself (an ICC device transform when missing, then its own numbers) — fine for checking colour on screen. The other two list the CMYK profiles installed on this computer (the folder Windows uses): the second is what most commercial print shops want: the profile matched to their paper. For anything more specialised than the list, choose \"Ask for a profile file of the print shop's…\"."));
 
     void Colours()
     {
@@ -298,13 +298,13 @@ public sealed partial class MainWindow
 
     var pad = 16;
     var panel2 = new StackPanel { Spacing = 9, Margin = new Thickness(pad) };
-    panel2.Children.Add(Look.Note("Write a file for a print shop and everything that goes with it — the spec, a setup and technical report, and the extra copies that a shop "
+    panel2.Children.Add(Backstage.Note("Write a file for a print shop and everything that goes with it — the spec, a setup and technical report, and the extra copies that a shop "
       + "needs when colours touch, with spreads and covers split onto their own pages. It asks for the size the printer wants (this one is nameable or changeable on screen), "
       + "produces the colour the way the printer wants (simple conversion, or through the shop's own colour profile), can also stamp the press-ready standard (PDF/X-1a / PDF/X-4) "
       + "and add colour-check pages, and runs the Design Validator for the spec and reports what it finds."));
     panel2.Children.Add(Label("Quality / spec:"));
     panel2.Children.Add(quality);
-    panel2.Children.Add(Look.Note(Drasalix.Editor.PrintShopPackage.Quality.All[Math.Max(0, quality.SelectedIndex)].Note));
+    panel2.Children.Add(Backstage.Note(Drasalix.Editor.PrintShopPackage.Quality.All[Math.Max(0, quality.SelectedIndex)].Note));
     panel2.Children.Add(Label("The colour of the finished files:"));
     panel2.Children.Add(panel);
     panel2.Children.Add(pdfx); panel2.Children.Add(seps);
@@ -317,11 +317,11 @@ public sealed partial class MainWindow
     // Each button sets its own flag before closing. Closing the window any other way leaves both
     // false, and the method returns at 298.
     chooseF.Click += (_, _) => { review = true; dlg.Close(); };
-    var go2 = Look.Primary("Write the package…"); go2.Padding = new Thickness(14, 7);
+    var go2 = new Button { Classes = { "std", "accent" }, Content = "Write the package…" }; go2.Padding = new Thickness(14, 7);
     go2.Click += (_, _) => { go = true; dlg.Close(); };
     Grid grid = new() { RowDefinitions = new RowDefinitions("*,Auto") };
     grid.Children.Add(new ScrollViewer { Content = panel2 });
-    var bottom = new Border { BorderBrush = Look.Border, BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(16, 12),
+    var bottom = new Border { BorderBrush = Look.RibbonLine, BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(16, 12),
       Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { chooseF, go2 } } };
     Grid.SetRow(bottom, 1);
     grid.Children.Add(bottom);
@@ -345,16 +345,16 @@ public sealed partial class MainWindow
     // These flags are read after the dialog closes, so they hold the last state of the check
     // boxes.
     bool doc = pdfx.IsChecked == true, pack = seps.IsChecked == true;
-    var marks = Drasalix.Editor.PrintShopPackage.Marks.Cutters | Drasalix.Editor.PrintShopPackage.Marks.Registration | Drasalix.Editor.PrintShopPackage.Marks.Colours;
+    var marks = new Drasalix.Editor.PrintShopPackage.Marks(bleed.SelectedIndex == 0 ? 0 : bleed.SelectedIndex == 2 ? 18f : 9f, true);
     // An empty path selects the default options. Any other path is loaded again as an ICC profile
     // for the CMYK output.
     Drasalix.Editor.CmykPdf.Options colour = profilePaths[colours.SelectedIndex] == "" ? new Drasalix.Editor.CmykPdf.Options()
-      : Drasalix.Editor.CmykPdf.WithProfile(Drasalix.Editor.IccProfile.Load(profilePaths[colours.SelectedIndex]));
+      : new Drasalix.Editor.CmykPdf.Options { Profile = Drasalix.Editor.IccProfile.Load(profilePaths[colours.SelectedIndex]) };
 
     Drasalix.Editor.PrintShopPackage.Result r;
     // The package is written on a worker thread so the window stays responsive. Any failure is
     // reported and nothing more is shown.
-    try { r = await Task.Run(() => Drasalix.Editor.PrintShopPackage.Write(_m.Doc, folder, q, doc, pack, issues, marks, false, colour)); }
+    try { r = await Task.Run(() => Drasalix.Editor.PrintShopPackage.Write(_m.Doc, folder, q, doc, pack, issues, marks, colour)); }
     catch (Exception ex) { await Ui.Error(this, "Making the package", ex); return; }
     var note = "In the folder \"" + folder + "\":" + "\n" + "\n"
       + "1. The spec this PDF / picture set is built to (\"*-spec.txt\") — the size, bleed and resolution the printer asked for.\n"
@@ -363,16 +363,13 @@ public sealed partial class MainWindow
       + "the note said above, and dal `plan.txt` a page-by-page cast-off and a section / trimming plan in a matching folder if that is asked for.\n"
       + "3. Printer's report (read first)" + "\n" + "N. The technical summary — how many pages, which fonts need sending, branding for export to other formats, whether the pictures are the right size and resolution, how much colour the pictures use (the printer does not need to redo that separately).\n"
       + "M. Print-production report for the printer, and the separation proofs (cyan, magenta, yellow and black on their own).";
-    // The extra paragraph is added only when the written files include "parts.txt".
-    if (r.Written.Contains("parts.txt")) note += "\n\nToo many pages for a file or two: the print shop asked for " + r.Parts
-      + "s at most, so 4 files have been written, one for each part of the work. Where a part starts, a sheet records the page number, the folder and the file name, because (for example) a 32-page book has more writing in its middle (on pages 6 to 17) than anywhere else, and that part always goes on its own.";
 
     var o = new Window { Title = "For the print shop — done", Width = 820, Height = 520, WindowStartupLocation = WindowStartupLocation.CenterOwner };
     Grid g = new() { Margin = new Thickness(16), RowDefinitions = new RowDefinitions("Auto,*,Auto") };
     var t = new TextBlock { Text = note, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
     Grid.SetRow(t, 0);
     StackPanel bot = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right };
-    var ok = Look.Primary("OK"); ok.Margin = new Thickness(0, 12, 0, 0);
+    var ok = new Button { Classes = { "std", "accent" }, Content = "OK" }; ok.Margin = new Thickness(0, 12, 0, 0);
     ok.Click += (_, _) => o.Close();
     bot.Children.Add(ok);
     Grid.SetRow(bot, 2);

@@ -323,7 +323,7 @@ public sealed partial class MainWindow
         {
             // A null colour (no choice) leaves the text unchanged.
             if (c is { } color) FormatText("Font colour", s => s with { Color = color });
-        }, "Font colour", useTextIcon: false, iconName: "FontColor");
+        }, "Font colour", iconName: "FontColor");
         b.Classes.Add("rb");
         // Opaque dark red: R 0xC0, G 0, B 0, A 0xFF.
         b.Current = new Color(0xC0, 0, 0, 0xFF);

@@ -89,7 +89,7 @@ public partial class MainWindow
         // paragraph of each selected text box changes.
         if (session is { IsAlive: true })
         {
-            session.FormatParagraphs("Indent", p => p.IndentStart = Math.Clamp(p.IndentStart + dir * step, 0, 3657600));
+            session.FormatParagraphs("Indent", p => p.IndentLeft = Math.Clamp(p.IndentLeft + dir * step, 0, 3657600));
             _m.Notify();
             _canvas.Focus();
             return;
@@ -104,8 +104,8 @@ public partial class MainWindow
         {
             foreach (var id in heads)
                 if (_m.Doc.Find(id) is TextFrameElement t)
-                    foreach (var p in t.Story.Paragraphs)
-                        p.IndentStart = Math.Clamp(p.IndentStart + dir * step, 0, 3657600);
+                    foreach (var p in t.Paragraphs)
+                        p.IndentLeft = Math.Clamp(p.IndentLeft + dir * step, 0, 3657600);
         });
     }
 
@@ -115,9 +115,9 @@ public partial class MainWindow
         var session = _m.Editing;
         if (session is { IsAlive: true })
         {
-            // The multiple and LineSpacing = 0 are set together in both branches, so typing and
+            // The multiple is set and an exact line height dropped in both branches, so typing and
             // whole-box changes leave the same values.
-            session.FormatParagraphs("Line spacing", p => { p.LineSpacingMultiple = v; p.LineSpacing = 0; });
+            session.FormatParagraphs("Line spacing", p => { p.LineSpacing = v; p.LineHeightExact = null; });
             _m.Notify();
             _canvas.Focus();
             return;
@@ -129,7 +129,7 @@ public partial class MainWindow
         {
             foreach (var id in heads)
                 if (_m.Doc.Find(id) is TextFrameElement t)
-                    foreach (var p in t.Story.Paragraphs) { p.LineSpacingMultiple = v; p.LineSpacing = 0; }
+                    foreach (var p in t.Paragraphs) { p.LineSpacing = v; p.LineHeightExact = null; }
         });
     }
 
@@ -370,7 +370,7 @@ public partial class MainWindow
     {
         var w = NewTextControls();
         // The shading button is kept in a field so that code outside this tab can reach it.
-        _cellShading = Ui.ColorButton("Shading", ShadeCells, "Cell shading", fill: true);
+        _cellShading = Ui.ColorButton("Shading", ShadeCells, "Cell shading", allowNone: true);
         _cellShading.Classes.Add("rb");
         return Rb.Tab(
             Rb.Group("Rows & Columns", null, Rb.Stack(Rb.Small("MoveUp", "Insert Above", () => InsertTableRow(false), "Insert a row above"), Rb.Small("MoveDown", "Insert Below", () => InsertTableRow(true), "Insert a row below")), Rb.Stack(Rb.Small("Previous", "Insert Left", () => InsertTableColumn(false), "Insert a column to the left"), Rb.Small("Next", "Insert Right", () => InsertTableColumn(true), "Insert a column to the right")), Rb.LargeMenu("Delete", "Delete", () => [Rb.Item("Delete Rows", () => DeleteTableRows(), "Delete"), Rb.Item("Delete Columns", () => DeleteTableColumns(), "Delete"), new Separator(), Rb.Item("Delete Table", DeleteTable, "Delete")], "Delete rows, columns or the table")),

@@ -25,6 +25,7 @@ using Drasalix.Writers;
 using Avalonia.Threading;
 using Drasalix.Readers.Pub;
 using Drasalix.Core.Licensing;
+using Color = Avalonia.Media.Color;
 
 namespace Drasalix.App;
 

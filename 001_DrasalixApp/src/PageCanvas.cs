@@ -14,6 +14,8 @@ using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using Drasalix.Writers.Rendering;
 using SkiaSharp;
+using Color = Avalonia.Media.Color;
+using Page = Drasalix.Core.Ir.Page;
 
 namespace Drasalix.App;
 
@@ -1572,6 +1574,69 @@ public sealed class PageCanvas : Control
                 e.Handled = true;
             }
         }
+    }
+
+    /// <summary>
+    /// The keys of typing: caret moves (Shift extends, Ctrl by word or paragraph), Backspace, Delete, Enter
+    /// (Shift+Enter a line break), Tab (next cell in a table), Esc stops typing. With objects selected: Enter
+    /// types into a text box, Delete removes, the arrows nudge by a tenth of an inch (Alt: one screen dot).
+    /// </summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Handled) return;
+        bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
+        bool shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+        if (_m.Editing is { IsAlive: true } ed)
+        {
+            CaretMove? move = e.Key switch
+            {
+                Key.Left => ctrl ? CaretMove.WordLeft : CaretMove.Left,
+                Key.Right => ctrl ? CaretMove.WordRight : CaretMove.Right,
+                Key.Up => ctrl ? CaretMove.ParaUp : CaretMove.Up,
+                Key.Down => ctrl ? CaretMove.ParaDown : CaretMove.Down,
+                Key.Home => ctrl ? CaretMove.StoryStart : CaretMove.LineStart,
+                Key.End => ctrl ? CaretMove.StoryEnd : CaretMove.LineEnd,
+                _ => null
+            };
+            if (move is { } mv) ed.Move(mv, shift);
+            else switch (e.Key)
+            {
+                case Key.Back: _m.Cells = null; ed.Backspace(ctrl); break;
+                case Key.Delete: _m.Cells = null; ed.DeleteForward(ctrl); break;
+                case Key.Enter when shift: _m.Cells = null; ed.LineBreak(); break;
+                case Key.Enter: _m.Cells = null; ed.Enter(); break;
+                case Key.Tab when ed.Target is CellTarget ct && _m.Doc.Find(ct.TableId) is TableElement t: NextCell(t, ct, shift ? -1 : 1); break;
+                case Key.Tab: ed.Type("\t"); break;
+                case Key.Escape:
+                    // Typing stops; the box (or table) stays selected.
+                    var owner = ed.Target.Owner(_m.Doc);
+                    _m.EndTextEditing();
+                    if (owner is not null) _m.Select([owner.Id]);
+                    break;
+                default: return;
+            }
+            _m.Notify();
+            e.Handled = true;
+            return;
+        }
+        if (_m.Selection.Count == 0 || ctrl) return;
+        if (e.Key == Key.Enter && _m.Selection.Count == 1 && _m.SelectedElements.FirstOrDefault() is TextFrameElement tf && !tf.StretchText)
+            _m.BeginTextEditing(tf).Move(CaretMove.StoryEnd, false);
+        else if (e.Key is Key.Delete or Key.Back)
+        {
+            Editor.Operations.Delete(_m.Doc, _m.Selection.ToList());
+            _m.ClearSelection();
+        }
+        else if (e.Key is Key.Left or Key.Right or Key.Up or Key.Down)
+        {
+            long step = e.KeyModifiers.HasFlag(KeyModifiers.Alt) ? Emu(Px(1)) : 91440;
+            long dx = e.Key == Key.Left ? -step : e.Key == Key.Right ? step : 0, dy = e.Key == Key.Up ? -step : e.Key == Key.Down ? step : 0;
+            Editor.Operations.Move(_m.Doc, _m.Selection.ToList(), dx, dy, "nudge");
+        }
+        else return;
+        _m.Notify();
+        e.Handled = true;
     }
 
     private void NextCell(TableElement t, CellTarget ct, int dir)

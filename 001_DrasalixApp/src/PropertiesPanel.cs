@@ -55,8 +55,8 @@ public sealed class PropertiesPanel : StackPanel
         _paraBox = Section("Paragraph (points)",
             Row("Space before", _before), Row("Space after", _after),
             Row("Line spacing", _spacing), Row("Left indent", _indL), Row("First line", _indF));
-        _fill = Ui.ColorButton("Fill", c => Operations.SetFill(_m.Doc, _m.Selection, c), "Fill colour", alpha: true);
-        _line = Ui.ColorButton("Line", c => Operations.SetLine(_m.Doc, _m.Selection, c), "Line or border colour", alpha: true);
+        _fill = Ui.ColorButton("Fill", c => Operations.SetFill(_m.Doc, _m.Selection, c), "Fill colour", allowNone: true);
+        _line = Ui.ColorButton("Line", c => Operations.SetLine(_m.Doc, _m.Selection, c), "Line or border colour", allowNone: true);
         var more = Ui.Btn("More fill and line options…", () => OpenFormat?.Invoke());
         more.Margin = new Thickness(0, 4, 0, 0);
         _fillLineBox = Section("Fill and line",

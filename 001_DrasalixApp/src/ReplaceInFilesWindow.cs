@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Platform.Storage;
 using Drasalix.Editor;
 
@@ -33,6 +34,67 @@ public sealed class ReplaceInFilesWindow : Window
     private readonly Button _stop = new() { Content = "Stop", IsVisible = false };
     private readonly Button _openOut = new() { Content = "Open the New Folder", IsVisible = false };
     private readonly Func<EditorDocument, string?> _refuse = _ => null;
+
+    /**
+        Builds the window. <paramref name="refuse"/> gives the reason a publication may not be
+        changed (the trial's limit), or `null` to let it through.
+     */
+    public ReplaceInFilesWindow(Func<EditorDocument, string?> refuse)
+    {
+        _refuse = refuse;
+        Title = "Replace in Files";
+        Width = 640; Height = 660; MinWidth = 520; MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ShowInTaskbar = false;
+
+        _list.ItemTemplate = new FuncDataTemplate<Row>(ItemTemplate);
+        _list.ItemsSource = _items;
+        _folder.TextChanged += OnFolderChanged;
+        _find.TextChanged += OnFindChanged;
+        _replace.TextChanged += OnReplaceChanged;
+        _out.TextChanged += OnOutChanged;
+        _sub.IsCheckedChanged += OnSubfoldersChanged;
+        _case.IsCheckedChanged += OnCaseChanged;
+        _word.IsCheckedChanged += OnWordChanged;
+        _scan.Click += (_, _) => OnScan();
+        _apply.Click += (_, _) => OnApply();
+        _stop.Click += (_, _) => OnStop();
+        _openOut.Click += (_, _) => OnOpenOut();
+        Closing += OnClosing;
+
+        var top = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 0, 8) };
+        top.Children.Add(new TextBlock
+        {
+            Text = "Changed copies go into a new folder; your original publications are not changed.",
+            TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6)
+        });
+        top.Children.Add(LabelledRow("Look in", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { _folder, Ui.Btn("Browse…", OnFolder) } }));
+        top.Children.Add(LabelledRow("", _sub));
+        top.Children.Add(LabelledRow("Find", _find));
+        top.Children.Add(LabelledRow("Replace with", _replace));
+        top.Children.Add(LabelledRow("", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16, Children = { _case, _word } }));
+        top.Children.Add(new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 6, 0, 0),
+            Children = { _scan, Ui.Btn("Tick All", OnAll), Ui.Btn("Tick None", OnNone) }
+        });
+        DockPanel.SetDock(top, Dock.Top);
+
+        var bottom = new StackPanel { Spacing = 6, Margin = new Thickness(0, 8, 0, 0) };
+        bottom.Children.Add(LabelledRow("Put copies in", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { _out, Ui.Btn("Browse…", OnOutput) } }));
+        bottom.Children.Add(_bar);
+        bottom.Children.Add(_status);
+        bottom.Children.Add(new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
+            Children = { _openOut, _stop, _apply, Ui.Btn("Close", Close) }
+        });
+        DockPanel.SetDock(bottom, Dock.Bottom);
+
+        Content = new DockPanel { Margin = new Thickness(16), Children = { top, bottom, _list } };
+        // Not busy: the Find button is on, and the Replace button follows what is ticked.
+        Busy(false);
+    }
 
     /**
         `true`, to show the folder of the new copies once the replacement is done. The caller owns

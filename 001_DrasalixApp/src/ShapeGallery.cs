@@ -9,6 +9,7 @@ using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using Drasalix.Writers.Rendering;
 using SkiaSharp;
+using Color = Avalonia.Media.Color;
 
 namespace Drasalix.App;
 

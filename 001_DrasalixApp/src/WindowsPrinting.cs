@@ -165,8 +165,8 @@ public static class WindowsPrinting
             fields |= DmCollate;
             Marshal.WriteInt16(devMode, OffDuplex, sides switch
             {
-                PrintSides.LongEdge => 2,    // DMDUP_VERTICAL: flip on the long edge
-                PrintSides.ShortEdge => 3,   // DMDUP_HORIZONTAL
+                PrintSides.BothSidesLongEdge => 2,    // DMDUP_VERTICAL: flip on the long edge
+                PrintSides.BothSidesShortEdge => 3,   // DMDUP_HORIZONTAL
                 _ => 1,                      // DMDUP_SIMPLEX
             });
             fields |= DmDuplex;

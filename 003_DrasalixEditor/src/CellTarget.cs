@@ -60,10 +60,10 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
             if (l is null) continue;
             // Bottom padding falls back to 3.6 pt when the cell sets none, so text never sits
             // flush on the lower edge.
-            float b = l.Value.rect.Top, pad = cell.Padding.Bottom > 0 ? SkiaPageRenderer.Pt(cell.Padding.Bottom) : 3.6f;
+            float b = l.Value.Cell.Top, pad = cell.Padding.Bottom > 0 ? SkiaPageRenderer.Pt(cell.Padding.Bottom) : 3.6f;
             // Height needed is the text's offset below the row top plus its laid-out height plus
             // padding; the tallest cell wins.
-            need = Math.Max(need, l.Value.pageTop - b + l.Value.res.UsedHeight + pad);
+            need = Math.Max(need, l.Value.OriginY - b + l.Value.Layout.UsedHeight + pad);
         }
         // Layout works in points and row heights in EMUs; 12700 EMUs per point, so 20.5 pt becomes
         // 260350 EMU, rounded up so the row never ends short.
@@ -79,7 +79,7 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
     (float left, float top, LayoutResult res)? Layout(EditorDocument d)
     {
         var t = Table(d); var l = t is null ? null : SkiaPageRenderer.CellLayout(t, Row, Col);
-        return l is null ? null : (l.Value.Item2, l.Value.pageTop, l.Value.res);
+        return l is null ? null : (l.Value.Item2, l.Value.OriginY, l.Value.Layout);
     }
 
     public CaretBox? Caret(EditorDocument d, TextPos p)
@@ -112,7 +112,7 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
         return new TextPos(ln.Paragraph, TextView.OffsetAt(ln, px));
     }
 
-    public IEnumerable<(Element elem, float x, float y, float w, float h)> SelectionBoxes(EditorDocument d, TextPos a, TextPos b)
+    public IEnumerable<(Element element, float x, float y, float w, float h)> SelectionBoxes(EditorDocument d, TextPos a, TextPos b)
     {
         var lo = Layout(d);
         if (lo is null) yield break;
@@ -164,7 +164,7 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
             {
                 if (t.Rows[r].Cells[c].Covered) continue;
                 var l = SkiaPageRenderer.CellLayout(t, r, c);
-                if (l is not null && l.Value.rect.Contains((float)lx, (float)ly)) return (r, c);
+                if (l is not null && l.Value.Cell.Contains((float)lx, (float)ly)) return (r, c);
             }
         return null;
     }

@@ -64,7 +64,7 @@ public static partial class CmykPdf
         var trailerAt = text.LastIndexOf("trailer", StringComparison.Ordinal);
         if (matches.Count == 0 || trailerAt < 0) throw new InvalidDataException("Not a PDF this converter understands.");
         int Max() => objs.Max(x => x.Num) + 1;
-        string Repl(Match m)
+        string Repl(System.Text.RegularExpressions.Match m)
         {
             var fill = m.Groups["op"].Value == "rg";
             var spot = conv.Spot(m.Groups["r"].Value, m.Groups["g"].Value, m.Groups["b"].Value);
@@ -120,7 +120,7 @@ public static partial class CmykPdf
             if (src.Contains("/Subtype /Image") && src.Contains("/SMask")) hadTransparency = true;
             if (src.Contains("/Type /ExtGState") || src.Contains("/BM ") || src.Contains("/ca ") || src.Contains("/CA "))
             {
-                foreach (Match am in Regex.Matches(src, @"/(ca|CA) (-?[\d.]+)")) if (P(am.Groups[2].Value) < 0.999) hadTransparency = true;
+                foreach (System.Text.RegularExpressions.Match am in Regex.Matches(src, @"/(ca|CA) (-?[\d.]+)")) if (P(am.Groups[2].Value) < 0.999) hadTransparency = true;
                 if (Regex.IsMatch(src, @"/BM /(?!Normal|Compatible)\w") || Regex.IsMatch(src, @"/SMask (?!/None)[</\d]")) hadTransparency = true;
             }
             if (src.Contains("/S /Transparency")) hadTransparency = true;
@@ -290,7 +290,7 @@ public static partial class CmykPdf
             var offset = span * plate;
             // Every object other than a spot-colour definition follows the plate's number range.
             string Map(string s) => Regex.Replace(s, @"(\d+) 0 R", m => (int.Parse(m.Groups[1].Value) + offset) + " 0 R");
-            string Convert(Match m)
+            string Convert(System.Text.RegularExpressions.Match m)
             {
                 var c = P(m.Groups["c"].Value); var mg = P(m.Groups["m"].Value); var y = P(m.Groups["y"].Value); var k = P(m.Groups["k"].Value);
                 var paper = c >= 0.999 && mg >= 0.999 && y >= 0.999 && k >= 0.999;
@@ -302,7 +302,7 @@ public static partial class CmykPdf
                 return F(1 - value) + (m.Groups["op"].Value == "k" ? " g" : " G");
             }
             // A spot tint marks only its own ink's plate.
-            string Convert2(Match m)
+            string Convert2(System.Text.RegularExpressions.Match m)
             {
                 // Spot n (1-based) belongs to plate n+3, the one after the four process plates.
                 var mine = int.Parse(m.Groups["n"].Value) - 1 == plate - 4;

@@ -303,7 +303,7 @@ public static class DesignChecker
                 // edit is recorded.
                 if (dx == b.X && dy == b.Y)
                     return false;
-                Operations.Move(d, new EditId<string>(e.Id), dx - b.X, dy - b.Y);
+                Operations.Move(d, [e.Id], dx - b.X, dy - b.Y);
                 return true;
             case CheckKind.ObjectHidden:
                 // The element is looked up by Id again inside the edit, and it is changed only if
@@ -327,7 +327,7 @@ public static class DesignChecker
             case CheckKind.EmptyTextBox:
             case CheckKind.ShapeWithoutLineOrFill:
             case CheckKind.PictureMissing:
-                Operations.Delete(d, new EditId<string>(e.Id));
+                Operations.Delete(d, [e.Id]);
                 return true;
             case CheckKind.TextInOverflow:
                 return TextFit.ShrinkOnOverflow(d, e.Id);

@@ -5,7 +5,7 @@ namespace Drasalix.Editor;
 /// means the master page.
 /// </summary>
 public sealed record DesignIssue(CheckKind Kind, string PageId, int PageNumber, string? ElementId,
-    string Title, string Detail, string? FixLabel)
+    string Title, string Detail, string? FixLabel = null)
 {
     /// <summary>
     /// Only findings with a fix label offer a fix.

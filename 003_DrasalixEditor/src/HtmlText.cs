@@ -121,7 +121,7 @@ public static partial class HtmlText
         }
 
         int pos = 0;
-        foreach (Match m in TagPattern().Matches(html))
+        foreach (System.Text.RegularExpressions.Match m in TagPattern().Matches(html))
         {
             Text(html[pos..m.Index]);
             pos = m.Index + m.Length;

@@ -91,7 +91,7 @@ public static class Operations
         {
             foreach (var e in targets.Select(t => d.Find(t.Id)).OfType<Element>())
                 e.WrapMargin = m == 91440 ? null : m;
-        }, coalesce: "wrapgap:" + string.Join(",", ids));
+        }, coalesceKey: "wrapgap:" + string.Join(",", ids));
     }
 
     public static void SetRotation(EditorDocument d, IReadOnlyCollection<string> ids, double degrees, string? coalesce = null)

@@ -101,7 +101,7 @@ public static class Search
                     // Modelled on the replaced text's own style: the first inserted
                     // character inherits what the deleted range had (fact 101), not the
                     // caret's - a mid-heading match stays a heading.
-                    var style = TextModel.StyleAt(story, new TextPos(m.To.Paragraph, m.From.Offset + 1));
+                    var style = TextModel.StyleAt(story, new TextPos(m.To.Para, m.From.Offset + 1));
                     var del = TextModel.Delete(story, m.From, m.To);
                     // An empty replacement is a pure delete, and nothing is inserted at the
                     // deletion point.
@@ -114,3 +114,6 @@ public static class Search
         return matches.Count;
     }
 }
+
+/// <summary>One search hit: the story it is in, the page it was found under, the range, and whether on a master page.</summary>
+public sealed record Match(ITextTarget Target, int PageIndex, TextPos From, TextPos To, bool OnMaster);

@@ -1,7 +1,6 @@
 namespace Drasalix.Editor;
 
 using Drasalix.Core.Ir;
-using Drasalix.Core.Paginate;
 using SkiaSharp;
 
 // Ready-made starting designs, each built with the ordinary editing operations.
@@ -44,13 +43,13 @@ public static class StarterDesigns {
     // The shape is looked up by its catalog name, so each name used here must match an entry in
     // ShapeCatalog exactly.
     string id = Operations.InsertShape(d, d.Doc.Pages[page], ShapeCatalog.ByName(name), R(x, y, w, h));
-    Operations.SetFill(d, id, fill);
+    Operations.SetFill(d, [id], fill);
     // Line width is given in points and stored in EMU (12700 per point), so 0.75 pt becomes 9525.
     // A null line colour also clears the width.
-    Operations.SetLine(d, id, line, line is null ? null : (long)(lineW * 12700));
+    Operations.SetLine(d, [id], line, line is null ? null : (long)(lineW * 12700));
     // Rotation is applied after the shape is placed, so the box given is the unrotated one and the
     // shape turns about its own centre.
-    if (rot != 0) Operations.RotateBy(d, id, rot);
+    if (rot != 0) Operations.RotateBy(d, [id], rot);
     return id;
   }
 

@@ -18,8 +18,7 @@ public static class TableOperations
     static TableCell NewCell(TableCell? like)
     {
         // Copied with "with" so setting the size does not mutate the shared default style.
-        var size = TextModel.DefaultStyle with { };
-        size.FontSizePt = 10;
+        var size = TextModel.DefaultStyle with { FontSizePt = 10 };
         // The first run's style is reused as-is; with no neighbour or no runs, a 10 pt copy of the
         // default applies.
         var style = like?.Paragraphs.SelectMany(p => p.Runs).FirstOrDefault()?.Style ?? size;

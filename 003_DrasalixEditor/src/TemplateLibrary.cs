@@ -196,7 +196,7 @@ public sealed class TemplateLibrary
         // The new document gets a fresh identity, so saving it does not point back at the template
         // file.
         doc.Source = new SourceInfo { FileName = "Untitled", Reader = "editor" };
-        return EditorDocument.FromDocument(doc, western: false);
+        return EditorDocument.FromDocument(doc, unsaved: false);
     }
 
     /// <summary>Renames an existing template (the file names follow). New

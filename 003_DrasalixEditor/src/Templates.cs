@@ -58,8 +58,8 @@ public static class Templates
     internal static void Band(EditorDocument d, RectEmu box, Color fill, int page = 0)
     {
         var id = Operations.InsertShape(d, d.Doc.Pages[page], ShapeKind.Rectangle, box);
-        Operations.SetFill(d, new ElementKey<string>(id), fill);
-        Operations.SetLine(d, new ElementKey<string>(id), null, null);
+        Operations.SetFill(d, [id], fill);
+        Operations.SetLine(d, [id], null, null);
     }
 
     static EditorDocument Fresh(Starter s) => EditorDocument.New(s.WidthEmu, s.HeightEmu);
@@ -86,13 +86,13 @@ public static class Templates
         var s = All[1]; var d = Fresh(s);
         // Double border.
         var b = Operations.InsertShape(d, d.Doc.Pages[0], ShapeKind.Rectangle, new RectEmu(457_200, 457_200, 9_144_000, 6_858_000));
-        Operations.SetFill(d, new ElementKey<string>(b), null);
-        Operations.SetLine(d, new ElementKey<string>(b), Accent, 38_100);
+        Operations.SetFill(d, [b], null);
+        Operations.SetLine(d, [b], Accent, 38_100);
         // The inner border sits 0.15 in (137_160) inside the outer one and is 0.3 in smaller each
         // way, so the two frame the page concentrically.
         var b2 = Operations.InsertShape(d, d.Doc.Pages[0], ShapeKind.Rectangle, new RectEmu(594_360, 594_360, 8_869_680, 6_583_680));
-        Operations.SetFill(d, new ElementKey<string>(b2), null);
-        Operations.SetLine(d, new ElementKey<string>(b2), Accent, 9_525);
+        Operations.SetFill(d, [b2], null);
+        Operations.SetLine(d, [b2], Accent, 9_525);
 
         Text(d, new RectEmu(In, (long)(1.3 * In), 8_229_600, (long)(0.9 * In)), "Certificate of Completion", 36,
             bold: true, color: Accent, align: TextAlign.Center, family: "Georgia");

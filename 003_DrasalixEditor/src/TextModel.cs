@@ -446,7 +446,7 @@ public static class TextModel
     }
 
     /// <summary>A slice of a paragraph's runs between two offsets (clone-safe copy), used when wrapping the flow across pages.</summary>
-    public static Paragraph Slice(Paragraph p, int start, int end, bool continuation)
+    public static Paragraph Slice(Paragraph p, int start, int end, bool continuation = false)
     {
         var c = CloneProps(p);
         // A continuation piece is not the paragraph's start, so it drops space above, first-line

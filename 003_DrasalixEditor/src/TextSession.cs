@@ -220,8 +220,8 @@ public sealed class TextSession
         {
             case CaretMove.Left: p = TextModel.Step(story, Caret, -1); break;
             case CaretMove.Right: p = TextModel.Step(story, Caret, 1); break;
-            case CaretMove.WordLeft: p = TextModel.Step(story, Caret, -1, word: true); break;
-            case CaretMove.WordRight: p = TextModel.Step(story, Caret, 1, word: true); break;
+            case CaretMove.WordLeft: p = TextModel.Step(story, Caret, -1, byWord: true); break;
+            case CaretMove.WordRight: p = TextModel.Step(story, Caret, 1, byWord: true); break;
             case CaretMove.LineStart: p = Target.LineEdge(Doc, Caret, end: false); break;
             case CaretMove.LineEnd: p = Target.LineEdge(Doc, Caret, end: true); break;
             case CaretMove.StoryStart: p = new(0, 0); break;
@@ -341,7 +341,7 @@ public sealed class FrameTarget(string headId) : ITextTarget
     public CaretBox? Caret(EditorDocument d, TextPos p) => Head(d) is { } h ? d.Text.Caret(h, p) : null;
     public TextPos? HitTest(EditorDocument d, Element e, float x, float y)
         => e is TextFrameElement h && Owns(d, h) ? d.Text.HitTest(h, x, y) : null;
-    public IEnumerable<(Element Frame, float X, float Y, float W, float H)> SelectionBoxes(EditorDocument d, TextPos a, TextPos b)
+    public IEnumerable<(Element element, float x, float y, float w, float h)> SelectionBoxes(EditorDocument d, TextPos a, TextPos b)
         => Head(d) is { } h ? d.Text.SelectionBoxes(h, a, b) : [];
     public TextPos? LineStep(EditorDocument d, TextPos p, int dir, float? keepX) => Head(d) is { } h ? d.Text.LineStep(h, p, dir, keepX) : null;
     /// <summary>

@@ -2,17 +2,6 @@ using System.Buffers.Binary;
 
 namespace Drasalix.Readers.Pub.Format;
 
-/// <summary>One generic Escher record header (OfficeArtRecordHeader).</summary>
-public sealed class ArtRecord
-{
-    public ushort Type;            // record type (0xF000 and up)
-    public byte Version;           // 0xF marks a container
-    public ushort Instance;
-    public int BodyStart;          // stream offset of the record body
-    public int BodyLength;         // body length in bytes
-    public List<ArtRecord> Children = new();
-}
-
 public static class Escher
 {
     /// <summary>Parse a run of generic Escher records covering [start,end).</summary>

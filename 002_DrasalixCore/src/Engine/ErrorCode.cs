@@ -11,6 +11,7 @@ public enum ErrorCode
     /// their stage's range.
     /// </summary>
     None = 0,
+    Ok = None,
 
     // Stage 1 — read.
     FileNotFound = 10,
@@ -24,5 +25,7 @@ public enum ErrorCode
 
     // Stage 3 — write.
     WriterFailed = 40,
-    WriterUnavailable = 41
+    WriterUnavailable = 41,
+    EngineFailed = WriterFailed,
+    DocConversionUnavailable = WriterUnavailable
 }

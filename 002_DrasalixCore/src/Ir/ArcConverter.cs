@@ -21,8 +21,8 @@ public static class ArcConverter
         var x = arc.X;
         var y = arc.Y;
 
-        var rx = Math.Abs(arc.Rx);
-        var ry = Math.Abs(arc.Ry);
+        var rx = (double)Math.Abs(arc.Rx);
+        var ry = (double)Math.Abs(arc.Ry);
 
         // A radius under one unit or coincident endpoints give a straight line.
         if (rx < 1 || ry < 1 || (Math.Abs(x0 - x) < 1 && Math.Abs(y0 - y) < 1))

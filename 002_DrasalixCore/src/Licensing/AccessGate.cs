@@ -6,29 +6,6 @@ using System.Text.Json;
 
 namespace Drasalix.Core.Licensing;
 
-/// <summary>Outcome of gating app use: run, or stop.</summary>
-public enum AccessKind { Licensed, Trial, Locked }
-
-/// <summary>What to tell the user and how long they may go on.</summary>
-/// <param name="Kind">Whether they may proceed.</param>
-/// <param name="Message">Shown to the user at the start.</param>
-/// <param name="DaysLeft">Trial days left, or the license's days left when licensed; 0 when locked.</param>
-/// <param name="License">Result of the license check, for tooling that wants detail.</param>
-/// <param name="Tampered">Set when the application files failed the integrity check.</param>
-/// <param name="NeedsFirstStart">Set when the trial's first start has not been
-/// recorded yet, so the trial cannot be timed.</param>
-public readonly record struct Access(
-    AccessKind Kind, string Message, int DaysLeft, LicenseCheck License, bool Tampered,
-    bool NeedsFirstStart = false
-);
-
-/// <summary>Thrown by command-line entry points when the gate refuses them.</summary>
-public sealed class LicenseRequiredException : Exception
-{
-    /// <param name="message">What to tell the user.</param>
-    public LicenseRequiredException(string message) : base(message) { }
-}
-
 /// <summary>
 /// One place decides whether the app may run, so no phrasing, key source, or
 /// storage path is copied between call sites and can drift apart.
@@ -39,8 +16,8 @@ public sealed class LicenseRequiredException : Exception
 /// </summary>
 public static class AccessGate
 {
-    const int TrialDays = 9;
-    const int TrialFiles = 10;
+    internal const int TrialDays = 9;
+    internal const int TrialFiles = 10;
 
     /// <summary>Set to false to waive enforcement; enforced when unset.</summary>
     public static bool? EnforceOverride { get; set; }

@@ -9,4 +9,8 @@ public enum AccessKind
     Licensed = 0,
     Trial    = 1,
     Locked   = 2,
+
+    /// <summary>Names callers use: a start that stopped at the gate, and an ended trial; both are Locked.</summary>
+    Started  = Locked,
+    Expired  = Locked,
 }

@@ -11,4 +11,8 @@ public enum AdmitResult
     Ok        = 0,
     Full      = 1,
     TrialOver = 2,
+
+    /// <summary>Names callers use for Ok and TrialOver.</summary>
+    Admitted  = Ok,
+    Expired   = TrialOver,
 }

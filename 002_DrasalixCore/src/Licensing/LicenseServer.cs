@@ -104,10 +104,10 @@ public sealed class LicenseServer
             // Cleared only on a real reply, so LastError always describes the most recent call.
             LicenseServer.LastError = null;
             return new ServerReply(
-                Ok: true, statusCode,
+                Reached: true, statusCode,
                 Status: b.Status, Token: b.Token, Expires: b.Expires,
                 Name: b.Name, Plan: b.Plan, First: b.First, EmailHint: b.EmailHint,
-                Body: JsonDocument.Parse(json).RootElement.Clone());
+                Raw: JsonDocument.Parse(json).RootElement.Clone());
         }
         catch (Exception ex)
         {

@@ -12,4 +12,9 @@ public enum UpdateState
     None = 0,
     Available = 1,
     Important = 2,
+
+    /// <summary>Names callers use: up to date or not comparable (None), a newer version (Available).</summary>
+    Current   = None,
+    Unknown   = None,
+    Newer     = Available,
 }

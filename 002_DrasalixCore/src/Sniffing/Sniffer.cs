@@ -120,8 +120,8 @@ public static class Sniffer
         OpenMcdf.CfbStream? stream = null;
         // The block may sit under the Dblks storage or at the root; the nested location is tried
         // first.
-        if (!root.TryOpenStream(@"Dblks\Partial SmartBlock 3", out stream)
-            && !root.TryOpenStream(@"Partial SmartBlock 3", out stream))
+        if (!(root.TryOpenStorage("Dblks", out var dblks) && dblks!.TryOpenStream("Partial SmartBlock 3", out stream))
+            && !root.TryOpenStream("Partial SmartBlock 3", out stream))
             return null;
 
         try

@@ -165,7 +165,6 @@ internal static class DrawingFormatter
         ArrowHead.Triangle => "<a:" + end + " type=\"stealth\" w=\"med\" len=\"med\"/>",
         ArrowHead.Diamond  => "<a:" + end + " type=\"diamond\" w=\"med\" len=\"med\"/>",
         ArrowHead.Oval     => "<a:" + end + " type=\"oval\" w=\"med\" len=\"med\"/>",
-        ArrowHead.Square   => "<a:" + end + " type=\"triangle\" w=\"sm\" len=\"sm\"/>",
         _                  => ""
     };
 

@@ -856,5 +856,20 @@ namespace DrawingMarkup
     public SkiaSharp.SKPoint ViewOffset;
 
     public SkiaSharp.SKPoint Anchor;
+
+    // Names the WMF player uses for the members above.
+    public SkiaSharp.SKPoint WindowOrigin { get => ViewOrigin; set => ViewOrigin = value; }
+
+    public SkiaSharp.SKSize WindowExtent { get => PageSize; set => PageSize = value; }
+
+    public bool OpaqueBackground { get => HasBackground; set => HasBackground = value; }
+
+    public int MapMode { get => Orientation; set => Orientation = value; }
+
+    public SkiaSharp.SKPoint CurrentPosition { get => Anchor; set => Anchor = value; }
+
+    public global::Styles.FillStyle Fill => FillStyle;
+
+    public global::Styles.StrokeStyle Stroke => StrokeStyle;
   }
 }

@@ -291,7 +291,7 @@ internal sealed class MetafileRenderer : CanvasRenderer
                 else
                 {
                     var start = State.Anchor;
-                    using var sp = CanvasRenderer.CreatePolygonPath(new SKPoint[] { start, .. p }, false);
+                    using var sp = CanvasRenderer.CreatePolygonPath([start, .. p], false);
                     PaintPath(sp, false, true);
                 }
                 if (count > 0) State.Anchor = p[^1];

@@ -1,6 +1,5 @@
 using Drasalix.Core.Engine;
 using Drasalix.Core.Ir;
-using Drasalix.Core.Text;
 using SkiaSharp;
 
 namespace Drasalix.Writers.Rendering;
