@@ -162,8 +162,10 @@ public sealed partial class MainWindow : Window
         {
             // Numbering is added only when none of the selected frames has a bulleted paragraph;
             // otherwise every frame has it removed, so mixed selections end up all off.
-            bool add = !heads.Any(h => _m.Doc.Text.TryGet(h)?.Paragraphs.Any(p => p.Bullet is not null) == true);
-            foreach (var h in heads) ParagraphOperations.ToggleNumbering(_m.Doc.Text.Get(h), add);
+            bool add = !heads.Any(h => (_m.Doc.Find(h) as TextFrameElement)?.Paragraphs.Any(p => p.ListBullet is not null) == true);
+            foreach (var h in heads)
+                if (_m.Doc.Find(h) is TextFrameElement f && add != f.Paragraphs.All(TextModel.IsNumbered))
+                { TextModel.ToggleNumbering(f.Paragraphs); TextModel.Renumber(f.Paragraphs); }
         });
     }
 
@@ -344,7 +346,7 @@ public sealed partial class MainWindow : Window
         if (_m.Editing is { IsAlive: true } live) { live.FormatParagraphs("Tabs", p => p.TabStops = TabStopsFrom(inches)); _m.Notify(); return; }
         var heads = _m.SelectedElements.OfType<TextFrameElement>().Select(t => _m.Doc.Text.HeadOf(t).Id).Distinct().ToList();
         if (heads.Count == 0) return;
-        _m.Doc.Edit("Tabs", () => { foreach (var h in heads) foreach (var p in _m.Doc.Text.Get(h).Paragraphs) p.TabStops = TabStopsFrom(inches); });
+        _m.Doc.Edit("Tabs", () => { foreach (var h in heads) if (_m.Doc.Find(h) is TextFrameElement f) foreach (var p in f.Paragraphs) p.TabStops = TabStopsFrom(inches); });
 
         static List<long>? TabStopsFrom(List<double> inches)
         {

@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
             if (!await LoadAdmittedAsync(TemplateLibrary.NewFrom(t))) return;
             HideBackstage();
             ReconnectRecipients();
-            _print.Layout = PrintLayout.Normal;
+            _print.Layout = PrintLayout.OnePerSheet;
             ShowAtStartZoom();
             Say("New publication from the template " + t.Name + ". Save it under its own name; the template stays as it is.");
         }

@@ -166,15 +166,15 @@ public sealed partial class MainWindow : Window
 
     private sealed class TextControls
     {
-        public required ComboBox Font;
-        public required SizeBox Size;
-        public required ToggleButton Bold;
-        public required ToggleButton Italic;
-        public required ToggleButton Underline;
-        public required ToggleButton Strike;
-        public required ToggleButton Super;
-        public required ToggleButton Sub;
-        public required ToggleButton[] Align;
-        public required ColorButton Color;
+        public ComboBox Font;
+        public SizeBox Size;
+        public ToggleButton Bold;
+        public ToggleButton Italic;
+        public ToggleButton Underline;
+        public ToggleButton Strike;
+        public ToggleButton Super;
+        public ToggleButton Sub;
+        public ToggleButton[] Align;
+        public ColorButton Color;
     }
 }

@@ -347,14 +347,15 @@ public sealed partial class MainWindow : Window
         t.Bold = Rb.Toggle("Bold", v => FormatText("Bold", s => s with { Bold = v }), "Bold (Ctrl+B)");
         t.Italic = Rb.Toggle("Italic", v => FormatText("Italic", s => s with { Italic = v }), "Italic (Ctrl+I)");
         t.Underline = Rb.Toggle("Underline", v => FormatText("Underline", s => s with { Underline = v }), "Underline (Ctrl+U)");
-        t.Strike = MarkToggle("ab", v => FormatText("Strikethrough", s => s with { Strike = v }), "Strikethrough", strike: true);
-        t.Super = MarkToggle("x²", v => FormatText("Superscript", s => s with { Script = v ? Script.Super : Script.None }), "Superscript");
-        t.Sub = MarkToggle("x₂", v => FormatText("Subscript", s => s with { Script = v ? Script.Sub : Script.None }), "Subscript");
+        t.Strike = MarkToggle("ab", v => FormatText("Strikethrough", s => s with { Strikethrough = v }), "Strikethrough", strike: true);
+        t.Super = MarkToggle("x²", v => FormatText("Superscript", s => s with { Superscript = v, Subscript = false }), "Superscript");
+        t.Sub = MarkToggle("x₂", v => FormatText("Subscript", s => s with { Subscript = v, Superscript = false }), "Subscript");
 
-        // Each alignment button sets its own value when switched on; switching it off keeps the
-        // current alignment rather than clearing it.
+        // Each alignment button sets its own value; switching it off keeps the current alignment
+        // rather than clearing it.
+        var alignTips = new[] { "Align left (Ctrl+L)", "Centre (Ctrl+E)", "Align right (Ctrl+R)", "Justify (Ctrl+J)" };
         t.Align = Enumerable.Range(0, 4).Select(i => Rb.Toggle(alignNames[i],
-            v => FormatParagraph("Alignment", p => p with { Align = v ? (Align)i : p.Align }))).ToArray();
+            _ => SetAlign((TextAlign)i), alignTips[i])).ToArray();
 
         t.Color = FontColorButton();
 
@@ -363,7 +364,7 @@ public sealed partial class MainWindow : Window
             // `_fontLocked` stops a change made in code, such as showing the font at the caret,
             // from being applied back to the text as a format.
             if (t.Font.SelectedItem is string f && !_fontLocked)
-                FormatText("Font", s => s with { Font = f });
+                FormatText("Font", s => s with { FontFamily = f });
         };
         // A chosen size is limited to the 1–400pt range that the grow and shrink buttons also keep
         // to.
@@ -413,7 +414,7 @@ public sealed partial class MainWindow : Window
                     ("Loose", 0.06),
                     ("Very Loose", 0.12)
                 }.Select(x => Rb.Item(x.Item1, () => FormatText("Character spacing", s => s with { Tracking = x.Item2 }),
-                    selected: Math.Abs((CurrentTextStyle()?.Tracking ?? 0) - x.Item2) < 0.001)!), "Character spacing: the space between letters"))));
+                    check: Math.Abs((CurrentTextStyle()?.Tracking ?? 0) - x.Item2) < 0.001)!), "Character spacing: the space between letters"))));
 
     /// <summary>The styling at the caret: the selection's own, or where the next typed text takes its style from.</summary>
     private RunStyle? CurrentTextStyle()

@@ -62,8 +62,8 @@ public sealed partial class MainWindow : Window
             {
                 Item("Cut", () => _ = CutAsync(), null, null), Item("Copy", () => _ = CopyAsync(), null, null), Item("Paste", () => _ = PasteAsync(), null, null),
                 Item("Duplicate", Duplicate, null, null), Item("Delete", DeleteSelection, null, null), new Separator(),
-                Item("Bring to Front", () => Order(ZOrder.ToFront), null, null), Item("Bring Forward", () => Order(ZOrder.Forward), null, null),
-                Item("Send Backward", () => Order(ZOrder.Backward), null, null), Item("Send to Back", () => Order(ZOrder.ToBack), null, null),
+                Item("Bring to Front", () => Order(ZOrder.BringToFront), null, null), Item("Bring Forward", () => Order(ZOrder.BringForward), null, null),
+                Item("Send Backward", () => Order(ZOrder.SendBackward), null, null), Item("Send to Back", () => Order(ZOrder.SendToBack), null, null),
                 new Separator(), Item("Group", Group, null, null), Item("Ungroup", Ungroup, null, null)
             });
             // Only the first selected element decides whether the link commands appear.
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
             case Key.S: _ = SaveAsync(shift); break;
             case Key.O: _ = OpenDialog(); break;
             case Key.P: if (shift) ShowPreview(); else ShowBackstage("Print"); break;   // Ctrl+Shift+P is Print Preview
-            case Key.F: if (shift) Order(ZOrder.ToFront); else ShowFind(); break;   // Ctrl+F is Find; Ctrl+Shift+F brings to front
+            case Key.F: if (shift) Order(ZOrder.BringToFront); else ShowFind(); break;   // Ctrl+F is Find; Ctrl+Shift+F brings to front
             case Key.H: ShowFind(); break;  // Replace opens in the same panel
             case Key.K: _ = HyperlinkAsync(); break;           // CTRL+K is the classic Hyperlink shortcut
             case Key.N: NewDocument(); break;
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
             // This is reached only when the guarded Key.U case above did not match, which means
             // Shift is held. The same holds for B and L below.
             case Key.U: if (shift) Ungroup(); break;
-            case Key.B: if (shift) Order(ZOrder.ToBack); break;
+            case Key.B: if (shift) Order(ZOrder.SendToBack); break;
             case Key.L: if (shift) FitPage(); break;
             // Each step scales zoom by a factor of 1.25, so zooming in then out returns to the
             // same value. For example, 1.0 becomes 1.25 and then 1.0 again.

@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
         if (_m.Editing is { IsAlive: true } sess)
         {
             var (f, t) = sess.Selection;
-            _m.Doc.Edit("Bullets", () => TextModel.ToggleBullets(_m.Doc, f, t));
+            _m.Doc.Edit("Bullets", () => MoreOperations.ToggleBullets(TextModel.ParagraphsIn(sess.Story, f, t)));
             _canvas.Focus();
             return;
         }
@@ -169,8 +169,8 @@ public sealed partial class MainWindow : Window
         _m.Doc.Edit("Bullets", () =>
         {
             foreach (var id in heads)
-                if (_m.Doc.Find(id) is TextFrameElement f && _m.Doc.Page(f) is { } page)
-                    TextModel.ToggleBullets(_m.Doc, page, f, null);
+                if (_m.Doc.Find(id) is TextFrameElement f)
+                    MoreOperations.ToggleBullets(f.Paragraphs);
         });
     }
 
@@ -543,7 +543,7 @@ private static List<string> DroppedFiles(DragEventArgs e) =>
             (long)Math.Round(wIn * 914400d), (long)Math.Round(hIn * 914400d))))
             return;
         ReconnectRecipients();
-        _print.Layout = PrintLayout.PageAtATime;
+        _print.Layout = PrintLayout.OnePerSheet;
         ShowAtStartZoom();
     }
 

@@ -415,7 +415,7 @@ public sealed partial class MainWindow : Window
             _print.Labels = starter.Labels;
         }
         else
-            _print.Layout = PrintLayout.PerPage;
+            _print.Layout = PrintLayout.OnePerSheet;
         RememberPrintLayout();
         ShowAtStartZoom();
         Say(starter.Name + ": connect a list with the columns " + starter.Columns
@@ -428,7 +428,7 @@ public sealed partial class MainWindow : Window
         if (!await ConfirmDiscard()) return;
         if (!await LoadAdmittedAsync(design.Build())) return;
         ReconnectRecipients();
-        _print.Layout = Drasalix.Editor.PrintLayout.PerPage;
+        _print.Layout = Drasalix.Editor.PrintLayout.OnePerSheet;
         RememberPrintLayout();
         ShowAtStartZoom();
         Say(design.Name + ": type over the [bracketed words]. Save it as your own file (Ctrl+S).");

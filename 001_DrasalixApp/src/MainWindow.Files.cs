@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
         {
             var answer = await Ui.Ask(this, "Recover unsaved work",
                 $"DrasaLix closed before the changes to {copy.Name} were saved. A copy was kept at {copy.SavedAt:g}. Open it?",
-                "Open the Copy", "Delete It", cancelable: true);
+                "Open the Copy", "Delete It", allowCancel: true);
             if (answer == Ui.Answer.Cancel) return;
             if (answer == Ui.Answer.No)
             {
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
         _m.EndTextEditing();
         var answer = await Ui.Ask(this, "Photo Print Files",
             "Each page is saved as a picture at 300 dots per inch. JPEG suits most photo services and kiosks; PNG keeps every detail but makes bigger files.",
-            "JPEG", "PNG", cancelable: true);
+            "JPEG", "PNG", allowCancel: true);
         if (answer == Ui.Answer.Cancel) return;
         var folder = await PickFolderAsync("Save the photo print files in");
         if (folder == null) return;

@@ -267,13 +267,13 @@ public sealed partial class MainWindow
     {
         Rb.SmallMenu("ToFront", "Bring Forward", () => new object[]
         {
-            Rb.Item("Bring to Front", () => Order(ZOrder.ToTop), "ToFront", "Ctrl+Shift+F"),
-            Rb.Item("Bring Forward", () => Order(ZOrder.Forward), "Forward"),
+            Rb.Item("Bring to Front", () => Order(ZOrder.BringToFront), "ToFront", "Ctrl+Shift+F"),
+            Rb.Item("Bring Forward", () => Order(ZOrder.BringForward), "Forward"),
         }, null),
         Rb.SmallMenu("ToBack", "Send Backward", () => new object[]
         {
-            Rb.Item("Send to Back", () => Order(ZOrder.ToBottom), "ToBack", "Ctrl+Shift+B"),
-            Rb.Item("Send Backward", () => Order(ZOrder.Backward), "Backward"),
+            Rb.Item("Send to Back", () => Order(ZOrder.SendToBack), "ToBack", "Ctrl+Shift+B"),
+            Rb.Item("Send Backward", () => Order(ZOrder.SendBackward), "Backward"),
         }, null),
         Rb.SmallMenu("AlignObjLeft", "Align", () => new object[]
         {
@@ -285,8 +285,8 @@ public sealed partial class MainWindow
             Rb.Item("Align Middle", () => AlignObjects(AlignMode.Middle), "AlignObjMiddle"),
             Rb.Item("Align Bottom", () => AlignObjects(AlignMode.Bottom), "AlignObjBottom"),
             new Separator(),
-            Rb.Item("Distribute Horizontally", () => AlignObjects(AlignMode.DistributeH), "DistributeH"),
-            Rb.Item("Distribute Vertically", () => AlignObjects(AlignMode.DistributeV), "DistributeV"),
+            Rb.Item("Distribute Horizontally", () => AlignObjects(AlignMode.DistributeHorizontally), "DistributeH"),
+            Rb.Item("Distribute Vertically", () => AlignObjects(AlignMode.DistributeVertically), "DistributeV"),
         }, "Align objects with each other (one object: with the page)"),
     };
 

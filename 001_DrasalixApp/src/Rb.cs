@@ -204,12 +204,12 @@ public static class Rb
 
     // ---- menu items ----
 
-    public static MenuItem Item(string header, Action? click, string? icon = null, string? gesture = null, bool enabled = true, bool isChecked = false)
+    public static MenuItem Item(string header, Action? click, string? icon = null, string? gesture = null, bool enabled = true, bool check = false)
     {
         var mi = new MenuItem { Header = header, IsEnabled = enabled };
         // A checked item always shows the check mark, replacing any `icon` passed in; Tag
         // "checked" marks it for code that reads item state.
-        if (isChecked)
+        if (check)
         {
             mi.Icon = Icons.Get("Check", 16);
             mi.Tag = "checked";

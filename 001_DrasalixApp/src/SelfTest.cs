@@ -41,7 +41,7 @@ public static class SelfTest
             var a = Operations.InsertShape(m.Doc, m.Page, ShapeKind.Rectangle, new RectEmu(914_400, 3_000_000, 1_828_800, 1_000_000));
             var b = Operations.InsertShape(m.Doc, m.Page, ShapeKind.Ellipse, new RectEmu(1_500_000, 3_300_000, 1_828_800, 1_000_000));
             Operations.SetFill(m.Doc, [a], new Color(29, 95, 180, 255));
-            Operations.Order(m.Doc, [a], ZOrder.ToFront);
+            Operations.Order(m.Doc, [a], ZOrder.BringToFront);
             // The last element in the page's list is the one drawn on top.
             Check(m.Page.Elements.Last().Id == a, "rectangle brought to front");
             var group = Operations.Group(m.Doc, [a, b]);

@@ -349,7 +349,7 @@ public sealed class QuillFormatting
 
     /// <summary>
     /// Applies a paragraph's formatting (its direct properties over its style, then the document base):
-    /// alignment (1 = centre, 2 = right, 4–6 = justified, anything else = left), indents, spacing and
+    /// alignment (1 = right, 2 = centre, 4–6 = justified, anything else = left), indents, spacing and
     /// line spacing.
     /// </summary>
     public void ApplyParagraph(Paragraph para, PropList direct)
@@ -360,7 +360,7 @@ public sealed class QuillFormatting
         var baseProps = BasePara; // document base paragraph props
 
         int j = (Get(props, baseProps, 0x0204) ?? 0) & 0xFF;
-        para.Align = j switch { 1 => TextAlign.Center, 2 => TextAlign.Right, 4 or 5 or 6 => TextAlign.Justify, _ => TextAlign.Left };
+        para.Align = j switch { 1 => TextAlign.Right, 2 => TextAlign.Center, 4 or 5 or 6 => TextAlign.Justify, _ => TextAlign.Left };
         para.IndentLeft = Get(props, baseProps, 0x020D) ?? 0;
         para.IndentFirstLine = Get(props, baseProps, 0x020C) ?? 0;
         // Negative spacing is clamped to 0.

@@ -40,8 +40,9 @@ public static class PageNumbers
             }
         }
         // A link whose target id isn't on any page gives null on that side.
-        return (last is not null && pageOf.TryGetValue(last, out var p) ? p : null,
-                next is not null && pageOf.TryGetValue(next, out var q) ? q : null);
+        // The frame linking in is the previous side, the frame linked to the next side.
+        return (next is not null && pageOf.TryGetValue(next, out var q) ? q : null,
+                last is not null && pageOf.TryGetValue(last, out var p) ? p : null);
     }
 
     /// <summary>

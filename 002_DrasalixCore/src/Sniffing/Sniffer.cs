@@ -64,18 +64,18 @@ public static class Sniffer
                 return new SniffResult(PubFormatFamily.Encrypted, null,
                     "Password-protected Publisher file", streams, "Encrypted: decrypt it first (open it, Save As, uncheck the password).");
 
-            if (!root.TryOpenStream("PageInfo", out var pageInfo))
+            if (!root.TryOpenStream("Contents", out var pageInfo))
                 return new SniffResult(PubFormatFamily.NotPublisher, null, "Not a Publisher file", streams,
-                    "Missing PageInfo stream — not a Publisher file.");
+                    "Missing Contents stream — not a Publisher file.");
 
             var buf = new byte[4];
             int read;
             using (pageInfo)
                 read = pageInfo.Read(buf, 0, 4);
-            // Byte 1 of the PageInfo magic is shared with the Macintosh wrapper; byte 2 then
+            // Byte 1 of the Contents magic is shared with the Macintosh wrapper; byte 2 then
             // selects the format generation below.
             if (read < 4 || buf[0] != 0xE8 || buf[1] != MagicSecondByte)
-                return new SniffResult(PubFormatFamily.Corrupt, null, "Not a Publisher file", streams, "PageInfo magic doesn't match.");
+                return new SniffResult(PubFormatFamily.Corrupt, null, "Not a Publisher file", streams, "Contents magic doesn't match.");
 
             // Read before the family check so even an unknown variant reports which version saved
             // it.
@@ -89,7 +89,7 @@ public static class Sniffer
             };
             if (family is null)
                 return new SniffResult(PubFormatFamily.Corrupt, major, "Not a Publisher file", streams,
-                    $"Unknown PageInfo variant 0x{buf[2]:X2}");
+                    $"Unknown Contents variant 0x{buf[2]:X2}");
 
             string prefix = family == PubFormatFamily.Publisher97To2000
                 ? "Publisher 97–2000 "

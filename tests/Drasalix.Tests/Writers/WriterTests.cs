@@ -64,7 +64,7 @@ public class WriterTests
         var doc = Doc(2, 8 * Emu.PerInch, 5 * Emu.PerInch);
         doc.Pages[1].Elements.Add(new ShapeElement
         {
-            Path = [PathCommand.Move(0, 0), PathCommand.Line(Emu.PerInch, Emu.PerInch), PathCommand.Close()],
+            Path = [PathCommand.Move(0, 0), PathCommand.Line(Emu.PerInch, 0), PathCommand.Line(0, Emu.PerInch), PathCommand.Close()],
             Fill = new Fill { Color = new Color(255, 0, 0) }, Stroke = new Stroke()
         });
         var file = new PptxWriter().Write(doc, Out(), new WriterOptions { PngDpi = 30 }).Single();
@@ -75,10 +75,8 @@ public class WriterTests
         var slides = pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
             .Select(id => (SlidePart)pres.GetPartById(id.RelationshipId!)).ToList();
         Assert.Equal(2, slides.Count);
-        foreach (var s in slides)
-        {
-            using var bmp = SKBitmap.Decode(s.ImageParts.Single().GetStream());
-            Assert.Equal((240, 150), (bmp.Width, bmp.Height));
-        }
+        var pictures = slides.Select(s => SKBitmap.Decode(s.ImageParts.Single().GetStream())).ToList();
+        Assert.All(pictures, bmp => Assert.Equal((240, 150), (bmp.Width, bmp.Height)));
+        Assert.Equal((SKColors.White, SKColors.Red), (pictures[0].GetPixel(5, 5), pictures[1].GetPixel(5, 5)));
     }
 }
