@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
         // With no selection and no existing link, the dialog is told the link covers the whole
         // text.
         bool whole = !t.HasSelection && current is null;
-        var res = await Dialogs.Hyperlink(this, current?.Url ?? "", whole, current is not null);
+        var res = await Dialogs.Hyperlink(this, current?.Address ?? "", whole, current is not null);
         if (res is not var (url, addr, removed)) { _canvas.Focus(); return; }
         if (removed) t.SetHyperlink(null, null);
         else if (url.Length > 0)
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
         // their place instead of moving around them.
         var band = MasterBand(top, ignorePageNumbers: true);
         _m.Selection.Clear();
-        MasterOperations.AddText(_m.Doc, _m.DocumentPage, band, "«#»", align, "Page number", centerY: true, rejoin: true);
+        MasterOperations.AddText(_m.Doc, _m.DocumentPage, band, "«#»", align, "Page number", replacePageNumbers: true);
         _m.Notify();
         var hidden = new List<int>();
         for (int i = 0; i < _m.Doc.Doc.Pages.Count; i++)

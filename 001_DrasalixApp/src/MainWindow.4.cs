@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
     private static RectEmu FreeSpot(Page p, long w, long h)
     {
         var centre = new RectEmu((p.Width - w) / 2, (p.Height - h) / 2, w, h);
-        if (p.Elements.All(e => !Overlaps(e.Bounds, centre)))
+        if (p.Elements.All(e => !Intersects(e.Bounds, centre)))
             return centre;
         // Below the lowest element on the page, leaving a 228600 EMU gap (a quarter inch at 914400
         // per inch). Max is only reached when some element overlaps the centre, so the page is

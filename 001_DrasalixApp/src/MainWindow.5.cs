@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             canvas.Scale(scale);
             // The live editor paragraphs replace the stored text, so unsaved typing shows in the
             // thumbnail.
-            new SkiaPageRenderer(doc.Doc, suppressMaster: false) { TextOverride = f => doc.Text.ParagraphsFor(f) }.RenderContent(canvas, page);
+            new SkiaPageRenderer(doc.Doc, false) { TextOverride = f => doc.Text.ParagraphsFor(f) }.RenderContent(canvas, page);
             return Ui.ToBitmap(bitmap);
         }
         catch (Exception) { return null; }
@@ -326,7 +326,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 Rb.LargeMenu("MailMerge", "Finish & Merge",
                     () => new object[]
                     {
-                        Rb.Item("Merge to Printer…", () => FinishMerge(print: true), "Print", enabled: _merge != null),
+                        Rb.Item("Merge to Printer…", () => FinishMerge(toPrint: true), "Print", enabled: _merge != null),
                         Rb.Item("Merge to PDF…", () => MergeToPdfAsync(), "Pdf", enabled: _merge != null),
                         Rb.Item("Merge to New Publication", () => MergeToNewPublicationAsync(), "New", enabled: _merge != null),
                     })));
@@ -387,7 +387,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         // page inside the margin.
         var initial = existing ?? new CatalogueArea(page.Id,
             new RectEmu(margin, margin, page.Width - 2 * margin, page.Height - 2 * margin),
-            Columns: 2, Rows: 3, GapHorizontal: 228600L, GapVertical: 228600L);
+            Across: 2, Down: 3, GapX: 228600L, GapY: 228600L);
         var chosen = await Dialogs.CatalogueArea(this, initial, existing != null);
         // Cancelling changes nothing but returns keyboard focus to the canvas.
         if (chosen == null) { _canvas.Focus(); return; }

@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
     }
 
     private bool MarginIs(double inches) =>
-        Math.Abs(Guides.Margin(_m.Doc.Doc, _m.DocumentPage) - inches * Document.PointsPerInch) < 0.01;
+        Math.Abs(Guides.Margin(_m.Doc.Doc, _m.DocumentPage) - inches * 72) < 0.01;
 
     private double CurrentLineSpacing()
     {
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
     {
         // Guides are switched on first so the new margins are visible at once.
         _m.ShowGuides = true;
-        var px = (float)(inches * Document.PointsPerInch);
+        var px = (float)(inches * 72);
         // Wrapped in an edit named "Margin guides" so the change can be undone as one step.
         _m.Doc.Edit("Margin guides", () => Guides.SetMargin(_m.Doc.Doc, px));
     }

@@ -46,7 +46,7 @@ public sealed partial class MainWindow
     }
   }
 
-  async void EnterKey(object? _, RoutedEventArgs __)
+  async Task ActivateAsync()
   {
     var lw = new LicenseWindow(Licensing.Store, Licensing.Machine, Licensing.Check());
     await lw.ShowDialog(this);
@@ -58,18 +58,19 @@ public sealed partial class MainWindow
         + "\n\nThis computer is now licensed. You can use DrasaLix as long as you like.");
   }
 
-  async void Deactivate(object? _, RoutedEventArgs __)
+  async Task<bool> DeactivateAsync()
   {
     // Only answer 0, the "Deactivate" button, goes on. Any other answer returns with nothing
     // changed.
     if (await Ui.Ask(this, "Deactivate your licence",
       "This removes the licence from this computer, and DrasaLix here goes back to needing a licence. Then you can enter the same code on another computer (up to 5 times in a year).",
-      "Deactivate", null, dangerous: true) != 0) return;
+      "Deactivate", null, dangerous: true) != 0) return false;
     (bool ok, string reason) = await Drasalix.Core.Licensing.LicenseSync.DeactivateAsync();
     // The status is refreshed before the message, whether or not deactivation succeeded. reason
     // explains either outcome.
     WhereAmI();
     await Ui.Info(this, ok ? "Licence deactivated" : "Deactivate your licence", reason);
+    return ok;
   }
 
   async void Refund(object? _, RoutedEventArgs __)

@@ -200,7 +200,7 @@ public sealed partial class MainWindow
                             () => ToggleNotice(from: true), check: NoticeOn(true)),
                     }, "Add or remove \"Continued on page N\" and \"Continued from page N\" notices for this box")),
             Rb.Group("Text", ShowFormatPane,
-                Rb.LargeMenu("Columns", "Columns", () => Enumerable.Range(1, 4).Select<int, object>(ColumnItem), null),
+                Rb.LargeMenu("Columns", "Columns", () => Enumerable.Range(1, 4).Select<int, object>(Cols), null),
                 Rb.LargeMenu("WordArt", "Text Fit", () => new object[]
                 {
                     Rb.Item("Shrink Text on Overflow", () => FitText(false)),
@@ -370,9 +370,9 @@ public sealed partial class MainWindow
             var p = _m.DocumentPage;
             // A size matches in either orientation: short side is compared with wIn and long side
             // with hIn, each within 9144 EMU (0.01 in at 914400 EMU per inch).
-            var on = Math.Abs(Math.Min(p.Width, p.Height) - size.wIn * Emu.PerInch) < 9144
-                && Math.Abs(Math.Max(p.Width, p.Height) - size.hIn * Emu.PerInch) < 9144;
-            yield return Rb.Item(size.name, () => SetPageSize(size.wIn, size.hIn), "Size", check: on);
+            var on = Math.Abs(Math.Min(p.Width, p.Height) - size.W * Emu.PerInch) < 9144
+                && Math.Abs(Math.Max(p.Width, p.Height) - size.H * Emu.PerInch) < 9144;
+            yield return Rb.Item(size.Name, () => SetPageSize(size.W, size.H), "Size", check: on);
         }
         yield return new Separator();
         var labels = new MenuItem { Header = "Mailing Labels", Icon = Icons.Get("Labels", 16) };
@@ -420,7 +420,7 @@ public sealed partial class MainWindow
             }
         // NoticeOn is read again here, so add is true exactly when the notice is currently absent
         // and the call toggles it.
-        ContinuedNotices.Set(_m.Doc, f.Id, from, add: !NoticeOn(from));
+        ContinuedNotices.Set(_m.Doc, f.Id, from, on: !NoticeOn(from));
         _m.Notify();
     }
 

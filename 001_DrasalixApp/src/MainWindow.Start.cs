@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
@@ -30,6 +31,7 @@ public sealed partial class MainWindow
         _textControls = new();
         _fillButtons = new(); _lineButtons = new(); _vAlign = new();
         _canvas = new PageCanvas(_m);
+        SetUpSpelling();
         _scroll = new ScrollViewer { Content = _canvas, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         _pages = new ListBox { SelectionMode = SelectionMode.Single, Background = Look.RibbonBack };
         _status = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0), TextTrimming = TextTrimming.CharacterEllipsis };
@@ -51,8 +53,10 @@ public sealed partial class MainWindow
         // The Home tab's set of text controls is the first one built.
         _size = NewTextControls().Size;
         Content = BuildChrome();
+        SetUpSpelling();
 
-        KeyDown += OnWindowKeyDown;
+        // Tunnelling, so the shortcuts come before the scroll viewer's PageUp/PageDown and a text box's own keys.
+        AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
         _pages.SelectionChanged += PageChosen;
         _scroll.ScrollChanged += ScrolledAway;
         _canvas.MenuRequested += ShowContextMenu;
@@ -72,6 +76,9 @@ public sealed partial class MainWindow
         _licenceTimer.Tick += LicenceTick;
         _licenceTimer.Start();
         AppLog.ErrorShown += ex => Say("Something went wrong and was written to the log: " + ex.Message);
+        // The colour palettes offer this publication's spot inks and most-used colours.
+        Ui.SpotColors = SpotColours;
+        Ui.DocumentColors = DocumentColors;
         DragDrop.SetAllowDrop(this, true);
         AddHandler(DragDrop.DropEvent, async (_, e) =>
         {

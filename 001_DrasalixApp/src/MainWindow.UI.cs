@@ -52,7 +52,7 @@ public partial class MainWindow
                     // Guide positions are kept in points, while page sizes are in EMU, at 12700
                     // EMU to a point. A page 7772400 EMU wide is therefore 612 pt. A guide is kept
                     // only if it lies between 0 and that extent, with both ends included.
-                    var gs = Guides.Of(doc, p).Where(g => g.v >= 0 && g.v <= (g.horizontal ? p.Width : p.Height) / 12700f).ToList();
+                    var gs = Guides.Of(doc, p).Where(g => g.pos >= 0 && g.pos <= (g.vertical ? p.Width : p.Height) / 12700f).ToList();
                     // The guide list is rewritten only when something was actually dropped.
                     if (gs.Count != Guides.Of(doc, p).Count) Guides.Set(doc, p, gs);
                 }

@@ -173,18 +173,19 @@ public sealed partial class MainWindow : Window
     {
         // MaxWidth keeps long explanatory lines readable on a wide window.
         var panel = new StackPanel { Spacing = 10, Margin = new Thickness(18, 14, 24, 18), MaxWidth = 700, HorizontalAlignment = HorizontalAlignment.Left };
-        var status = new TextBlock { FontSize = 14.5, TextWrapping = TextWrapping.Wrap };
-        var files = new StackPanel { Spacing = 4 };
-        var buy = new Button { Classes = { "std" }, Content = "Buy a licence…", HorizontalAlignment = HorizontalAlignment.Left };
+        status = new TextBlock { FontSize = 14.5, TextWrapping = TextWrapping.Wrap };
+        files = new StackPanel { Spacing = 4 };
+        buy = new Button { Classes = { "std" }, Content = "Buy a licence…", HorizontalAlignment = HorizontalAlignment.Left };
         buy.Click += (_, _) => AboutInfo.OpenBuy();
-        var enter = new Button { Classes = { "std" }, Content = "Enter a licence key…" };
-        var move = new Button { Classes = { "std" }, Content = "Deactivate this licence…" };
+        enter = new Button { Classes = { "std" }, Content = "Enter a licence key…" };
+        move = new Button { Classes = { "std" }, Content = "Deactivate this licence…" };
         // Shows what this computer's licence allows, again after entering, moving or removing a key.
         void refresh()
         {
             // The licence is read again on every refresh, so the text reflects what ActivateAsync
             // or DeactivateAsync just changed.
-            var licence = Licensing.Check();
+            var licence = LicenceNow();
+            files.Children.Clear();
             // The order matters. Activated is tested before IsLicensed, so the pending text is
             // used only for a licence that exists but is not yet activated on this computer. Trial
             // states come after both, so a licensed computer never shows trial wording.
@@ -227,7 +228,7 @@ public sealed partial class MainWindow : Window
         move.Click += async (_, _) => { if (await DeactivateAsync()) refresh(); };
         panel.Children.Add(move);
         var refund = new Button { Classes = { "std" }, Content = "Cancel my purchase and refund…" };
-        refund.Click += (_, _) => AboutInfo.OpenRefund();
+        refund.Click += Refund;
         panel.Children.Add(refund);
         panel.Children.Add(new TextBlock { Text = "A licence ($60) gives you the right to use DrasaLix for life, on one computer at a time. Support and updates are included until 31 December 2029; after that DrasaLix keeps working. You can cancel a purchase within 21 days; the refund is made by our payment provider, Polar, minus its payment fees, which Polar does not return. To move it to another computer, deactivate it here first, then enter the code on the other computer. The free trial runs 9 days and works on 10 different files. Questions: drasalix-help@vendor.example.", Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap });
         return panel;

@@ -447,7 +447,7 @@ public sealed class PageCanvas : Control
             var inPage = Normalizer.Flatten(Everything(page)).ToHashSet();
             using var sel = new SKPaint { Color = new SKColor(0x1A, 0x73, 0xE8, 70), Style = SKPaintStyle.Fill };
             if (edit.HasSelection)
-                foreach (var (f, x, top, w, h) in edit.Target.SelectionBoxes(_m.Doc, edit.Selection.Lo, edit.Selection.Hi))
+                foreach (var (f, x, top, w, h) in edit.Target.SelectionBoxes(_m.Doc, edit.Selection.a, edit.Selection.b))
                     if (inPage.Contains(f)) WithRotation(c, f, () => c.DrawRect(SKRect.Create(x, top, w, h), sel));
 
             // The caret is at least 0.75 pt wide, so it stays visible when zoomed far out while
@@ -1375,7 +1375,7 @@ public sealed class PageCanvas : Control
         if (edit is not { IsAlive: true } || !edit.HasSelection) return null;
         var live = Normalizer.Flatten(Everything(_m.Page)).ToHashSet();
         Rect? r = null;
-        foreach (var (f, x, top, w, h) in edit.Target.SelectionBoxes(_m.Doc, edit.Selection.Lo, edit.Selection.Hi))
+        foreach (var (f, x, top, w, h) in edit.Target.SelectionBoxes(_m.Doc, edit.Selection.a, edit.Selection.b))
         {
             if (!live.Contains(f)) continue;
             var d = new Rect(ToDip(x, top), ToDip(x + w, top + h));

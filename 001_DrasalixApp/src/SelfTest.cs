@@ -116,7 +116,7 @@ public static class SelfTest
             var off = Operations.InsertShape(m.Doc, m.Page, ShapeKind.Rectangle, new RectEmu(7_500_000, 914_400, 1_828_800, 914_400));
             w.ShowDesignChecker(true);
             await Settle(300);
-            var issue = w.CheckerIssues.FirstOrDefault(i => i.Kind == CheckKind.OffPage && i.ElementId == off) ?? throw new Exception("the off-page shape was not reported");
+            var issue = w.CheckerIssues.FirstOrDefault(i => i.Kind is CheckKind.ObjectOffPage or CheckKind.ObjectPartiallyOffPage && i.ElementId == off) ?? throw new Exception("the off-page shape was not reported");
             Check(DesignChecker.Fix(m.Doc, issue), "fixed");
             Check(m.Doc.Find(off)!.Bounds.Right <= m.Page.Width, "the shape is back on the page");
             w.ShowDesignChecker(false);

@@ -54,7 +54,7 @@ public sealed class SizeBox : Border
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
             Focusable = false,
-            Content = new Path
+            Content = new Avalonia.Controls.Shapes.Path
             {
                 Data = StreamGeometry.Parse("M0,0 L4,4 L8,0"), Stroke = Look.IconBrush, StrokeThickness = 1.2,
                 Width = 8, Height = 4, VerticalAlignment = VerticalAlignment.Center,
