@@ -34,7 +34,7 @@ public static class LicenseKey
     }
 
     /// <summary>A key's id: the first 16 hex digits of the SHA-256 of its SubjectPublicKeyInfo.</summary>
-    public static string KeyId(string publicKeyBase64) =>
+    static string KeyId(string publicKeyBase64) =>
         Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(publicKeyBase64)))[..16].ToLowerInvariant();
 
     /// <summary>

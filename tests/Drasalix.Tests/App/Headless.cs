@@ -71,7 +71,7 @@ public static class Headless
     public static string Capture(Window w, string name)
     {
         var path = Path.Combine(Path.GetTempPath(), "drasalix-" + name + ".png");
-        w.CaptureRenderedFrame()!.Save(path);
+        w.CaptureRenderedFrame()!.Save(path, new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
         return path;
     }
 }
