@@ -104,11 +104,8 @@ public static class IssueReport
                 }
                 else if (!OperatingSystem.IsWindows())
                     p = Process.Start("xdg-email", new[] { "--subject", subject, "--body", body, "--attach", zip, Address });
-                if (p != null)
-                {
-                    p.WaitForExit(20000);
-                    if (p.HasExited && p.ExitCode == 0) return true;
-                }
+                // A mail program may keep its starter running; one that quits at once must have succeeded.
+                if (p != null && (!p.WaitForExit(5000) || p.ExitCode == 0)) return true;
             }
             catch (Exception e) { AppLog.Write("Email with the mail program", e); }
         }

@@ -115,6 +115,13 @@ public sealed partial class MainWindow : Window
         _recoveryFile = null;
     }
 
+    /// <summary>A closed window keeps no copies: what it left was saved, let go, or already copied.</summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+        _autosave.Stop();
+    }
+
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);

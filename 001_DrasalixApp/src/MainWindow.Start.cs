@@ -70,6 +70,7 @@ public sealed partial class MainWindow
         _m.Changed += Sync;
         _m.DocumentReplaced += NewPublicationReset;
         _m.DocumentReplaced += ForgetRecoveryFile;
+        _m.DocumentReplaced += RedrawThumbnails;
         _thumbTimer.Tick += UpdateThumbnails;
         _autosave.Tick += AutosaveTick;
         _autosave.Start();

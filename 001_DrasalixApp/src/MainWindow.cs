@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
     PreviewWindow? _preview;
     readonly PrintSettings _print;
     int _pagesChoice, _previewSheet;
-    List<string> _printers; string _printer; int _copies;
+    List<string> _printers; string _printer; int _copies = 1;
     const string PrintLayoutKey = "drasalix:print-layout", PrintLabelsKey = "drasalix:print-labels";
     // The design checker
     Border? _checkerPane;

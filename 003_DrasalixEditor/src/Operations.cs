@@ -409,7 +409,10 @@ public static class Operations
         bool vector = mime is "image/wmf" or "image/emf";
         if (!vector)
         {
-            using var probe = SkiaSharp.SKBitmap.Decode(bytes);
+            SkiaSharp.SKBitmap? probe;
+            // SkiaSharp 4 throws for data no codec takes, where earlier versions returned null.
+            try { probe = SkiaSharp.SKBitmap.Decode(bytes); } catch (ArgumentException) { probe = null; }
+            using var _ = probe;
             if (probe is null || probe.Width < 1 || probe.Height < 1)
                 throw new InvalidDataException($"\"{System.IO.Path.GetFileName(file)}\" is not a picture DrasaLix can read, or it is damaged.");
         }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -53,7 +54,8 @@ public class CheckerTests
         var m = w.Model;
         async Task Later() { await Task.Delay(1_300); Headless.Settle(); }
         var before = w.DesignProblemCount;
-        Operations.InsertShape(m.Doc, m.Page, ShapeKind.Rectangle, new RectEmu(-5_000_000, 914_400, 914_400, 914_400));
+        // An empty text box is one more problem.
+        Operations.InsertTextBox(m.Doc, m.Page, new RectEmu(914_400, 914_400, 2_000_000, 600_000), "");
         await Later();
         Assert.Equal(before + 1, w.DesignProblemCount);
         Assert.Contains(w.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == $"⚠ {before + 1} design problem" + (before == 0 ? "" : "s"));

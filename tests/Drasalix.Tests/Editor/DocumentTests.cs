@@ -14,6 +14,15 @@ public class DocumentTests
 
     internal static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory("drasalix-editor").FullName, name);
 
+    internal static string Png(int w, int h, string? path = null)
+    {
+        path ??= Temp("p.png");
+        using var bmp = new SkiaSharp.SKBitmap(w, h);
+        bmp.Erase(new SkiaSharp.SKColor((byte)w, 0, (byte)h));
+        File.WriteAllBytes(path, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        return path;
+    }
+
     [Fact]
     public void Undo_Redo_RestoreTheDocumentAndCoalesceABurst()
     {
@@ -62,8 +71,7 @@ public class DocumentTests
     public void NativeFile_SaveAndOpen_RoundTripsPagesAndPictures()
     {
         var d = EditorDocument.New();
-        var pic = Temp("p.png");
-        using (var bmp = new SkiaSharp.SKBitmap(4, 4)) File.WriteAllBytes(pic, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        var pic = Png(4, 4);
         var img = Operations.InsertPicture(d, d.Doc.Pages[0], pic)!;
         Operations.InsertTextBox(d, d.Doc.Pages[0], In(1, 3, 2, 1), "Hello");
         var path = Temp("doc" + EditorDocument.NativeExtension);
@@ -75,5 +83,24 @@ public class DocumentTests
         Assert.Equal(d.Doc.Resources[e.ResourceId].DataBase64, back.Doc.Resources[e.ResourceId].DataBase64);
         Assert.Contains(back.Doc.Pages[0].Elements.OfType<TextFrameElement>(), t => t.Paragraphs[0].Text == "Hello");
         Assert.False(NativeFile.IsNative(pic));
+    }
+
+    [Fact]
+    public void NativeFile_KeepsOnlyUsedPictures_AndRefusesANewerFormat()
+    {
+        var d = EditorDocument.New();
+        var img = Operations.InsertPicture(d, d.Doc.Pages[0], Png(4, 4))!;
+        Operations.InsertPicture(d, d.Doc.Pages[0], Png(6, 6));
+        Operations.Delete(d, [img]);
+        var path = Temp("doc.lish");
+        d.Save(path);
+        Assert.Single(NativeFile.Load(path).Resources);
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            zip.GetEntry("manifest.json")!.Delete();
+            using var w = new StreamWriter(zip.CreateEntry("manifest.json").Open());
+            w.Write("{\"FormatVersion\": 2}");
+        }
+        Assert.Contains("newer", Assert.Throws<InvalidDataException>(() => EditorDocument.Open(path)).Message);
     }
 }

@@ -92,4 +92,23 @@ public class MergeTests
         Catalogue.Set(d, null);
         Assert.Null(Catalogue.Of(d.Doc));
     }
+
+    [Fact]
+    public void PictureField_TakesThePictureNamedInTheList_AndNotesMissingOnes()
+    {
+        var d = EditorDocument.New();
+        var slot = Operations.InsertPictureField(d, d.Doc.Pages[0], "Photo", In(1, 1, 2, 2));
+        Assert.Equal(["Photo"], MailMerge.PictureFieldsUsed(d.Doc));
+        var csv = Csv("Name,Photo\nA,me.png\nB,gone.png\nC,\n");
+        Png(8, 8, Path.Combine(Path.GetDirectoryName(csv)!, "me.png"));
+        var src = MergeSource.Load(csv);
+        var missing = new List<string>();
+        var pages = MailMerge.MergedPages(d, src, missing);
+        ImageElement Img(PageRef p) => p.Page.Elements.OfType<ImageElement>().Single();
+        Assert.Equal(3, pages.Count);
+        Assert.NotEqual(((ImageElement)d.Find(slot)).ResourceId, Img(pages[0]).ResourceId);
+        Assert.Equal(["gone.png"], missing);
+        Assert.Equal(((ImageElement)d.Find(slot)).ResourceId, Img(pages[1]).ResourceId);
+        Assert.True(Img(pages[2]).Hidden);                                   // a blank value shows no picture
+    }
 }

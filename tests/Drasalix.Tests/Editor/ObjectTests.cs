@@ -95,4 +95,35 @@ public class ObjectTests
         Operations.DeletePage(d, 0); Operations.DeletePage(d, 0); Operations.DeletePage(d, 0);
         Assert.Single(d.Doc.Pages);
     }
+
+    [Fact]
+    public void Pictures_InsertAtNaturalSize_PoolRepeats_AndReplaceKeepsTheFrameCentre()
+    {
+        var d = EditorDocument.New();
+        var p = d.Doc.Pages[0];
+        var file = Png(96, 48);
+        var a = Operations.InsertPicture(d, p, file)!;
+        Assert.Equal((914400L, 457200L), (d.Find(a).Bounds.Width, d.Find(a).Bounds.Height));
+        var b = Operations.InsertPicture(d, p, file)!;
+        Assert.Equal(d.Find(a).Bounds.X + 228600, d.Find(b).Bounds.X);      // staggered, one shared resource
+        Assert.Single(d.Doc.Resources);
+        var junk = Temp("x.png");
+        File.WriteAllText(junk, "no picture");
+        Assert.Throws<InvalidDataException>(() => Operations.InsertPicture(d, p, junk));
+        var box = d.Find(a).Bounds;
+        MoreOperations.ReplacePicture(d, a, Png(10, 10));
+        var r = d.Find(a).Bounds;
+        Assert.Equal((box.X + box.Width / 4, 457200L, 457200L), (r.X, r.Width, r.Height));
+    }
+
+    [Fact]
+    public void PageSize_ReanchorsMasterFootersToTheBottom()
+    {
+        var d = EditorDocument.New();
+        var footer = MasterOperations.AddText(d, d.Doc.Pages[0], In(1, 10, 2, 0.5), "footer", TextAlign.Left, "Footer");
+        MoreOperations.SetPageSize(d, 914400 * 17, 914400 * 8);
+        Assert.Equal(In(2, 7, 4, 0.5), d.Find(footer).Bounds);
+        MoreOperations.SetPageSize(d, 0, 0);
+        Assert.Equal(MoreOperations.MinPage, d.Doc.Pages[0].Width);
+    }
 }
