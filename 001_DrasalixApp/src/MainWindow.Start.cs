@@ -16,6 +16,7 @@ namespace Drasalix.App;
 public sealed partial class MainWindow
 {
     bool _fontLocked;
+    static bool _logInstalled;
     readonly DispatcherTimer _licenceTimer = new() { Interval = TimeSpan.FromMinutes(30) };
 
     public MainWindow(string? file)
@@ -23,7 +24,8 @@ public sealed partial class MainWindow
         Title = "DrasaLix";
         Width = 1280; Height = 820; MinWidth = 760; MinHeight = 520;
         try { Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Drasalix/Assets/drasalix.png"))); } catch (Exception) { }
-        AppLog.Install();
+        // The log's exception hooks go in once, with the first window.
+        if (!_logInstalled) { _logInstalled = true; AppLog.Install(); }
         _settings = AppSettings.Load();
         _m.ShowSpelling = _settings.Spelling;
         _templates = new TemplateLibrary(Path.Combine(AppData.Root, "Templates"));
@@ -53,7 +55,6 @@ public sealed partial class MainWindow
         // The Home tab's set of text controls is the first one built.
         _size = NewTextControls().Size;
         Content = BuildChrome();
-        SetUpSpelling();
 
         // Tunnelling, so the shortcuts come before the scroll viewer's PageUp/PageDown and a text box's own keys.
         AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
@@ -230,7 +231,7 @@ public sealed partial class MainWindow
         ShowZoom();
         UpdateFormatPane();
         if (_m.Editing is not { IsAlive: true, HasSelection: true }) HideMiniToolbar();
-        Title = (_m.Doc.Dirty ? "• " : "") + DocName() + " - DrasaLix";
+        Title = DocName() + " — DrasaLix";
         // The page list follows a moment after the edits stop.
         if (_thumbVersion != _m.Doc.Version) { _thumbTimer.Stop(); _thumbTimer.Start(); }
     }

@@ -14,7 +14,9 @@ public static class Headless
 {
     static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
     {
-        Environment.SetEnvironmentVariable("DRASALIX_DATA", Directory.CreateTempSubdirectory("drasalix-tests-").FullName);
+        var data = Directory.CreateTempSubdirectory("drasalix-tests-").FullName;
+        Environment.SetEnvironmentVariable("DRASALIX_DATA", data);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(data, true); } catch (IOException) { } };
         return HeadlessUnitTestSession.StartNew(typeof(Headless), AvaloniaTestIsolationLevel.PerAssembly);
     });
 
