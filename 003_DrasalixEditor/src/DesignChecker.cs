@@ -19,7 +19,9 @@ public static class DesignChecker
         var doc = d.Doc;
         // Master pages follow the numbered pages and carry number 0. That number keeps them out of
         // the empty-page check and marks their findings as master-page findings.
-        var pages = doc.Pages.Select((p, i) => (p, number: i + 1)).Concat(doc.MasterPages.Select(m => (p: m, number: 0)));
+        // The scratch column, where objects moved off their page are kept, is checked beside the page it shows next to.
+        var pages = doc.Pages.Select((p, i) => (p, number: i + 1)).Concat(doc.MasterPages.Select(m => (p: m, number: 0)))
+            .Concat(doc.Scratch is { } scratch ? [(p: scratch, number: d.CurrentPageIndex + 1)] : []);
         bool anyContent = doc.Pages.Any(p => p.Elements.Count > 0) || doc.MasterPages.Any(m => m.Elements.Count > 0);
         bool On(CheckKind k) => !o.Disabled.Contains(k);
 
