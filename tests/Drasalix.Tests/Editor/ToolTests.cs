@@ -61,6 +61,13 @@ public class ToolTests
         Assert.Equal(CheckKind.ObjectStopsAtEdge, edge.Kind);
         Assert.True(DesignChecker.Fix(d, edge));
         Assert.Equal(-114300, d.Find(shape).Bounds.X);
+        // Wholly off the page, it is kept in the scratch column, and found and fixed there too.
+        Operations.SetBounds(d, shape, In(-3, 1, 1, 1));
+        Assert.Contains(shape, d.Doc.Scratch!.Elements.Select(e => e.Id));
+        var parked = DesignChecker.Run(d, new DesignChecker.Options()).Single(i => i.ElementId == shape);
+        Assert.Equal(CheckKind.ObjectOffPage, parked.Kind);
+        Assert.True(DesignChecker.Fix(d, parked));
+        Assert.Contains(shape, p.Elements.Select(e => e.Id));
     }
 
     [Fact]
