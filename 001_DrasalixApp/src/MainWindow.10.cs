@@ -164,8 +164,8 @@ public sealed partial class MainWindow : Window
             // otherwise every frame has it removed, so mixed selections end up all off.
             bool add = !heads.Any(h => (_m.Doc.Find(h) as TextFrameElement)?.Paragraphs.Any(p => p.ListBullet is not null) == true);
             foreach (var h in heads)
-                if (_m.Doc.Find(h) is TextFrameElement f && add != f.Paragraphs.All(TextModel.IsNumbered))
-                { TextModel.ToggleNumbering(f.Paragraphs); TextModel.Renumber(f.Paragraphs); }
+                if (_m.Doc.Find(h) is TextFrameElement f)
+                { TextModel.ToggleNumbering(add ? f.Paragraphs : f.Paragraphs.Where(TextModel.IsNumbered)); TextModel.Renumber(f.Paragraphs); }
         });
     }
 

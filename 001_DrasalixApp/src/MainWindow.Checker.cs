@@ -7,7 +7,7 @@ using Drasalix.Editor;
 
 namespace Drasalix.App;
 
-// The design checker ("Design Validator") side pane and its status-bar count, spelling, fonts and spot colours.
+// The design checker ("Design Validator") side pane and its status-bar count, spelling and spot colours.
 public sealed partial class MainWindow
 {
     /// <summary>The findings the pane lists now, ignored ones left out.</summary>

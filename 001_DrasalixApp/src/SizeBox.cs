@@ -99,10 +99,10 @@ public sealed class SizeBox : Border
     /// The text exactly as the user typed it.
     public string Text { get => _text.Text ?? ""; set => _text.Text = value; }
 
-    /// Display a selection's value; null shows an empty box (a mix).
     /// The size shown, or null for a mix.
     public double? Number => _value;
 
+    /// Display a selection's value; null shows an empty box (a mix).
     public void Show(double? size) { _value = size; _text.Text = size is { } s ? Format(s) : ""; }
 
     /// <summary>

@@ -79,7 +79,6 @@ public static class Units
 {
     public const long EmuPerInch = Emu.PerInch;
     public const long EmuPerPoint = Emu.PerPoint;
-    public const long PerInch = Emu.PerInch;
     public static double EmuToPt(long emu) => emu / (double)EmuPerPoint;
     /// <summary>Twentieths of a point, rounded.</summary>
     public static int EmuToTwips(long emu) => (int)Math.Round(emu / 635.0);

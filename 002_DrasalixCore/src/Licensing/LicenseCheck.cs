@@ -9,7 +9,6 @@ public sealed record LicenseClaims(
     string Product,
     string Machine,
     string? Name = null,
-    string? Plan = null,
     DateTime? NotBefore = null,
     DateTime? Expires = null,
     string? Lease = null);

@@ -88,7 +88,7 @@ public static class LicenseKey
             if (!A([.. Domain, .. payload], B64URLDec(parts[1]), kid))
                 return new LicenseCheck(LicenseStatus.BadSignature, null, "This licence key is not genuine.");
             claims = new LicenseClaims(Str(root, "product") ?? "", Str(root, "machine") ?? "", Str(root, "name"),
-                Str(root, "plan"), Date(root, "nbf"), Date(root, "exp"), Str(root, "lease"));
+                Date(root, "nbf"), Date(root, "exp"), Str(root, "lease"));
         }
         catch (Exception)
         {
