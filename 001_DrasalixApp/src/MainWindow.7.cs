@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
 
         left.Children.Add(Label("Layout"));
         left.Children.Add(Option(new[] { "One page per sheet", "Multiple copies per sheet", "Multiple pages per sheet", "Booklet, side-fold", "Labels" },
-            (int)_print.Layout, i => { _print.Layout = (PrintLayout)i; Reopen(); }));
+            (int)_print.Layout, i => { _print.Layout = (PrintLayout)i; if (_print.Layout == PrintLayout.Labels) _print.Labels ??= LabelSheet.All[0]; Reopen(); }));
         if (_print.Layout == PrintLayout.Labels)
         {
             left.Children.Add(Label("Label sheet"));

@@ -95,9 +95,15 @@ public sealed partial class MainWindow : Window
         var pdfx = new CheckBox { Content = "PDF/X (X-1a when the file has no transparency, else X-4) — needs a profile",
             IsChecked = profilePaths[pick] is not null };
         var seps = new CheckBox { Content = "Also write the separations: one greyscale page per ink (C, M, Y, K and each spot colour)" };
-        colours.SelectionChanged += (_, _) =>
+        colours.SelectionChanged += async (_, _) =>
         {
             var ch = colours.SelectedIndex;
+            // The last entry asks for the print shop's file; with none chosen, the default comes back.
+            if (ch >= 0 && profilePaths[ch] == "?")
+            {
+                if (!await AddProfileFileAsync(colours, colourItems, profilePaths)) colours.SelectedIndex = profiles.Count > 0 ? 2 : 1;
+                return;
+            }
             // PDF/X is ticked only when a profile backs the choice, since it needs one; RGB and
             // formula CMYK both clear it.
             pdfx.IsChecked = ch > 0 && profilePaths[ch] is not null;
@@ -184,8 +190,8 @@ public sealed partial class MainWindow : Window
             if (colours.SelectedIndex > 0)
             {
                 var chosenPath = profilePaths[colours.SelectedIndex];
-                // Formula CMYK (null path) and the "?" entry both give no profile here, so the
-                // output uses formula CMYK and PDF/X is off.
+                // Formula CMYK (null path) gives no profile here, so the output uses formula CMYK
+                // and PDF/X is off.
                 var prof = chosenPath is { Length: > 1 } ? IccProfile.Load(chosenPath) : null;
                 // The setting is saved only when a profile actually loaded and differs from the
                 // stored one.

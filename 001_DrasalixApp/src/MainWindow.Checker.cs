@@ -103,7 +103,8 @@ public sealed partial class MainWindow
     /// <summary>Shows the page of a finding and selects its object.</summary>
     void GoToIssue(DesignIssue issue)
     {
-        int index = _m.Doc.Doc.Pages.FindIndex(p => p.Id == issue.PageId);
+        // A finding in the scratch column carries the number of the page the column was checked beside.
+        int index = issue.PageId == EditorDocument.ScratchId ? issue.PageNumber - 1 : _m.Doc.Doc.Pages.FindIndex(p => p.Id == issue.PageId);
         if (index >= 0) { if (_m.ShowMaster) ToggleMaster(); _m.GoToPage(index); }
         else if (!_m.ShowMaster) ToggleMaster();
         if (issue.ElementId != null && _m.Doc.Find(issue.ElementId) != null) _m.Select([issue.ElementId]);

@@ -174,6 +174,41 @@ public sealed partial class MainWindow
     await dlg.ShowDialog(this);
   }
 
+  /// <summary>Asks for the print shop's profile file and adds it to the colour list just before its last ("?") entry,
+  /// selected; false when the picker was cancelled or the file is not a usable profile.</summary>
+  async Task<bool> AddProfileFileAsync(ComboBox colours, List<string> colourItems, IList<string?> profilePaths)
+  {
+    var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+    {
+      Title = "Choose the print shop's CMYK profile", AllowMultiple = false,
+      FileTypeFilter = new[] { new FilePickerFileType("ICC profiles") { Patterns = new[] { "*.icc", "*.icm" } } }
+    });
+    string? f = picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
+    if (f != null)
+    {
+      try
+      {
+        Drasalix.Editor.IccProfile ip = Drasalix.Editor.IccProfile.Load(f);
+        // Insert just before the last entry so the "Ask…" item stays last and the two lists
+        // keep matching indexes.
+        colourItems.Insert(colourItems.Count - 1, "CMYK through profile: " + ip.Description);
+        profilePaths.Insert(profilePaths.Count - 1, f);
+        // The list instance is unchanged, so ItemsSource is cleared and set again to make the
+        // ComboBox read the new item.
+        colours.ItemsSource = null;
+        colours.ItemsSource = colourItems;
+        // Count − 2 is the profile inserted above, one place before the trailing "Ask…" item.
+        colours.SelectedIndex = colourItems.Count - 2;
+        return true;
+      }
+      catch (Exception ex)
+      {
+        await Ui.Info(this, "Not a usable profile", ex.Message);
+      }
+    }
+    return false;
+  }
+
   /// <summary>Writes a printer's file and everything that goes with it for the size and settings the print shop asks for.</summary>
   async void SendToPrinter(object? sender, RoutedEventArgs e)
   {
@@ -232,34 +267,7 @@ public sealed partial class MainWindow
       // profilePaths and colourItems stay parallel, so the same index picks a label and its path.
       if (colours.SelectedIndex >= 0 && profilePaths[colours.SelectedIndex] == "?")
       {
-        var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-          Title = "Choose the print shop's CMYK profile", AllowMultiple = false,
-          FileTypeFilter = new[] { new FilePickerFileType("ICC profiles") { Patterns = new[] { "*.icc", "*.icm" } } }
-        });
-        string? f = picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
-        if (f != null)
-        {
-          try
-          {
-            Drasalix.Editor.IccProfile ip = Drasalix.Editor.IccProfile.Load(f);
-            // Insert just before the last entry so the "Ask…" item stays last and the two lists
-            // keep matching indexes.
-            colourItems.Insert(colourItems.Count - 1, "CMYK through profile: " + ip.Description);
-            profilePaths.Insert(profilePaths.Count - 1, f);
-            // The list instance is unchanged, so ItemsSource is cleared and set again to make the
-            // ComboBox read the new item.
-            colours.ItemsSource = null;
-            colours.ItemsSource = colourItems;
-            // Count − 2 is the profile inserted above, one place before the trailing "Ask…" item.
-            colours.SelectedIndex = colourItems.Count - 2;
-            return;
-          }
-          catch (Exception ex)
-          {
-            await Ui.Info(this, "Not a usable profile", ex.Message);
-          }
-        }
+        if (await AddProfileFileAsync(colours, colourItems, profilePaths)) return;
         // The picker was cancelled or the file failed to load, so selection moves off the "Ask…"
         // item to a default. This raises SelectionChanged again, with a non-"?" path.
         colours.SelectedIndex = profiles.Count > 0 ? 2 : 1;

@@ -214,6 +214,8 @@ public partial class MainWindow
         // posted again.
         if (show == _propsPane.IsVisible) return;
         _propsPane.IsVisible = show;
+        // Sync fills the pane only while it is visible, so a pane that opens now is filled here.
+        if (show) _props.Sync();
         // Bring the mini toolbar back up over a text selection.
         Dispatcher.UIThread.Post(() => { if (_m.Editing is { IsAlive: true, HasSelection: true }) ShowMiniToolbar(); }, Avalonia.Threading.DispatcherPriority.Background);
     }

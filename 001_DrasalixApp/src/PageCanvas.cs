@@ -171,10 +171,11 @@ public sealed class PageCanvas : Control
         // visible so typing never lands on a hidden caret.
         _m.Changed += () => { InvalidateMeasure(); InvalidateVisual(); _caretOn = true; };
         // A wholly different file: the pooled renderer belongs to the old one, and an SKPicture recorded
-        // against the old page must never be replayed onto the new page.
+        // against the old page, or spelling marks found on it, must never be shown on the new page.
         _m.DocumentReplaced += () =>
         {
             _renderer = null;
+            _spellKey = null;
             // The canvas's own hold is released here; pictures still held by draw operations in
             // flight stay valid until those are disposed.
             _content?.Release();

@@ -38,7 +38,7 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
 
     public void AfterEdit(EditorDocument d)
     {
-        var t = Table(d); if (t is not null) GrowRow(t, Row);
+        var t = Table(d); if (t is not null) GrowRow(t, Row + Math.Max(1, Cell(d)?.RowSpan ?? 1) - 1);
     }
 
     /// <summary>Grow a row so its tallest cell fits (no internal clipping).</summary>
@@ -50,17 +50,19 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
         if (t.Rows.Any(r => r.Height <= 0))
             foreach (var r in t.Rows.Where(r => r.Height <= 0)) r.Height = t.Bounds.Height / t.Rows.Count;
         float need = 0;
-        for (int c = 0; c < t.Rows[row].Cells.Count; c++)
+        for (int r0 = 0; r0 <= row; r0++)
+        for (int c = 0; c < t.Rows[r0].Cells.Count; c++)
         {
-            var cell = t.Rows[row].Cells[c];
-            // Covered cells and cells spanning several rows are skipped, since their text height
-            // does not belong to this row alone.
-            if (cell.Covered || cell.RowSpan > 1) continue;
-            var l = SkiaPageRenderer.CellLayout(t, row, c);
+            var cell = t.Rows[r0].Cells[c];
+            // Covered cells are skipped, and a cell spanning several rows counts in its last row,
+            // measured from that row's top.
+            if (cell.Covered || r0 + Math.Max(1, cell.RowSpan) - 1 != row) continue;
+            var l = SkiaPageRenderer.CellLayout(t, r0, c);
             if (l is null) continue;
             // Bottom padding falls back to 3.6 pt when the cell sets none, so text never sits
             // flush on the lower edge.
-            float b = l.Value.Cell.Top, pad = cell.Padding.Bottom > 0 ? SkiaPageRenderer.Pt(cell.Padding.Bottom) : 3.6f;
+            float b = l.Value.Cell.Top + t.Rows.Skip(r0).Take(row - r0).Sum(x => SkiaPageRenderer.Pt(x.Height)),
+                pad = cell.Padding.Bottom > 0 ? SkiaPageRenderer.Pt(cell.Padding.Bottom) : 3.6f;
             // Height needed is the text's offset below the row top plus its laid-out height plus
             // padding; the tallest cell wins.
             need = Math.Max(need, l.Value.OriginY - b + l.Value.Layout.UsedHeight + pad);

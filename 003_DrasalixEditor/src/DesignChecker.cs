@@ -293,6 +293,8 @@ public static class DesignChecker
         // The result is false when the finding has no element or the element no longer exists.
         if (issue.ElementId is null || d.Find(issue.ElementId) is not Element e) return false;
         if (d.PageOf(e.Id) is not { } page) return false;
+        // An object in the scratch column is moved onto the page the column shows beside.
+        if (ReferenceEquals(page, d.Doc.Scratch)) page = d.Doc.Pages[d.CurrentPageIndex];
         switch (issue.Kind)
         {
             case CheckKind.ObjectPartiallyOffPage:

@@ -326,6 +326,7 @@ public static class TableOperations
             // When every cell was empty the anchor keeps its own paragraphs.
             if (content.Count > 0) anchor.Paragraphs = content;
             RebuildLines(t);
+            CellTarget.GrowRow(t, range.Row1);
         });
     }
 

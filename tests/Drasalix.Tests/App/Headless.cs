@@ -9,7 +9,8 @@ using Drasalix.Core.Licensing;
 namespace Drasalix.Tests.App;
 
 /// <summary>The headless Avalonia session, drawing with Skia, that the window tests run in, with the licence gate
-/// off (PROJECT.md). Its data folder is a fresh temp folder, so no test touches the settings in daily use.</summary>
+/// off through AccessGate.EnforceOverride, the switch the program's own self-test uses. Its data folder is a fresh
+/// temp folder, so no test touches the settings in daily use.</summary>
 public static class Headless
 {
     static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>

@@ -67,6 +67,18 @@ public class PrintTests
     }
 
     [Fact]
+    public void ChoosingTheLabelsLayoutUsesTheLabelSheetItShows() => Headless.Run(async () =>
+    {
+        var w = Headless.Open();
+        for (int i = 0; i < 2; i++) Operations.AddPage(w.Model.Doc, i);
+        Headless.Press(w, Key.P, RawInputModifiers.Control);
+        w.GetLogicalDescendants().OfType<RadioButton>().First(r => r.Content as string == "Labels").IsChecked = true;
+        Headless.Settle();
+        Assert.True(Shows(w, "3 page(s) on 1 sheet(s) of paper"));
+        Close(w);
+    });
+
+    [Fact]
     public void SheetPreviewShowsOneImageASheet() => Headless.Run(async () =>
     {
         var w = Headless.Open();
@@ -104,7 +116,7 @@ public class PrintTests
         {
             await Task.Delay(250);
             Headless.Settle();
-            printed = Directory.Exists(outDir) ? Directory.GetFiles(outDir, "*.pdf").FirstOrDefault(f => !before.Contains(f)) : null;
+            printed = Directory.Exists(outDir) ? Directory.GetFiles(outDir, "*.pdf").FirstOrDefault(f => !before.Contains(f) && new FileInfo(f).Length > 4) : null;
         }
         Assert.NotNull(printed);
         Assert.True(Shows(w, "Sent to PDF: 1 sheet(s)."));

@@ -52,6 +52,27 @@ public class TableMasterTests
     }
 
     [Fact]
+    public void MergeAndTyping_GrowTheRowsToHoldTheMergedCellsText()
+    {
+        var (d, id) = Table(2, 2);
+        const string words = "one\ntwo\nthree";
+        new TextSession(d, new CellTarget(id, 0, 0)).Type(words);
+        new TextSession(d, new CellTarget(id, 0, 1)).Type(words);
+        void Fits()
+        {
+            var l = Drasalix.Writers.Rendering.SkiaPageRenderer.CellLayout(T(d, id), 0, 0)!.Value;
+            Assert.True(l.OriginY + l.Layout.UsedHeight <= l.Cell.Bottom, $"text ends at {l.OriginY + l.Layout.UsedHeight}, the cell at {l.Cell.Bottom}");
+        }
+        TableOperations.Merge(d, id, CellRange.Of(0, 0, 0, 1));
+        Fits();
+        // Spanning both rows, the cell counts in its last row.
+        TableOperations.Merge(d, id, CellRange.Of(0, 0, 1, 1));
+        new TextSession(d, new CellTarget(id, 0, 0)).Type(words + "\n" + words + "\n");
+        Fits();
+        Assert.Equal(T(d, id).Rows.Sum(r => r.Height), T(d, id).Bounds.Height);
+    }
+
+    [Fact]
     public void DividerDrag_TakesWidthFromTheNeighbourOnly()
     {
         var (d, id) = Table(1, 2);

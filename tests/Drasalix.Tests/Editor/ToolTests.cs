@@ -68,6 +68,7 @@ public class ToolTests
         Assert.Equal(CheckKind.ObjectOffPage, parked.Kind);
         Assert.True(DesignChecker.Fix(d, parked));
         Assert.Contains(shape, p.Elements.Select(e => e.Id));
+        Assert.DoesNotContain(DesignChecker.Run(d, new DesignChecker.Options()), i => i.ElementId == shape);   // inside the margins
     }
 
     [Fact]

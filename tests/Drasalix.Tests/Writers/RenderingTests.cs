@@ -83,6 +83,18 @@ public class RenderingTests
         Assert.False(layout.Overflowed);
     }
 
+    [Fact]
+    public void TextLayout_PutsAListMarkerInTheHangingIndentBeforeTheText()
+    {
+        var para = new Paragraph { ListBullet = "•", IndentLeft = 18 * P, IndentFirstLine = -18 * P,
+            Runs = [new Run { Text = "Item", Style = new RunStyle { FontSizePt = 12 } }] };
+        var items = TextLayout.Layout([para], 200, 100).Items;
+        var marker = items.Single(i => i.Text == "•");
+        var text = items.Single(i => i.Text == "Item");
+        Assert.Equal(18f, text.X, 0.01f);
+        Assert.True(marker.X + marker.Width <= text.X, $"the marker ends at {marker.X + marker.Width}");
+    }
+
     [Theory]
     [InlineData("image/jpeg")]
     [InlineData("image/tiff")]

@@ -61,17 +61,17 @@ public class WriterTests
     [Fact]
     public void PptxWriter_WritesOneSlidePerPage()
     {
-        var doc = Doc(2, 8 * Emu.PerInch, 5 * Emu.PerInch);
+        var doc = Doc(2, 8 * Units.EmuPerInch, 5 * Units.EmuPerInch);
         doc.Pages[1].Elements.Add(new ShapeElement
         {
-            Path = [PathCommand.Move(0, 0), PathCommand.Line(Emu.PerInch, 0), PathCommand.Line(0, Emu.PerInch), PathCommand.Close()],
+            Path = [PathCommand.Move(0, 0), PathCommand.Line(Units.EmuPerInch, 0), PathCommand.Line(0, Units.EmuPerInch), PathCommand.Close()],
             Fill = new Fill { Color = new Color(255, 0, 0) }, Stroke = new Stroke()
         });
         var file = new PptxWriter().Write(doc, Out(), new WriterOptions { PngDpi = 30 }).Single();
         using var pptx = PresentationDocument.Open(file, false);
         Assert.Empty(new OpenXmlValidator().Validate(pptx));
         var pres = pptx.PresentationPart!;
-        Assert.Equal(8 * Emu.PerInch, (long)pres.Presentation.SlideSize!.Cx!.Value);
+        Assert.Equal(8 * Units.EmuPerInch, (long)pres.Presentation.SlideSize!.Cx!.Value);
         var slides = pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
             .Select(id => (SlidePart)pres.GetPartById(id.RelationshipId!)).ToList();
         Assert.Equal(2, slides.Count);

@@ -161,6 +161,9 @@ public static class TextLayout
                 indL = indR = 0;
             if (indL + indF < 0 || indF > columnW * 0.9f)
                 indF = Math.Max(-indL, Math.Min(indF, columnW * 0.5f));
+            // A list marker fills the hanging indent, so the first line's text starts at the left
+            // indent, as the following lines do.
+            if (para.ListBullet != null && indF < 0) indF = 0;
             y += ToPt(para.SpaceBefore);
             var paraLines = Paragraph(para, columnW - indL - indR, indL, indF, y,
                 ForColumn(obstacles, column * (columnW + columnGap), columnW));
