@@ -169,6 +169,7 @@ public sealed class App : Application
                             if (!lw.IsActivated) { desk.Shutdown(3); return; }
                             var r = new MainWindow(file);
                             desk.MainWindow = r;
+                            desk.ShutdownMode = ShutdownMode.OnMainWindowClose;
                             r.Show();
                         };
                         desk.ShutdownMode = ShutdownMode.OnExplicitShutdown;
