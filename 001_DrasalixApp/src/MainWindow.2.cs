@@ -213,8 +213,11 @@ public sealed partial class MainWindow : Window
                 results = BatchConvert.Run(inputs, folder!, format, progress, cts.Token, trialOk: RefuseBeyondTrial);
             }
             catch (OperationCanceledException) { stopped = true; }
-        }).ContinueWith(_ =>
-            Avalonia.Threading.Dispatcher.UIThread.Post(wait.Close));
+        }).ContinueWith(t =>
+        {
+            Avalonia.Threading.Dispatcher.UIThread.Post(wait.Close);
+            t.GetAwaiter().GetResult();
+        });
         // ShowDialog returns once the continuation has posted Close; awaiting the task afterwards
         // brings any exception other than cancellation back to this thread.
         await wait.ShowDialog(this);
