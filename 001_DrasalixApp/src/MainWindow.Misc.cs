@@ -260,7 +260,7 @@ public sealed partial class MainWindow
     profilePaths.Add("?");
     colours.ItemsSource = null;
     colours.ItemsSource = colourItems;
-    colours.SelectedIndex = profiles.Count > 0 ? 2 : 1;
+    colours.SelectedIndex = profiles.Count > 0 ? 1 : 0;
     colours.SelectionChanged += async (_, _) =>
     {
       // The "?" path marks the "Ask for a profile file" entry, which is always the last item.
@@ -270,7 +270,7 @@ public sealed partial class MainWindow
         if (await AddProfileFileAsync(colours, colourItems, profilePaths)) return;
         // The picker was cancelled or the file failed to load, so selection moves off the "Ask…"
         // item to a default. This raises SelectionChanged again, with a non-"?" path.
-        colours.SelectedIndex = profiles.Count > 0 ? 2 : 1;
+        colours.SelectedIndex = profiles.Count > 0 ? 1 : 0;
       }
       // Any entry except "Ask…" counts as usable here, including the simple conversion with its
       // empty path.
@@ -304,6 +304,7 @@ public sealed partial class MainWindow
 
     quality.SelectionChanged += (_, _) => Colours();
     bleed.SelectionChanged += (_, _) => Colours();
+    Colours();
 
     var pad = 16;
     var panel2 = new StackPanel { Spacing = 9, Margin = new Thickness(pad) };
