@@ -924,6 +924,7 @@ public sealed class PageCanvas : Control
             case Drag.Move:
                 {
                     _drag = Drag.Move;
+                    if (_origAll.Count == 0) break;
                     var dx = pt.X - _downPt.X; var dy = pt.Y - _downPt.Y;
                     if (snap)
                     {
@@ -1302,7 +1303,7 @@ public sealed class PageCanvas : Control
             case Drag.Pending:
                 // A plain click on an already-selected object keeps its siblings selected until the press is known
                 // to be a click; then the selection collapses to just it.
-                if (_pressedWasSelected && _pressedId is not null && !snap && _m.Selection.Count > 1)
+                if (_pressedWasSelected && _pressedId is not null && !snap && _m.Selection.Count > 1 && _m.Selection.Contains(_pressedId))
                     _m.Select([_pressedId]);
                 // A double click that asked for editing selects the object and opens it.
                 if (_editOnRelease is { } eid && _m.Doc.Find(eid) is { } eo)

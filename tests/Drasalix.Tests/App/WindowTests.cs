@@ -1,6 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using Drasalix.App;
 using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using SkiaSharp;
@@ -66,6 +68,20 @@ public class WindowTests
         Assert.Equal(box.Id, m.Selection.Single());
         Headless.Press(w, Key.Enter);
         Assert.NotNull(m.Editing);
+
+        // Ctrl on the only selected box takes it out of the selection; dragging on moves nothing.
+        Headless.Press(w, Key.Escape);
+        var before = m.Doc.Find(box.Id)!.Bounds;
+        var errors = new List<Exception>();
+        AppLog.ErrorShown += errors.Add;
+        w.MouseDown(Headless.At(w, 150, 100), MouseButton.Left, RawInputModifiers.Control);
+        w.MouseMove(Headless.At(w, 200, 140), RawInputModifiers.Control);
+        w.MouseUp(Headless.At(w, 200, 140), MouseButton.Left, RawInputModifiers.Control);
+        Assert.Empty(m.Selection);
+        Headless.Settle();
+        AppLog.ErrorShown -= errors.Add;
+        Assert.Empty(errors);
+        Assert.Equal(before, m.Doc.Find(box.Id)!.Bounds);
         w.CloseWithoutAsking = true;
         w.Close();
     });
