@@ -73,7 +73,9 @@ public static class Recovery
                     try { File.Delete(note); } catch (Exception) { }
                     continue;
                 }
-                Note? meta = JsonSerializer.Deserialize<Note>(File.ReadAllText(note));
+                Note? meta;
+                try { meta = JsonSerializer.Deserialize<Note>(File.ReadAllText(note)); }
+                catch (Exception e) { AppLog.Write("Reading recovery note", e); meta = null; }
                 // RoundtripKind keeps the UTC kind from the "o" format, so ToLocalTime shifts it
                 // once; a missing or unreadable time falls back to the copy's own write time.
                 DateTime when = DateTime.TryParse(meta?.SavedUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime u)
