@@ -77,7 +77,7 @@ public static partial class CmykPdf
             var m = matches[i];
             // The body runs to the next object header, or for the last object up to the final
             // "xref", so text between objects is taken as part of the preceding body.
-            var body = (m.Index + m.Length, i + 1 < matches.Count ? matches[i + 1].Index : text.LastIndexOf("xref", StringComparison.Ordinal));
+            var body = (m.Index + m.Length, i + 1 < matches.Count ? matches[i + 1].Index : text.LastIndexOf("xref", trailerAt, StringComparison.Ordinal));
             var seg = text[body.Item1..body.Item2];
             var o2 = new Obj { Num = int.Parse(m.Groups["num"].Value) };
             var sIdx = seg.IndexOf("stream", StringComparison.Ordinal);
@@ -89,7 +89,7 @@ public static partial class CmykPdf
                 o2.Dict = seg[..sIdx].TrimEnd();
                 // Only a direct /Length is binary-safe. An indirect one (/Length 10 0 R) cannot be read here,
                 // so leave the object untouched rather than guess where it ends.
-                var lenM = Regex.Match(o2.Dict, @"/Length (\d+)(?! 0 R)");
+                var lenM = Regex.Match(o2.Dict, @"/Length (\d+)(?!\d| 0 R)");
                 // The object is kept whole in Tail with an empty Dict and no Stream, so it is
                 // written back unchanged and the result is marked incomplete.
                 if (!lenM.Success) { raw = false; o2.Dict = ""; o2.Tail = seg; objs.Add(o2); continue; }
@@ -280,6 +280,7 @@ public static partial class CmykPdf
         // Plate p owns numbers span*p to span*(p+1)-1, so copies never collide. The shared Pages
         // and Catalog objects go just past the last plate's range.
         var span = source.Max(x => x.Num) + 1;
+        var masks = source.SelectMany(x => Regex.Matches(x.Dict + x.Tail, @"/SMask (\d+) 0 R").Select(sm => int.Parse(sm.Groups[1].Value))).ToHashSet();
         var colourChanged = new List<Obj>();
         var pageChildren = new List<int>[pages.Count];
         for (var i = 0; i < pages.Count; i++) pageChildren[i] = [];
@@ -319,7 +320,8 @@ public static partial class CmykPdf
                 ob.Dict = Map(ob.Dict); ob.Tail = Map(ob.Tail);
                 if (ob.Stream is not null)
                 {
-                    if (ob.Dict.Contains("/Subtype /Image") && !ob.Dict.Contains("/ImageMask true") && !ob.Dict.Contains("/Length1")) PlateImage(ob, plate);
+                    // A soft mask keeps its grey values on every plate, so transparency stays where it was.
+                    if (ob.Dict.Contains("/Subtype /Image") && !ob.Dict.Contains("/ImageMask true") && !ob.Dict.Contains("/Length1") && !masks.Contains(ob0.Num)) PlateImage(ob, plate);
                     else if (ob.Dict.Contains("/FlateDecode") && !ob.Dict.Contains("/Length1") && !ob.Dict.Contains("/N 4") && !ob.Dict.Contains("/N 3") && !ob.Dict.Contains("/Subtype /Image"))
                     {
                         byte[] plain;

@@ -87,6 +87,8 @@ public class OutputTests
         Assert.True(r.ColoursConverted > 0);
         var text = Encoding.Latin1.GetString(File.ReadAllBytes(outPath));
         Assert.StartsWith("%PDF", text);
+        // One cross-reference table and trailer: the input's own are not carried into the last object.
+        Assert.Single(Regex.Matches(text, "trailer"));
         Assert.Equal((0, 1, 1, 0), CmykPdf.ToCmyk(1, 0, 0));
         Assert.Throws<InvalidOperationException>(() => CmykPdf.Convert(rgb, Temp("x.pdf"), new CmykPdf.Options { PdfX = CmykPdf.PdfX.X1a }));
         var junk = Temp("junk.pdf");
