@@ -37,8 +37,12 @@ public static class ContinuedNotices
             d.Edit(from ? "Remove continued-from notice" : "Remove continued-on notice", () =>
             {
                 foreach (var n in old)
+                {
                     foreach (var pg in d.Doc.Pages)
                         pg.Elements.RemoveAll(e => e.Id == n.Id);
+                    // The strip reserved for a notice placed inside the frame has the notice's bounds.
+                    frame.WrapAround?.RemoveAll(r => r == n.Bounds);
+                }
             }, null);
             return true;
         }
