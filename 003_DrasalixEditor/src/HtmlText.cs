@@ -197,6 +197,7 @@ public static partial class HtmlText
             // it.
             stack.Push((tag, style, link));
             var attrs = AttrPattern().Matches(m.Groups["attrs"].Value)
+                .DistinctBy(x => x.Groups["name"].Value.ToLowerInvariant(), StringComparer.Ordinal)
                 .ToDictionary(x => x.Groups["name"].Value.ToLowerInvariant(), x => System.Net.WebUtility.HtmlDecode(x.Groups["v"].Value), StringComparer.Ordinal);
 
             style = tag switch
