@@ -75,7 +75,7 @@ public static class MailMerge
                                                   : new Run { Text = r.Text, Style = r.Style, Hyperlink = r.Hyperlink });
         // A token split across runs only resolves in the joined text.
         var joined = string.Concat(out2.Select(r => r.Text));
-        var resolved = Substitute(joined, value);
+        var resolved = Substitute(whole, value);
         // Once the joined text substitutes, the per-run styles and hyperlinks of the paragraph are
         // lost. The result is one run in the first run's style. runs is non-empty here because
         // whole matched a token.

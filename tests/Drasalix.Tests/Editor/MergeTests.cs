@@ -45,6 +45,9 @@ public class MergeTests
         var all = MailMerge.MergedPublication(d, src);
         Assert.Equal("Dear Alan Turing,", all.Pages.Single().Elements.OfType<TextFrameElement>().Single().Paragraphs[0].Text);
         Assert.Contains("«First»", ((TextFrameElement)d.Find(box)).Paragraphs[0].Text);   // the publication itself keeps its fields
+        // A value holding guillemets is text, not another field to blank.
+        var quoted = MailMerge.MergedCopy(d, MergeSource.Load(Csv("First;Surname\nLe «Grand»;Meaulnes\n")), 0);
+        Assert.Equal("Dear Le «Grand» Meaulnes,", quoted.Pages[0].Elements.OfType<TextFrameElement>().Single().Paragraphs[0].Text);
     }
 
     [Fact]
