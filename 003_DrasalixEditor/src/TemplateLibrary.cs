@@ -135,7 +135,7 @@ public sealed class TemplateLibrary
                 var doc = EditorDocument.Open(file);
                 var baseName = Path.GetFileNameWithoutExtension(file);
                 var name = baseName; var n = 2;
-                var cat = string.IsNullOrWhiteSpace(category) ? DefaultCategory : category;
+                var cat = Safe(string.IsNullOrWhiteSpace(category) ? DefaultCategory : category);
                 // The collision test uses Safe(name) because Save stores the name after passing it
                 // through Safe. Comparing the raw name would miss clashes such as "a/b" against an
                 // existing "a-b". The counter goes through " (2)", " (3)" and so on until the name

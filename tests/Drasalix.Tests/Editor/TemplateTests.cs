@@ -42,6 +42,8 @@ public class TemplateTests
         var lib = new TemplateLibrary(Temp("lib"));
         var (ok, failed) = lib.Import([lish, lish, Path.Combine("Data", "14.0-REG-TXT1-pub2010.pub"), junk], "Cards");
         Assert.Equal(["Card", "Card (2)", "14.0-REG-TXT1-pub2010"], ok.Select(e => e.Name));
+        // A category typed with a trailing space is the same folder, so the name still moves on.
+        Assert.Equal("Card (3)", lib.Import([lish], "Cards ").Imported.Single().Name);
         Assert.Equal(junk, failed.Single().File);
         Assert.NotEmpty(TemplateLibrary.NewFrom(ok[2]).Doc.Pages);
     }
