@@ -433,6 +433,7 @@ public static class TextModel
             while (i > 0 && !char.IsWhiteSpace(u[i - 1])) i--;     // back to the start of the word
             return pos with { Offset = i };
         }
+        if (story.Count == 0) return pos;
         int len = Length(story[pos.Para]);
         // At a paragraph end, moving right goes to the start of the next paragraph, and at the
         // story end it stays put.
