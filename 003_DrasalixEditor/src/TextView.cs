@@ -115,12 +115,15 @@ public sealed class TextView
       for (int si = 0; si < ft.Slices.Count; si++)
       {
         var s = ft.Slices[si];
-        if (s.Para != pos.Para || pos.Offset < s.Start || pos.Offset > s.End) continue;
+        if (s.Para != pos.Para || pos.Offset > s.End) continue;
+        // Offsets on the spaces skipped at a frame cut belong to the start of the next frame's slice.
+        if (pos.Offset < s.Start && !(si == 0 && pos.Offset >= 0
+            && Enumerable.Range(pos.Offset, s.Start - pos.Offset).All(k => chain[0].Paragraphs[s.Para].Text[k] == ' '))) continue;
         // A caret at the very end of a non-final slice is skipped here so that it lands at the
         // start of the next frame's slice; only the chain's last frame keeps end-of-slice
         // positions.
         if (pos.Offset == s.End && s.End < TextModel.Length(chain[0].Paragraphs[s.Para]) && !ReferenceEquals(f, chain[^1])) continue;
-        int rel = pos.Offset - s.Start;
+        int rel = Math.Max(0, pos.Offset - s.Start);
         // Layout line Paragraph values index into this frame's slices, not into the story's
         // paragraphs.
         var lines = ft.Layout.Lines.Where(l => l.Paragraph == si).ToList();
