@@ -76,6 +76,7 @@ public static class Blips
                     data = o.ToArray();
                 }
                 if (rawSize > 0 && data.Length > rawSize) Array.Resize(ref data, rawSize);
+                if (type == 0xF01B) data = WithPlaceableHeader(data, d.AsSpan(sd + 4, 16));
                 string mime = type switch { 0xF01A => "image/emf", 0xF01B => "image/wmf", _ => "image/pict" };
                 return new(mime, data);
             }
