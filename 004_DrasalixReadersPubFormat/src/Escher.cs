@@ -18,7 +18,7 @@ public static class Escher
             int len = (int)BinaryPrimitives.ReadUInt32LittleEndian(d.Slice(pos + 4));
             // Parsing stops at the first invalid header, and nothing after it in the range is
             // returned.
-            if (type < 0xF000 || len < 0 || pos + 8 + len > end) break;
+            if (type < 0xF000 || len < 0 || len > end - pos - 8) break;
 
             var rec = new ArtRecord
             {
@@ -52,7 +52,7 @@ public static class Escher
         {
             ushort ver = BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(pos + 2));
             int len = (int)BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(pos + 4));
-            if ((ver == 0xF000 || ver == 0xF002) && len >= 0 && pos + 8 + len <= d.Length)
+            if ((ver == 0xF000 || ver == 0xF002) && len >= 0 && len <= d.Length - pos - 8)
             {
                 // The header was already checked for type and length, so ParseRecords returns
                 // exactly one record here and [0] exists.
