@@ -157,6 +157,14 @@ public class OutputTests
         using (var p = DocumentFormat.OpenXml.Packaging.PresentationDocument.Open(pptx, false))
             Assert.Equal(2, p.PresentationPart!.SlideParts.Count());
         Assert.NotEmpty(Exporter.Export(d, Temp("out.docx"), OutputFormat.Docx));
+        // A cell merged over three rows and two columns covers both columns in the rows below it.
+        var merged = Exporter.Export(EditorDocument.Open(Path.Combine("Data", "11.0-table-merged.pub")), Temp("merged.docx"), OutputFormat.Docx).Single();
+        using (var zip = System.IO.Compression.ZipFile.OpenRead(merged))
+        {
+            var xml = new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEnd();
+            foreach (var row in xml.Split("<w:tr>").Skip(2).Take(2))
+                Assert.Contains("<w:gridSpan w:val=\"2\"/><w:vMerge/>", row);
+        }
         Assert.Throws<NotSupportedException>(() => Exporter.Export(d, Temp("out.json"), OutputFormat.Json));
         Assert.Single(d.Doc.Pages[0].Elements);                                // the publication is untouched
     }

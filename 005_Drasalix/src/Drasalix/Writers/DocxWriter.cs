@@ -223,6 +223,8 @@ public sealed class DocxWriter : IPubWriter
         // For each grid column, this holds how many rows below still continue a vertical merge
         // started there.
         var vMerge = new int[cols];
+        // Grid columns covered by each vertical merge started in that column.
+        var vSpan = new int[cols];
 
         foreach (var r in ta.Rows)
         {
@@ -241,8 +243,12 @@ public sealed class DocxWriter : IPubWriter
                     if (vMerge[c] > 0)
                     {   // otherwise the column was already consumed by a horizontal span.
                         vMerge[c]--;
-                        b.Append($@"<w:tc><w:tcPr><w:tcW w:w=""{FormatInt32(Units.EmuToTwips(widths[c]))}{StringTable.GetString122()}");
-                        c++;
+                        int vs = Math.Clamp(vSpan[c], 1, cols - c);
+                        if (vs > 1)
+                            b.Append($@"<w:tc><w:tcPr><w:tcW w:w=""{FormatInt32(Units.EmuToTwips(widths.Skip(c).Take(vs).Sum()))}"" w:type=""dxa""/><w:gridSpan w:val=""{vs}""/><w:vMerge/></w:tcPr><w:p/></w:tc>");
+                        else
+                            b.Append($@"<w:tc><w:tcPr><w:tcW w:w=""{FormatInt32(Units.EmuToTwips(widths[c]))}{StringTable.GetString122()}");
+                        c += vs;
                     }
                     continue;
                 }
@@ -258,6 +264,7 @@ public sealed class DocxWriter : IPubWriter
                     // Only the anchor's first column records the merge. Covered cells below it are
                     // matched by column index.
                     vMerge[c] = cell.RowSpan - 1;
+                    vSpan[c] = span;
                 }
                 // Per-edge borders take precedence over the uniform Border. When any edge is set,
                 // edges left null get the same edge markup used for the table-wide borders, rather
