@@ -88,7 +88,7 @@ public static class FontMap
             bool isSerif = SerifKeywords.Any(w => fam.Contains(w, System.StringComparison.OrdinalIgnoreCase));
             if (MonoKeywords.Any(w => fam.Contains(w, System.StringComparison.OrdinalIgnoreCase)))
             {
-                foreach (var generic in new[] { "Liberation Serif", "Liberation Sans", "Libertinus Serif", "DejaVu Sans" })
+                foreach (var generic in new[] { "Liberation Mono", "DejaVu Sans Mono", "Courier New", "Menlo" })
                 {
                     var tf = TryMatch(generic, style);
                     if (tf is not null) { SubstitutionsUsed[fam] = generic; return tf; }
@@ -131,8 +131,8 @@ public static class FontMap
     {
         var list = new List<SKTypeface>();
         var asm = typeof(FontMap).Assembly;
-        // Only resource names starting with ".Fonts." are loaded.
-        foreach (var res in asm.GetManifestResourceNames().Where(n => n.StartsWith(".Fonts.", System.StringComparison.Ordinal)))
+        // Only resource names containing ".Fonts." are loaded.
+        foreach (var res in asm.GetManifestResourceNames().Where(n => n.Contains(".Fonts.", System.StringComparison.Ordinal)))
         {
             using var s = asm.GetManifestResourceStream(res);
             if (s is null) continue;
