@@ -235,7 +235,7 @@ public static class TextLayout
                 };
                 // Distribute slack across the spaces so a justified line reaches
                 // the full measure instead of ending at the last word.
-                int joins = line.Pieces.Count(p => p.IsSpace);
+                int joins = line.Pieces.Take(line.Pieces.FindLastIndex(p => !p.IsSpace && !p.IsNewline) + 1).Count(p => p.IsSpace);
                 // A paragraph's last line and lines ending in a break are never stretched.
                 // Example: 30pt of slack over 6 spaces widens each space by 5pt.
                 float gap = para.Align == TextAlign.Justify && !line.IsParagraphEnd && joins > 0 ? shift / joins : 0;
