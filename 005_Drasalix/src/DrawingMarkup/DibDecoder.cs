@@ -182,7 +182,7 @@ namespace DrawingMarkup
       int bitCount = ((headerSize == 12) ? System.BitConverter.ToUInt16(dib.Slice(10, 2)) : System.BitConverter.ToUInt16(dib.Slice(14, 2)));
       int compression = ((headerSize == 12) ? 0 : System.BitConverter.ToInt32(dib.Slice(16, 4)));
       int colorsUsed = ((headerSize == 12) ? 0 : System.BitConverter.ToInt32(dib.Slice(32, 4)));
-      int paletteBytes = ((colorsUsed > 0) ? colorsUsed : ((bitCount <= 8) ? (1 << bitCount) : 0)) * ((headerSize == 12) ? 3 : 4);
+      int paletteBytes = ((colorsUsed > 0) ? colorsUsed : ((bitCount > 0 && bitCount <= 8) ? (1 << bitCount) : 0)) * ((headerSize == 12) ? 3 : 4);
       int maskBytes = ((headerSize == 40 && compression == 3) ? 12 : 0);
       int headerEnd = System.Math.Min(dib.Length, headerSize + maskBytes + paletteBytes);
       return BuildBitmap(dib.Slice(0, headerEnd), dib.Slice(headerEnd));
