@@ -152,8 +152,8 @@ internal static class DrawingFormatter
         DashStyle.Dashed     => "<a:prstDash val=\"dash\"/>",
         DashStyle.Dotted     => "<a:prstDash val=\"sysDot\"/>",
         DashStyle.DashDot    => "<a:prstDash val=\"dashDot\"/>",
-        DashStyle.Dash2      => "<a:prstDash val=\"dash\"><a:custDash><a:ds d=\"400000\" sp=\"240000\"/><a:ds d=\"400000\" sp=\"240000\"/><a:ds d=\"400000\" sp=\"240000\"/></a:custDash></a:prstDash>",
-        DashStyle.Dot4       => "<a:prstDash val=\"sysDot\"><a:custDash><a:ds d=\"100000\" sp=\"180000\"/><a:ds d=\"100000\" sp=\"180000\"/><a:ds d=\"100000\" sp=\"180000\"/><a:ds d=\"100000\" sp=\"180000\"/></a:custDash></a:prstDash>",
+        DashStyle.Dash2      => "<a:custDash><a:ds d=\"400000\" sp=\"240000\"/><a:ds d=\"400000\" sp=\"240000\"/><a:ds d=\"400000\" sp=\"240000\"/></a:custDash>",
+        DashStyle.Dot4       => "<a:custDash><a:ds d=\"100000\" sp=\"180000\"/><a:ds d=\"100000\" sp=\"180000\"/><a:ds d=\"100000\" sp=\"180000\"/><a:ds d=\"100000\" sp=\"180000\"/></a:custDash>",
         DashStyle.LongDashDot=> "<a:prstDash val=\"lgDashDot\"/>",
         DashStyle.LongDashDot2=> "<a:prstDash val=\"lgDashDotDot\"/>",
         _                    => ""
