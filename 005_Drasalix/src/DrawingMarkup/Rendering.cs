@@ -193,7 +193,7 @@ namespace DrawingMarkup
     {
       // A width of zero or less draws a one-pixel hairline; otherwise the logical width is scaled
       // by the matrix, and the paint width is kept at least one pixel.
-      float width = State.StrokeStyle.StrokeWidth <= 0f ? 1f : State.StrokeStyle.StrokeWidth * this.GetDeterminantScale(matrix);
+      float width = System.Math.Max(1f, State.StrokeStyle.StrokeWidth <= 0f ? 1f : State.StrokeStyle.StrokeWidth * this.GetDeterminantScale(matrix));
       SkiaSharp.SKPaint paint = new SkiaSharp.SKPaint();
       paint.IsAntialias = true;
       paint.Style = SkiaSharp.SKPaintStyle.Stroke;
