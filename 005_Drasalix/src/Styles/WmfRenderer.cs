@@ -260,7 +260,7 @@ internal sealed class WmfRenderer : CanvasRenderer
             case 0x02FB: // CreateFontIndirect
                 // The charset byte stays in effect for all later text decoding until another font
                 // record replaces it.
-                charset = buf[pointer + 14];
+                charset = buf[pointer + 13];
                 // The face name is at most 32 bytes and is cut short when the record is smaller;
                 // the name ends at the first NUL.
                 int faceLength = Math.Max(0, Math.Min(32, size - 18));
