@@ -134,7 +134,7 @@ public static class Blips
         int bits = BinaryPrimitives.ReadUInt16LittleEndian(dib.AsSpan(14));
         int comp = size >= 20 ? BinaryPrimitives.ReadInt32LittleEndian(dib.AsSpan(16)) : 0;
         int clr = size >= 36 ? BinaryPrimitives.ReadInt32LittleEndian(dib.AsSpan(32)) : 0;
-        int pal = bits <= 8 ? (clr > 0 ? clr : 1 << bits) * 4 : 0;
+        int pal = bits <= 8 ? (clr > 0 ? clr : bits > 0 ? 1 << bits : 0) * 4 : 0;
         if (comp == 3 && size == 40) pal += 12; // BI_BITFIELDS with BITMAPINFOHEADER
         int off = 14 + size + pal;
         var bmp = new byte[14 + dib.Length];
