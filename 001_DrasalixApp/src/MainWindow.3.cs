@@ -13,7 +13,7 @@ using Drasalix.Core.Ir;
 using Drasalix.Editor;
 using Drasalix.Readers;
 using Drasalix.Writers;
-using Bash = Drasalix.Core.Ir.Color;
+using Color = Drasalix.Core.Ir.Color;
 
 namespace Drasalix.App;
 
@@ -185,12 +185,12 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>The colours already in use around the document, most common first – for swatch palettes. Skips white.</summary>
-    IReadOnlyList<Bash> DocumentColors()
+    IReadOnlyList<Color> DocumentColors()
     {
         var count = new Dictionary<(byte, byte, byte), int>();
         // Colours are counted by R, G and B only, so any other component of the colour does not
         // split a count.
-        void Add(Bash? c) { if (c is { } k) count[(k.R, k.G, k.B)] = count.GetValueOrDefault((k.R, k.G, k.B)) + 1; }
+        void Add(Color? c) { if (c is { } k) count[(k.R, k.G, k.B)] = count.GetValueOrDefault((k.R, k.G, k.B)) + 1; }
         foreach (var e in _m.Doc.Doc.EveryPage.SelectMany(p => Normalizer.Flatten(p.Elements)))
         {
             var f = Operations.FillOf(e);
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         }
         // Pure white is dropped, and at most the ten most frequent colours are returned. An empty
         // document gives an empty list.
-        return count.Where(k => k.Key != (255, 255, 255)).OrderByDescending(k => k.Value).Take(10).Select(k => new Bash(k.Key.Item1, k.Key.Item2, k.Key.Item3)).ToList();
+        return count.Where(k => k.Key != (255, 255, 255)).OrderByDescending(k => k.Value).Take(10).Select(k => new Color(k.Key.Item1, k.Key.Item2, k.Key.Item3)).ToList();
     }
 
     void DrawShape(ShapeDef s)

@@ -1,6 +1,5 @@
 using System.Linq;
 using Drasalix.Core.Ir;
-using SK = SkiaSharp.SKRect;
 using Drasalix.Writers.Rendering;
 
 namespace Drasalix.Editor;
