@@ -3,9 +3,8 @@ using Drasalix.Core.Ir;
 namespace Drasalix.Editor;
 
 /// <summary>
-/// The insertable shape set (ids.html Figures/Illustrations; mirrors
-/// Drasalix.Hosts/Shapes.cs but lives app-side - Drasalix.Core and the host library
-/// carry no Spt/arrowhead concept). <see cref="Spt"/> is the InDesign Shape Path Type.
+/// The insertable shape set (Drasalix.Core carries no Spt/arrowhead concept).
+/// <see cref="Spt"/> is the Office drawing shape type, as PresetShapes reads it.
 /// </summary>
 public sealed record ShapeDef(string Name, string Group, int Spt, ArrowHead StartArrow = ArrowHead.None, ArrowHead EndArrow = ArrowHead.None)
 {
@@ -40,9 +39,7 @@ public static class ShapeCatalog
     public static readonly IReadOnlyList<ShapeDef> All =
     [
         // Lines: Spt 20 keeps the two path points as the anchors, so the shape outline
-        // IS the segment (ids.html: shape toolbar adds lines). Arrow heads are Ir fields
-        // the Desktop render layer draws to IdmlBuilder's open-path model - InDesign
-        // arrowhead strings are not IDML, so they never touch the codec.
+        // IS the segment. Arrow heads are Ir fields that the renderer draws.
         new("Line", "Lines", 20),
         new("Arrow", "Lines", 20, EndArrow: ArrowHead.Simple),
         new("Double Arrow", "Lines", 20, ArrowHead.Simple, ArrowHead.Simple),
@@ -53,10 +50,7 @@ public static class ShapeCatalog
         new("Parallelogram", "Basic Shapes", 7), new("Trapezoid", "Basic Shapes", 8),
         new("Pentagon", "Basic Shapes", 56), new("Hexagon", "Basic Shapes", 9),
         new("Octagon", "Basic Shapes", 10), new("Cross", "Basic Shapes", 11),
-        // InDesign Basic Shapes submenu (issue #48). Written as default Rectangle-Path
-        // so the IDML round-trips. Pie, Arc and Line are absent: native Desktop shapes
-        // InDesigner.cs's writer does not derive a rectangle path for, so emitting them
-        // here would insert paths that vanish on any open of the saved IDML.
+        // More basic shapes; Pie and Arc are not offered.
         new("Plaque", "Basic Shapes", 21), new("Can", "Basic Shapes", 22),
         new("Cube", "Basic Shapes", 16), new("Bevel", "Basic Shapes", 84),
         new("Folded Corner", "Basic Shapes", 65), new("Donut", "Basic Shapes", 23),
