@@ -33,7 +33,7 @@ public static class Look
 
     public static readonly IBrush RibbonBack = new SolidColorBrush(Color.FromRgb(0xF5, 0xF5, 0xF5));
     public static readonly IBrush RibbonLine = new SolidColorBrush(Color.FromRgb(0xD6, 0xD6, 0xD6));
-    public static readonly IBrush SetLine = new SolidColorBrush(Color.FromRgb(0xBF, 0xC7, 0xD3));
+    public static readonly IBrush SeparatorLine = new SolidColorBrush(Color.FromRgb(0xBF, 0xC7, 0xD3));
 
     public static readonly IBrush Hover = new SolidColorBrush(Color.FromRgb(0xE3, 0xE3, 0xE3));
     public static readonly IBrush Pressed = new SolidColorBrush(Color.FromRgb(0xC9, 0xC9, 0xC9));

@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
         // The band sits centred in the margin but never closer than 274320 EMU to the top or
         // bottom edge; a footer is mirrored from the bottom and then raised by its own height.
         long y = top ? Math.Max(274320, side / 2 - height / 2) : page.Height - Math.Max(274320, side / 2 - height / 2) - height;
-        var mine = _m.Doc.Doc.MasterPages.SelectMany(m => Normalizer.Flatten(m.Elements)).OfType<TextFrameElement>()
+        var masterBoxes = _m.Doc.Doc.MasterPages.SelectMany(m => Normalizer.Flatten(m.Elements)).OfType<TextFrameElement>()
             // Page-number boxes can be left out, so a new page number may take their place.
             .Where(t => !ignorePageNumbers || !MasterOperations.IsPageNumberBox(t)).Select(t => t.Bounds).ToList();
         // The band moves by its own height at most four times, so a master crowded with boxes
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
         for (int step = 0; step < 4; step++)
         {
             long t0 = y, b0 = y + height;
-            if (!mine.Any(b => b.Y < b0 - 9525 && b.Y + b.Height > t0 + 9525
+            if (!masterBoxes.Any(b => b.Y < b0 - 9525 && b.Y + b.Height > t0 + 9525
                                && b.X < page.Width - side && b.X + b.Width > side)) break;
             // Two boxes must overlap by more than 9525 EMU before the band moves, so boxes that merely touch don't count.
             long next = y + (top ? height : -height);

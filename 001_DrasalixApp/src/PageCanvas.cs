@@ -1271,7 +1271,7 @@ public sealed class PageCanvas : Control
         float my = Pt(box.Y) + dy, mcy = my + Pt(box.Height) / 2, mby = Pt(box.Y + box.Height) + dy;
 
         // The nearest target for a set of dragged lines: the signed pull to it, and the target itself.
-        (float NearOdd, float NearGuide) Near(List<float> targets, float[] lines)
+        (float Pull, float Target) Near(List<float> targets, float[] lines)
         {
             // The starting distance is just over the tolerance, so when no target is close the
             // returned pull fails the check below and nothing snaps.

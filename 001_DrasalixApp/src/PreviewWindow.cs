@@ -175,12 +175,12 @@ public sealed class PreviewWindow : Window {
         var availH = Math.Max(200, (_scroll.Bounds.Height > 0 ? _scroll.Bounds.Height : Height - 90) - 50);
         var spread = _spread.IsChecked == true;
 
-        double pageMm = refs[0].Page.Width / 12_700.0;
-        double pageHMm = refs[0].Page.Height / 12_700.0;
+        double pageWidthPt = refs[0].Page.Width / 12_700.0;
+        double pageHeightPt = refs[0].Page.Height / 12_700.0;
         double per = spread ? 2 : 1;
         double scale = _mode switch {
-            Mode.FitWidth => (availW - (per - 1) * 18) / (pageMm * per),
-            Mode.FitPage => Math.Min((availW - (per - 1) * 18) / (pageMm * per), availH / pageHMm),
+            Mode.FitWidth => (availW - (per - 1) * 18) / (pageWidthPt * per),
+            Mode.FitPage => Math.Min((availW - (per - 1) * 18) / (pageWidthPt * per), availH / pageHeightPt),
             _ => _percent / 100.0 * 96.0 / 72.0,
         };
         scale = Math.Clamp(scale, 0.1, 4);

@@ -417,7 +417,7 @@ public static class Rb
             // Separators go only between sets, so one set has none and n sets get n − 1 lines.
             if (i > 0)
             {
-                panel.Children.Add(new Border { Height = 1, Background = Look.SetLine, Margin = new Thickness(0, 5) });
+                panel.Children.Add(new Border { Height = 1, Background = Look.SeparatorLine, Margin = new Thickness(0, 5) });
             }
 
             panel.Children.Add(sets[i]);

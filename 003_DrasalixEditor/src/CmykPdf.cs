@@ -209,14 +209,14 @@ public static partial class CmykPdf
         }
         // PDF version and X-marking metadata.
         var version = "%PDF-1.4";
-        string? version2 = null;
+        string? pdfXVersion = null;
         if (o.PdfX != PdfX.None)
         {
             if (o.Profile is null) throw new InvalidOperationException("PDF/X needs a CMYK profile for the output intent.");
             // Transparency found anywhere raises an X-1a request to X-4, which in turn needs the
             // 1.6 header.
             var x4 = o.PdfX == PdfX.X4 || hadTransparency;
-            version2 = x4 ? "PDF/X-4" : "PDF/X-1a:2003";
+            pdfXVersion = x4 ? "PDF/X-4" : "PDF/X-1a:2003";
             if (x4) version = "%PDF-1.6";
             var title = PdfString(o.Profile.Description);
             var icc = new Obj { Num = Max(), Dict = "<</N 4 /Filter /FlateDecode /Length {0}>>", Stream = Deflate(o.Profile.Bytes) };
@@ -228,7 +228,7 @@ public static partial class CmykPdf
             // The zone offset is formatted as +hh'mm'; a negative offset prints as "+-hh'mm'",
             // which the Replace turns into "-hh'mm'".
             var pdfDate = now.ToString("'D:'yyyyMMddHHmmss", CultureInfo.InvariantCulture) + (now - now.ToUniversalTime()).ToString(@"\+hh\'mm\'", CultureInfo.InvariantCulture).Replace("+-", "-");
-            var xmp = Xmp(o.Title, version2, now, x4);
+            var xmp = Xmp(o.Title, pdfXVersion, now, x4);
             var meta = new Obj { Num = Max(), Stream = Encoding.UTF8.GetBytes(xmp) };
             meta.Dict = $"<</Type /Metadata /Subtype /XML /Length {meta.Stream.Length}>>";
             objs.Add(meta);
@@ -248,7 +248,7 @@ public static partial class CmykPdf
             info.Tail = Regex.Replace(info.Tail, @"\s*/(GTS_PDFXVersion|GTS_PDFXConformance|Trapped|CreationDate|ModDate) [^/>]*", "");
             // X-4 writes only the version key, while X-1a writes both version and conformance,
             // matching the XMP.
-            info.Tail = info.Tail.Insert(info.Tail.LastIndexOf(">>", StringComparison.Ordinal), $" /GTS_PDFXVersion ({version2})" + (x4 ? "" : $" /GTS_PDFXConformance ({version2})") + $" /Trapped /False /CreationDate ({pdfDate}) /ModDate ({pdfDate})");
+            info.Tail = info.Tail.Insert(info.Tail.LastIndexOf(">>", StringComparison.Ordinal), $" /GTS_PDFXVersion ({pdfXVersion})" + (x4 ? "" : $" /GTS_PDFXConformance ({pdfXVersion})") + $" /Trapped /False /CreationDate ({pdfDate}) /ModDate ({pdfDate})");
         }
         WritePdf(cmykPdf, version, objs, trailerDict);
 
@@ -261,7 +261,7 @@ public static partial class CmykPdf
             plateFile = Path.Combine(Path.GetDirectoryName(cmykPdf) ?? "", Path.GetFileNameWithoutExtension(cmykPdf) + " - separations.pdf");
             WriteSeparations(plateFile, objs, pageObjs, trailerDict, plates, o);
         }
-        return new(cmykPdf, colours, pictures, gradients, raw, version2, hadTransparency, spotUses, plateFile, plates);
+        return new(cmykPdf, colours, pictures, gradients, raw, pdfXVersion, hadTransparency, spotUses, plateFile, plates);
     }
 
     private sealed class Obj
@@ -303,11 +303,11 @@ public static partial class CmykPdf
                 return F(1 - value) + (m.Groups["op"].Value == "k" ? " g" : " G");
             }
             // A spot tint marks only its own ink's plate.
-            string Convert2(System.Text.RegularExpressions.Match m)
+            string ConvertSpot(System.Text.RegularExpressions.Match m)
             {
                 // Spot n (1-based) belongs to plate n+3, the one after the four process plates.
-                var mine = int.Parse(m.Groups["n"].Value) - 1 == plate - 4;
-                var tint = mine ? P(m.Groups["t"].Value) : 0;
+                var onThisPlate = int.Parse(m.Groups["n"].Value) - 1 == plate - 4;
+                var tint = onThisPlate ? P(m.Groups["t"].Value) : 0;
                 return F(1 - tint) + (m.Groups["op"].Value == "scn" ? " g" : " G");
             }
             foreach (var ob0 in source)
@@ -332,7 +332,7 @@ public static partial class CmykPdf
                         if (page.Contains(" k") || page.Contains(" K") || page.Contains("scn") || page.Contains("SCN"))
                         {
                             page = CmykOp().Replace(page, Convert);
-                            page = SpotOp().Replace(page, Convert2);
+                            page = SpotOp().Replace(page, ConvertSpot);
                             ob.Stream = Deflate(Latin1.GetBytes(page));
                             ob.Dict = Regex.Replace(ob.Dict, @"/Length \d+", "/Length " + ob.Stream.Length);
                         }

@@ -196,11 +196,11 @@ public static class DesignChecker
         double visibleW = nativeW * Math.Max(0.01, 1 - crop.Left - crop.Right);
         double visibleH = nativeH * Math.Max(0.01, 1 - crop.Top - crop.Bottom);
         // 914,400 EMU make one inch, so these values are the frame's width and height in inches.
-        double frameWipt = img.Bounds.Width / 914400.0, frameHipt = img.Bounds.Height / 914400.0;
-        if (frameWipt <= 0 || frameHipt <= 0) return;
+        double frameWidthIn = img.Bounds.Width / 914400.0, frameHeightIn = img.Bounds.Height / 914400.0;
+        if (frameWidthIn <= 0 || frameHeightIn <= 0) return;
         // For example, 2400 visible px in a frame 8 in wide gives 300 dots per inch. The lower of
         // the two axes decides.
-        double eff = visibleW / frameWipt, effV = visibleH / frameHipt;
+        double eff = visibleW / frameWidthIn, effV = visibleH / frameHeightIn;
         // Desktop printing needs only 96 dpi. Commercial printing uses the configured minimum,
         // which defaults to 150.
         int need = o.CommercialPrinting ? o.MinPictureDpi : 96;
@@ -208,7 +208,7 @@ public static class DesignChecker
             issues.Add(new DesignIssue(CheckKind.LowResolutionPicture, page.Id, number, img.Id,
                 "Picture is low resolution",
                 $"About {Math.Min(eff, effV):0} dots per inch at this size; {need} or more is needed to print sharply. Make it smaller or use a larger original."));
-        double visibleAspect = visibleW / visibleH, frameAspect = frameWipt / frameHipt;
+        double visibleAspect = visibleW / visibleH, frameAspect = frameWidthIn / frameHeightIn;
         // A 3% tolerance absorbs rounding in the frame size. A 1.5 picture aspect in a 1.6 frame
         // is about 6% off and gets flagged.
         if (Math.Abs(visibleAspect / frameAspect - 1) > 0.03 && !o.Disabled.Contains(CheckKind.PictureNotProportional))

@@ -285,18 +285,18 @@ public sealed class EditorDocument
     /// <summary>The list an element lives in, and its index within it.</summary>
     public (List<Element> list, int index)? Container(string id)
     {
-        static (List<Element>, int)? KeyLost(List<Element> list, string id)
+        static (List<Element>, int)? FindIn(List<Element> list, string id)
         {
             for (int i = 0; i < list.Count; i++)
             {
                 if (list[i].Id == id) return (list, i);
-                if (list[i] is GroupElement g && KeyLost(g.Children, id) is { } hit) return hit;
+                if (list[i] is GroupElement g && FindIn(g.Children, id) is { } hit) return hit;
             }
             return null;
         }
         // Pages *and* masters, so master elements can be reordered, deleted and copied too.
         foreach (var p in Doc.EveryPage)
-            if (KeyLost(p.Elements, id) is { } hit) return hit;
+            if (FindIn(p.Elements, id) is { } hit) return hit;
         return null;
     }
 

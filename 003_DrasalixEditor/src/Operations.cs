@@ -187,7 +187,7 @@ public static class Operations
                 foreach (var unit in Units(d, [b.Id]))   // box + backing shape travel as one copy
                 {
                     var copy = Clone(unit);
-                    Reid(d, copy);
+                    GiveNewIds(d, copy);
                     if (copy is TextFrameElement t && t.NextFrameId is not null)
                     {
                         // A copy of a linked frame leaves the chain and takes the frame's own
@@ -781,7 +781,7 @@ public static class Operations
             var map = new Dictionary<string, string>();
             // Every id is remapped first, so Renotice can redirect callouts to copies anywhere in
             // the set.
-            foreach (var e in clip.Elements) { Reid(d, e, map); page.Elements.Add(e); }
+            foreach (var e in clip.Elements) { GiveNewIds(d, e, map); page.Elements.Add(e); }
             Renotice(clip.Elements, map);
             d.Doc.Pages.Insert(index + 1, page);
         });
@@ -858,7 +858,7 @@ public static class Operations
             // TryAdd keeps any resource already present under the same id.
             foreach (var (id, res) in clip.Resources) d.Doc.Resources.TryAdd(id, res);
             var map = new Dictionary<string, string>();
-            foreach (var e in clip.Elements) Reid(d, e, map);
+            foreach (var e in clip.Elements) GiveNewIds(d, e, map);
             Renotice(clip.Elements, map);
             foreach (var e in clip.Elements)
             {
@@ -883,7 +883,7 @@ public static class Operations
     private static Element Clone(Element e)
         => JsonSerializer.Deserialize<Element>(JsonSerializer.Serialize(e, PubIrJson.Options), PubIrJson.Options)!;
 
-    private static void Reid(EditorDocument d, Element root, Dictionary<string, string>? map = null)
+    private static void GiveNewIds(EditorDocument d, Element root, Dictionary<string, string>? map = null)
     {
         foreach (var e in Normalizer.Flatten([root]))
         {

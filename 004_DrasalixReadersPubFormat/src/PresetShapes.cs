@@ -221,24 +221,24 @@ public static class PresetShapes
                 closed = false;
                 // The end points touch the right corners and the left side is inset by a tenth of
                 // the height, so the open side is on the right.
-                var door = new List<PathCommand>(4)
+                var leftBracket = new List<PathCommand>(4)
                 {
                     PathCommand.Move((long)(x + w), (long)y),
                     PathCommand.Line((long)x, (long)(y + h * 0.1)),
                     PathCommand.Line((long)x, (long)(y + h * 0.9)),
                     PathCommand.Line((long)(x + w), (long)(y + h)),
                 };
-                return door;
+                return leftBracket;
             case 86: case 88:  // opening on the left
                 closed = false;
-                var wall = new List<PathCommand>(4)
+                var rightBracket = new List<PathCommand>(4)
                 {
                     PathCommand.Move((long)x, (long)y),
                     PathCommand.Line((long)(x + w), (long)(y + h * 0.1)),
                     PathCommand.Line((long)(x + w), (long)(y + h * 0.9)),
                     PathCommand.Line((long)x, (long)(y + h)),
                 };
-                return wall;
+                return rightBracket;
             case 20: case 32:  // a diagonal line
                 closed = false;
                 var diagonal = new List<PathCommand>(2)

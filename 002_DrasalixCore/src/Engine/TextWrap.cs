@@ -39,22 +39,22 @@ public static class TextWrap
             if (e is TextFrameElement tf) tf.WrapDerived = null; // 残存値で二重に絞らない。
             if (e.Wrap != Ir.WrapMode.None && !e.Hidden) any = true;
         }
-        // Trim runs only when some visible shape wraps, which saves the walk otherwise.
-        if (any) Trim(page.Elements);
+        // AddWrapAreas runs only when some visible shape wraps, which saves the walk otherwise.
+        if (any) AddWrapAreas(page.Elements);
     }
 
     /// <summary>列の中で回り込み図形より前にある文字枠に、その図形が作る回り込み面を加える。グループの中も同様に処理する。</summary>
-    private static void Trim(List<Element> order)
+    private static void AddWrapAreas(List<Element> order)
     {
-        var caster = new List<(int I, Element E)>();
+        var wrappers = new List<(int I, Element E)>();
         for (var i = 0; i < order.Count; i++)
-            if (order[i].Wrap != Ir.WrapMode.None && !order[i].Hidden) caster.Add((i, order[i]));
-        if (caster.Count > 0)
+            if (order[i].Wrap != Ir.WrapMode.None && !order[i].Hidden) wrappers.Add((i, order[i]));
+        if (wrappers.Count > 0)
         {
             for (var ti = 0; ti < order.Count; ti++)
             {
-                foreach (var tf in Carried(order[ti]))
-                    foreach (var (ci, c) in caster)
+                foreach (var tf in TextFramesIn(order[ti]))
+                    foreach (var (ci, c) in wrappers)
                     {
                         // Only wrappers later in the list, which are drawn above the frame, push
                         // its text away. A shape earlier in the list never affects the frame.
@@ -65,11 +65,11 @@ public static class TextWrap
             }
         }
         // Groups are handled separately, so they are ordered only among their own children.
-        foreach (var g in order.OfType<GroupElement>()) Trim(g.Children);
+        foreach (var g in order.OfType<GroupElement>()) AddWrapAreas(g.Children);
     }
 
     /// <summary>列の項から見た文字列。</summary>
-    private static IEnumerable<TextFrameElement> Carried(Element e)
+    private static IEnumerable<TextFrameElement> TextFramesIn(Element e)
         => e is TextFrameElement tf ? [tf] : e is GroupElement g ? Normalizer.Flatten(g.Children).OfType<TextFrameElement>() : [];
 
     /// <summary>
@@ -207,7 +207,7 @@ public static class TextWrap
         // the set is empty.
         var index = order.IndexOf(wrapper);
         for (var i = 0; i < index; i++)
-            foreach (var tf in Carried(order[i]))
+            foreach (var tf in TextFramesIn(order[i]))
                 if (AreaFor(wrapper, tf).HasValue) set.Add(tf);
         return set;
     }

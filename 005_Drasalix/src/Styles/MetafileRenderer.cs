@@ -26,7 +26,7 @@ internal sealed class MetafileRenderer : CanvasRenderer
     private float ReadSingle(int offset) => BitConverter.ToSingle(data, offset);
 
     /// <summary>Decodes an EMF byte array and rasterises its record stream into an SKBitmap at the given pixel width.</summary>
-    public SKBitmap GraphicsState(int targetWidth)
+    public SKBitmap Decode(int targetWidth)
     {
         var frameRect = new SKRect(ReadInt32(8), ReadInt32(12), ReadInt32(16) + 1, ReadInt32(20) + 1);
         if (frameRect.Width <= 1 || frameRect.Height <= 1)

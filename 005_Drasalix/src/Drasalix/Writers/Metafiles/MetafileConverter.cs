@@ -93,7 +93,7 @@ namespace Drasalix.Writers.Metafiles
       // 18 bytes goes to the WMF decoder.
       if (data.Length >= 44 && System.BitConverter.ToUInt32(data, 0) == 1u && System.BitConverter.ToUInt32(data, 40) == 1179469088u)
       {
-        return new global::Styles.MetafileRenderer(data).GraphicsState(maxPixels);
+        return new global::Styles.MetafileRenderer(data).Decode(maxPixels);
       }
 
       if (data.Length >= 18)

@@ -111,12 +111,12 @@ public static class FontMap
         // a hit, otherwise bundled fonts are tried.
         if (m is not null && m.FamilyName.Equals(candidate, System.StringComparison.OrdinalIgnoreCase)) return m;
         // SemiBold (600) and above count as bold; any non-upright slant counts as italic.
-        return MatchByStyleFiles(candidate, style.Weight >= (int)SKFontStyleWeight.SemiBold, (int)style.Slant != 0);
+        return MatchBundledFont(candidate, style.Weight >= (int)SKFontStyleWeight.SemiBold, (int)style.Slant != 0);
     }
 
-    static SKTypeface MatchByStyleFiles(string candidate, bool bold, bool italic)
+    static SKTypeface MatchBundledFont(string candidate, bool bold, bool italic)
     {
-        var matches = Confidential.Value.Where(t => t.FamilyName.Equals(candidate, System.StringComparison.OrdinalIgnoreCase)).ToList();
+        var matches = BundledFonts.Value.Where(t => t.FamilyName.Equals(candidate, System.StringComparison.OrdinalIgnoreCase)).ToList();
         if (matches.Count == 0) return null;
         // A wrong weight costs 2 and a wrong slant 1, so a bold request prefers bold upright over
         // regular italic.
@@ -127,7 +127,7 @@ public static class FontMap
     /// Loaded once on first use; each font keeps its own MemoryStream alive because the typeface
     /// reads from it.
     /// </summary>
-    static readonly System.Lazy<List<SKTypeface>> Confidential = new(() =>
+    static readonly System.Lazy<List<SKTypeface>> BundledFonts = new(() =>
     {
         var list = new List<SKTypeface>();
         var asm = typeof(FontMap).Assembly;

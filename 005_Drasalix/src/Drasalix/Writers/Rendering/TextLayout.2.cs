@@ -243,8 +243,8 @@ public static class TextLayout
                 if (li == 0 && para.ListBullet is { } bullet && line.Pieces.Count > 0)
                 {
                     var style = line.Pieces[0].Style;
-                    using var márkerfnt = FontMap.FontFor(style, null);
-                    float bullW = márkerfnt.MeasureText(bullet);
+                    using var markerFont = FontMap.FontFor(style, null);
+                    float bullW = markerFont.MeasureText(bullet);
                     placed.Add(new PlacedText(bullet, style,
                         column * (columnW + columnGap) + Math.Max(0, start - bullW - 4),
                         y + line.Ascent, bullW, null, null));
