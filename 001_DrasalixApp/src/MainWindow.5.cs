@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         var dlg = new Avalonia.Controls.Window { Title = "Report a Problem", Width = 620, SizeToContent = Avalonia.Controls.SizeToContent.Height, CanResize = false, WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
         // The TextBoxes keep their natural size: a narrow column layout squeezes them to a
         // sliver, and their own first pass can ask the window for a height far taller than
-        // the dialog gets — a window that grows until it covers the screen (v0.7.4 report).
+        // the dialog gets — a window that grows until it covers the screen.
         var desc = new Avalonia.Controls.TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 130,
             PlaceholderText = "What were you doing, and what happened? For example: \"I edited the newsletter and clicked Save; the app closed.\"",
             Text = error == null ? "" : "\n\n(The app reported: " + error.Message + ")" };

@@ -212,8 +212,8 @@ public sealed partial class MainWindow
   /// <summary>Writes a printer's file and everything that goes with it for the size and settings the print shop asks for.</summary>
   async void SendToPrinter(object? sender, RoutedEventArgs e)
   {
-    // Assigned at 287. The button handlers capture the variable and only run once the dialog is
-    // shown, after that assignment.
+    // Assigned below, once the layout is built. The button handlers capture the variable and only
+    // run once the dialog is shown, after that assignment.
     Window dlg = null!;
     var quality = new ComboBox { Width = 330, SelectedIndex = 1,
         ItemsSource = Drasalix.Editor.PrintShopPackage.Quality.All.Select(q => q.Name).ToList() };
@@ -248,8 +248,8 @@ public sealed partial class MainWindow
     // order matches the sort.
     profiles.Sort((a, b) => string.Compare(a.Item1, b.Item1, StringComparison.OrdinalIgnoreCase));
     colourItems.Add("Simple conversion (device RGB / CMYK) — no extra file");
-    // The empty path stands for the simple conversion at index 0. Line 304 tests for it to use
-    // default CmykPdf options.
+    // The empty path stands for the simple conversion at index 0. The write step tests for it to
+    // use default CmykPdf options.
     profilePaths.Add("");
     foreach ((string Item1, string Item2) p in profiles)
     {
@@ -325,7 +325,7 @@ public sealed partial class MainWindow
 
     var chooseF = new Button { Content = "Choose folder / open for review…", Padding = new Thickness(12, 7) };
     // Each button sets its own flag before closing. Closing the window any other way leaves both
-    // false, and the method returns at 298.
+    // false, and the method returns without writing.
     chooseF.Click += (_, _) => { review = true; dlg.Close(); };
     var go2 = new Button { Classes = { "std", "accent" }, Content = "Write the package…" }; go2.Padding = new Thickness(14, 7);
     go2.Click += (_, _) => { go = true; dlg.Close(); };

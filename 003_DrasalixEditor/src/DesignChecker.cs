@@ -80,7 +80,7 @@ public static class DesignChecker
                 else
                 {
                     // Sitting exactly on the page edge when the print shop trims: anything whose ink is meant to reach the paper
-                    // edge must run past it into the bleed, or trimming leaves a sliver of unprinted paper (Q77).
+                    // edge must run past it into the bleed, or trimming leaves a sliver of unprinted paper.
                     if (o.CommercialPrinting && o.BleedPt > 0 && On(CheckKind.ObjectStopsAtEdge)
                         && el is not TextFrameElement
                         && (b0.X == 0 || b0.Y == 0 || b0.Right == page.Width || b0.Bottom == page.Height))
@@ -142,7 +142,7 @@ public static class DesignChecker
         return issues;
     }
 
-    /// <summary>A body still holding a «Field» the chosen recipient list does not provide prints blank for everyone (Q39).</summary>
+    /// <summary>A body still holding a «Field» the chosen recipient list does not provide prints blank for everyone.</summary>
     private static void CheckFields(EditorDocument d, IReadOnlyList<string> columns, Options o, List<DesignIssue> issues)
     {
         var pages = d.Doc.Pages.Select((p, i) => (p, number: i + 1)).Concat(d.Doc.MasterPages.Select(m => (p: m, number: 0)));
@@ -273,7 +273,7 @@ public static class DesignChecker
         public IReadOnlyList<string>? MergeColumns { get; set; }
     }
 
-    /// <summary>The position that puts the element fully inside the page and its non-printing region by the smallest move (Q76).</summary>
+    /// <summary>The position that puts the element fully inside the page and its non-printing region by the smallest move.</summary>
     private static (long X, long Y) InsideTarget(RectEmu b, Page page)
     {
         const long inset = 228_600;

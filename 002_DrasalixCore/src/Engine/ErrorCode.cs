@@ -1,7 +1,7 @@
 namespace Drasalix.Core.Engine;
 
 /// <summary>
-/// Stable error codes shared between the CLI and (later) the GUI; see SCOPE.md §4.3.3.
+/// Stable error codes shared between the CLI and the GUI.
 /// Never reorder or renumber — these are part of the public contract for automation.
 /// </summary>
 public enum ErrorCode

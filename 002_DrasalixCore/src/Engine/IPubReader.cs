@@ -4,7 +4,7 @@ using Drasalix.Core.Sniffing;
 namespace Drasalix.Core.Engine;
 
 /// <summary>
-/// Reader side of the stage pipeline (SCOPE §4.4). Each family is a distinct
+/// Reader side of the stage pipeline. Each family is a distinct
 /// reader with its own priority, and every reader feeds the shared IR —
 /// no per-reader quirks cascade into downstream writers.
 /// </summary>

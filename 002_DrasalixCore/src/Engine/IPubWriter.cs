@@ -3,7 +3,7 @@ using Drasalix.Core.Ir;
 namespace Drasalix.Core.Engine;
 
 /// <summary>
-/// Writer side of the stage pipeline (SCOPE §4.5). Writers consume the IR only —
+/// Writer side of the stage pipeline. Writers consume the IR only —
 /// no access to any reader state. This is the invariant that keeps reader quirks
 /// from leaking into writers.
 /// </summary>
@@ -21,7 +21,7 @@ public interface IPubWriter
     /// </summary>
     IReadOnlyList<string> Write(PubDocument doc, string outputBasePath, WriterOptions options);
 
-    /// <summary>Writers like Docx/Doc assert at import time that Word is installed (SCOPE §4.5).</summary>
+    /// <summary>Writers like Docx/Doc assert at import time that Word is installed.</summary>
     bool IsAvailable { get; }
 }
 

@@ -3,7 +3,7 @@ using Drasalix.Core.Ir;
 namespace Drasalix.Core.Engine;
 
 /// <summary>
-/// 自動テキスト回り込み(W-2)。
+/// 自動テキスト回り込み。
 /// 回り込み指定のある図形と重なる文字枠について、文字を避けさせる面を導出する(<see cref="Apply(PubDocument)"/>)。
 /// 逆向きに、文字枠に記録された回り込み面のうち画像を一様な余白で囲んでいるものを、
 /// 画像側の回り込み指定へ戻す(<see cref="Adopt(PubDocument)"/>)。

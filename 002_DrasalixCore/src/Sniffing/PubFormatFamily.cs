@@ -1,7 +1,7 @@
 namespace Drasalix.Core.Sniffing;
 
 /// <summary>
-/// Coarse family for a raw .pub file. Each family may map to a distinct reader (SCOPE §4.4).
+/// Coarse family for a raw .pub file. Each family may map to a distinct reader.
 /// New generations get a new family rather than a quirk toggle on an existing reader.
 /// </summary>
 public enum PubFormatFamily
@@ -16,6 +16,6 @@ public enum PubFormatFamily
     Publisher2002Plus,
     /// <summary>OLE header present but CFB structural invariants failed.</summary>
     Corrupt,
-    /// <summary>Encryption scheme markers detected in a stream — deferred (SCOPE §10.4).</summary>
+    /// <summary>Encryption scheme markers detected in a stream — deferred.</summary>
     Encrypted
 }
