@@ -98,7 +98,7 @@ public static class Dialogs
     /// <summary>
     /// The reverse of Inch: 0.5 in becomes 457200. An empty or missing box counts as 0.
     /// </summary>
-    internal static long Emu(NumericUpDown? b) => (long)Math.Round((double)(b?.Value ?? 0) * 914400);
+    internal static long Emu(NumericUpDown? b) => (long)Math.Round((double)(b?.Value ?? 0) * Units.EmuPerInch);
 
     // One row of text cells, one per value; `header` sets the row in semibold.
     internal static Control MergeRow(IEnumerable<string> values, bool header)
@@ -500,7 +500,7 @@ public static class Dialogs
         // A preset is picked only when the page matches one to within 9144 units (0.01 in at
         // 914400 per inch), whichever way round it lies, so a landscape A4 still shows as A4.
         // Anything else selects "Custom", the item after the last preset.
-        int match = Array.FindIndex(PageSizes, p => Math.Abs(p.W * 914400 - Math.Min(w, h)) < 9144 && Math.Abs(p.H * 914400 - Math.Max(w, h)) < 9144);
+        int match = Array.FindIndex(PageSizes, p => Math.Abs(p.W * Units.EmuPerInch - Math.Min(w, h)) < 9144 && Math.Abs(p.H * Units.EmuPerInch - Math.Max(w, h)) < 9144);
         presets.SelectedIndex = match >= 0 ? match : PageSizes.Length;
         presets.SelectionChanged += (_, _) =>
         {
@@ -532,8 +532,8 @@ public static class Dialogs
         {
             // The fallbacks apply only if a box is empty; the result is in the same units the
             // caller passed in, 914400 per inch, so 8.5 in gives 7772400.
-            long nw = (long)Math.Round((double)(wBox.Value ?? 8.5m) * 914400);
-            long nh = (long)Math.Round((double)(hBox.Value ?? 11) * 914400);
+            long nw = (long)Math.Round((double)(wBox.Value ?? 8.5m) * Units.EmuPerInch);
+            long nh = (long)Math.Round((double)(hBox.Value ?? 11) * Units.EmuPerInch);
             result = (nw, nh); dlg.Close();
         }, width: 80);
         body.Children.Add(Buttons(ok, Ui.Btn("Cancel", () => dlg.Close(), width: 80)));

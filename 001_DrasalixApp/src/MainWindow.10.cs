@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
         else p = t.CurrentParagraph;
         if (p is null) { Say("Click in a text box first."); return; }
         // Stops are stored in EMU, and 914400 EMU make one inch.
-        var chosen = await Dialogs.Tabs(this, (p.TabStops ?? new List<long>()).Select(v => v / 914400d));
+        var chosen = await Dialogs.Tabs(this, (p.TabStops ?? new List<long>()).Select(v => v / Emu.PerInch));
         if (chosen is null) { _canvas.Focus(); return; }
         SetTabStops(chosen);
         _canvas.Focus();
@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
         {
             // Stops of 0.02 inch or less are dropped; the rest are sorted, duplicates removed, and
             // an empty list becomes null, meaning no custom stops.
-            var stops = inches.Where(v => v > 0.02).Select(v => (long)(v * 914400d)).ToList();
+            var stops = inches.Where(v => v > 0.02).Select(v => (long)(v * Emu.PerInch)).ToList();
             return stops.Count == 0 ? null : stops.OrderBy(v => v).Distinct().ToList();
         }
     }

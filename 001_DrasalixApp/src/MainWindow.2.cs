@@ -323,7 +323,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>A length in EMUs as inches, to at most two decimal places.</summary>
-    private static string Inches(long emu) => (emu / 914400d).ToString("0.##", CultureInfo.InvariantCulture);
+    private static string Inches(long emu) => (emu / Emu.PerInch).ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The message stays up for eight seconds from the latest call.

@@ -255,7 +255,7 @@ public sealed partial class MainWindow : Window
         var page = _m.Page;
         // Sizes are in EMU, 914400 per inch: each column gets 1.5 in, capped at three quarters of
         // the page width. For 4 columns on an 8.5 in page that is min(6.375 in, 6 in), so 6 in.
-        var w = Math.Min(page.Width * 3 / 4, 914400L * cols * 3 / 2);
+        var w = Math.Min(page.Width * 3 / 4, Units.EmuPerInch * cols * 3 / 2);
         // Each row starts a quarter inch tall (274320 EMU is 0.3 in); row heights can grow later
         // with their text.
         var h = 274320L * rows;
@@ -540,7 +540,7 @@ private static List<string> DroppedFiles(DragEventArgs e) =>
             return;
         // Page size in inches becomes EMU at 914400 per inch: 8.5 by 11 gives 7772400 by 10058400.
         if (!await LoadAdmittedAsync(EditorDocument.New(
-            (long)Math.Round(wIn * 914400d), (long)Math.Round(hIn * 914400d))))
+            (long)Math.Round(wIn * Emu.PerInch), (long)Math.Round(hIn * Emu.PerInch))))
             return;
         ReconnectRecipients();
         _print.Layout = PrintLayout.OnePerSheet;

@@ -397,7 +397,7 @@ public sealed partial class MainWindow : Window
         // Label size in inches times 914,400 EMU per inch. For example, 2.625 in becomes 2,400,300
         // EMU.
         if (!await LoadAdmittedAsync(EditorDocument.New(
-            (long)Math.Round(l.LabelW * 914_400d), (long)Math.Round(l.LabelH * 914_400d)))) return;
+            (long)Math.Round(l.LabelW * Emu.PerInch), (long)Math.Round(l.LabelH * Emu.PerInch)))) return;
         ReconnectRecipients();
         UseLabels(l, addTextBox: true); // with a spare text box on the label
     }
@@ -503,8 +503,8 @@ public sealed partial class MainWindow : Window
                 + "Remove it (Mail Merge → Catalogue Area → Remove Area) to print labels.");
             return;
         }
-        long wEmu = (long)Math.Round(l.LabelW * 914_400d);
-        long hEmu = (long)Math.Round(l.LabelH * 914_400d);
+        long wEmu = (long)Math.Round(l.LabelW * Emu.PerInch);
+        long hEmu = (long)Math.Round(l.LabelH * Emu.PerInch);
         var page = _m.DocumentPage;
         // The page is resized only when it differs, so applying the same label again adds no
         // resize.

@@ -196,7 +196,7 @@ public static class DesignChecker
         double visibleW = nativeW * Math.Max(0.01, 1 - crop.Left - crop.Right);
         double visibleH = nativeH * Math.Max(0.01, 1 - crop.Top - crop.Bottom);
         // 914,400 EMU make one inch, so these values are the frame's width and height in inches.
-        double frameWidthIn = img.Bounds.Width / 914400.0, frameHeightIn = img.Bounds.Height / 914400.0;
+        double frameWidthIn = img.Bounds.Width / Emu.PerInch, frameHeightIn = img.Bounds.Height / Emu.PerInch;
         if (frameWidthIn <= 0 || frameHeightIn <= 0) return;
         // For example, 2400 visible px in a frame 8 in wide gives 300 dots per inch. The lower of
         // the two axes decides.

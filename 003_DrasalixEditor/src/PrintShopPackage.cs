@@ -126,7 +126,7 @@ public static class PrintShopPackage
         s.AppendLine($"Quality: {q.Name} ({q.Use}). {q.Note}");
         if (doc.Pages.Count > 0)
         {
-            double w = doc.Pages[0].Width / 914_400d, h = doc.Pages[0].Height / 914_400d;
+            double w = doc.Pages[0].Width / Emu.PerInch, h = doc.Pages[0].Height / Emu.PerInch;
             s.AppendLine($"Pages: {doc.Pages.Count}; trimmed size {w:0.###} × {h:0.###} in ({w * 25.4:0.#} × {h * 25.4:0.#} mm).");
         }
         s.AppendLine($"Bleed: {bleed / 72:0.###} in on every side. " + (marks ? "Crop marks, registration marks and a slug line outside the bleed." : "No printer's marks."));

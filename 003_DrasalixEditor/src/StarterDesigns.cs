@@ -20,7 +20,7 @@ public static class StarterDesigns {
   /// EMU (English Metric Units) per inch: 914400, so 1 in = 914400 and 1 pt = 12700. Every size and
   /// position in the document model is in these units.
   /// </summary>
-  const long In = 914400;
+  const long In = Units.EmuPerInch;
   /// <summary>
   /// Rounds to the nearest whole EMU rather than truncating, so 0.1 in gives 91440 and not one less
   /// through floating-point error.

@@ -275,7 +275,7 @@ public sealed class TemplateLibrary
             // 15840 / points equals 220 / inches, which gives about 220 px wide. Example: a US
             // Letter page at 8.5 in is 7772400 EMUs, which gives 25 dpi and 212 px. The clamp
             // keeps very small or very large pages between 16 and 150 dpi.
-            var dpi = (int)Math.Clamp(15840 / (page.Width / 12700.0), 16, 150); // ~220px wide
+            var dpi = (int)Math.Clamp(15840 / Units.EmuToPt(page.Width), 16, 150); // ~220px wide
             using var bmp = PngWriter.RenderPage(clone, 0, dpi);
             using var img = SKImage.FromBitmap(bmp);
             using var data = img.Encode(SKEncodedImageFormat.Png, 85);

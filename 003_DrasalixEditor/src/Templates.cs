@@ -14,7 +14,7 @@ public static class Templates
     static readonly Color Grey = new(102, 102, 102);
 
     // One inch in EMU: 72 pt × 12700 EMU.
-    const long In = 72 * 12700;
+    const long In = Units.EmuPerInch;
 
     /// <summary>
     /// Wraps a column name as the mail-merge token substituted per record, so the column lists in

@@ -260,7 +260,7 @@ public sealed class QuillFormatting
         string? font = chain.Select(FontOf).FirstOrDefault(f => f is not null)
                        ?? (Fonts.Count > 0 ? Fonts[0] : "Times New Roman");
         // Sizes are EMU at 12700 per point, so the default of 127000 is 10 pt.
-        double size = (Get(chain, 0x020C) ?? 127000) / 12700.0;
+        double size = Units.EmuToPt(Get(chain, 0x020C) ?? 127000);
         int kul = Get(chain, 0x021E) ?? 0;
         Color color = Color.Black;
         var ce = GetBlock(chain, 0x0244);
@@ -276,7 +276,7 @@ public sealed class QuillFormatting
         {
             Color oc = Color.Black;
             if (oe.Int(0x0201) is { } oi && oi >= 0 && oi < Palette.Count) oc = _colors.Resolve(Palette[oi], Color.Black, null)!;
-            outline = new LetterOutline(oc, ow / 12700.0, (oe.Int(0x0202) ?? 100000) / 100000.0);
+            outline = new LetterOutline(oc, Units.EmuToPt(ow), (oe.Int(0x0202) ?? 100000) / 100000.0);
         }
         LetterShadow? shadow = null;
         // A shadow needs a non-zero switch and a non-negative distance. A distance of 0 still
@@ -286,9 +286,9 @@ public sealed class QuillFormatting
             // The default of 450 tenths is 45°, so a distance of 12700 gives an offset of about
             // 0.707 pt on each axis.
             double angleRad = ((se.Int(0x0204) ?? 450) / 10.0) * Math.PI / 180.0; // tenths of a degree
-            double dist = sd / 12700.0;
+            double dist = Units.EmuToPt(sd);
             shadow = new LetterShadow(Color.Black, Math.Cos(angleRad) * dist, Math.Sin(angleRad) * dist,
-                (se.Int(0x0202) ?? 0) / 12700.0, (se.Int(0x0201) ?? 100000) / 100000.0); // blur, opacity
+                Units.EmuToPt(se.Int(0x0202) ?? 0), (se.Int(0x0201) ?? 100000) / 100000.0); // blur, opacity
         }
         var s = new RunStyle
         {

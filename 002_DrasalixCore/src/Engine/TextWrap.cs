@@ -11,7 +11,7 @@ namespace Drasalix.Core.Engine;
 public static class TextWrap
 {
     /// <summary>余白の既定値(0.1 インチ)。</summary>
-    public const long DefaultMargin = 914400 / 10;
+    public const long DefaultMargin = Units.EmuPerInch / 10;
 
     /// <summary>重なり面積が文字枠の面積に対してこの割合を超える場合は回り込ませない。</summary>
     private const double MaxOverlapRatio = 0.6;

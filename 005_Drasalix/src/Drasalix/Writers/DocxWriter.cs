@@ -24,7 +24,7 @@ public sealed class DocxWriter : IPubWriter
 
     // Word's hard maximum page dimension is 22" (31680 twips = 20,116,800 EMU); larger is silently
     // invalid.
-    private const long MaxDocxPageDim = 22L * 914400;
+    private const long MaxDocxPageDim = 22 * Units.EmuPerInch;
 
     private const string Xmlns = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:pic=\"http://schemas.openxmlformats.org/drawingml/2006/picture\" xmlns:wps=\"http://schemas.microsoft.com/office/word/2010/wordprocessingShape\"";
     private const string WpsNamespace = "http://schemas.microsoft.com/office/word/2010/wordprocessingShape";

@@ -806,7 +806,7 @@ public sealed class SkiaPageRenderer
     /// <summary>
     /// There are 12700 EMU per point, so 914400 EMU equals 72pt.
     /// </summary>
-    public static float Pt(long emu) => (float)(emu / 12700.0);
+    public static float Pt(long emu) => (float)Units.EmuToPt(emu);
 
     /// <summary>
     /// The colour's own alpha is multiplied by opacity and clamped to 0–255. For example, A = 255

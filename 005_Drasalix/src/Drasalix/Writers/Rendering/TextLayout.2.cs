@@ -448,8 +448,8 @@ public static class TextLayout
             if (stops is { Count: > 0 })
             {
                 foreach (long stop in stops.OrderBy(s => s))
-                    if (stop / 12700f > at + 0.5f)
-                        return stop / 12700f - at;
+                    if (ToPt(stop) > at + 0.5f)
+                        return ToPt(stop) - at;
             }
             // The 0.001 nudge makes a position sitting exactly on a default stop move on to the
             // next one. Example: at 36pt, the tab advances 36pt to 72pt.
