@@ -150,8 +150,7 @@ public sealed partial class MainWindow : Window
         {
             // Every tab body goes through Box, which gives it a fixed 430-pixel-high frame with
             // its own scroll bar.
-            var tab = new TabItem { Header = header, FontSize = 14, Content = Box(content) };
-            return tab;
+            return new TabItem { Header = header, FontSize = 14, Content = Box(content) };
         }
 
         panel.Children.Add(copy);

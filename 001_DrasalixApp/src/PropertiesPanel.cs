@@ -108,7 +108,7 @@ public sealed class PropertiesPanel : StackPanel
     {
         // When there is no outline yet, a one-point stroke in a default colour is created, so
         // setting a dash or weight on an unlined shape or picture gives a visible border.
-        var a = st ?? new Stroke { Color = new Color(0x1F, 0x4E, 0x79), Width = (long)(1 * Units.EmuPerPoint) };
+        var a = st ?? new Stroke { Color = new Color(0x1F, 0x4E, 0x79), Width = Units.EmuPerPoint };
         change(a);
         return a;
     }

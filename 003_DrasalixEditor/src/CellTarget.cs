@@ -101,11 +101,11 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
     {
         var lo = Owns(d, e) ? Layout(d) : null; var t = Table(d);
         if (lo is null || t is null) return null;
-        var bEmu = t.Bounds; var (left2, top2, r) = lo.Value;
+        var bEmu = t.Bounds; var (left, top, r) = lo.Value;
         // Pointer is rotated back about the table centre so lines can be matched in unrotated
         // layout space.
         var (lx, ly) = Geometry.Unrotate(x, y, SkiaPageRenderer.Pt(bEmu.X) + SkiaPageRenderer.Pt(bEmu.Width) / 2f, SkiaPageRenderer.Pt(bEmu.Y) + SkiaPageRenderer.Pt(bEmu.Height) / 2f, t.Rotation);
-        float lxr = (float)lx, yr = (float)ly; float py = yr - top2, px = lxr - left2;
+        float py = (float)ly - top, px = (float)lx - left;
         var lines = r.Lines;
         if (lines.Count == 0) return new TextPos(0, 0);
         // A click between or outside lines snaps to the line whose vertical middle is nearest.
@@ -139,10 +139,10 @@ public sealed class CellTarget(string tableId, int row, int col) : ITextTarget
     {
         var b = Caret(d, p); if (b is null) return null;
         var lo = Layout(d); if (lo is null) return null;
-        var (left3, top3, r) = lo.Value;
+        var (left, top, r) = lo.Value;
         // Probes 1 pt above or below the caret line; a null result means no line there, so the
         // caret stays inside the cell.
-        float x = (keepX ?? b.Value.X) - left3, y = (dir < 0 ? b.Value.Top - 1 : b.Value.Top + b.Value.Height + 1) - top3;
+        float x = (keepX ?? b.Value.X) - left, y = (dir < 0 ? b.Value.Top - 1 : b.Value.Top + b.Value.Height + 1) - top;
         var ln = r.Lines.FirstOrDefault(q => y >= q.Top && y < q.Top + q.Height);
         return ln is null ? null : new TextPos(ln.Paragraph, TextView.OffsetAt(ln, x));
     }

@@ -158,7 +158,7 @@ public static class Templates
             WidthEmu: (long)(11.0 * In), HeightEmu: (long)(8.5 * In), Certificate),
         new("Name Badge", "4 × 3 in, one badge per record; six to a sheet (Avery 5392)",
             "First Name, Last Name, Company",
-            WidthEmu: (long)(4 * In), HeightEmu: 3 * In, NameBadge,
+            WidthEmu: 4 * In, HeightEmu: 3 * In, NameBadge,
             Labels: LabelSheet.All.First(l => l.Name.StartsWith("Avery 5392"))),
         new("Address Labels", "Avery 5160, 30 per sheet; one label per record",
             "First Name, Last Name, Address, City, State, ZIP",

@@ -350,16 +350,16 @@ public static class TextModel
                 p.ListBullet = "1.";
                 // 18 pt left indent with a −18 pt first line gives a hanging indent. An existing
                 // left indent is kept.
-                if (p.IndentLeft == 0) p.IndentLeft = (long)Emu.PerPoint * 18;            // 0.25" hanging indent
-                p.IndentFirstLine = -(long)Emu.PerPoint * 18;
+                if (p.IndentLeft == 0) p.IndentLeft = Emu.PerPoint * 18;            // 0.25" hanging indent
+                p.IndentFirstLine = -Emu.PerPoint * 18;
             }
             else
             {
                 p.ListBullet = null;
                 // The indent is undone only when it still has the exact values set above, so a
                 // hand-set indent survives.
-                if (p.IndentFirstLine == -(long)Emu.PerPoint * 18)
-                { p.IndentFirstLine = 0; if (p.IndentLeft == (long)Emu.PerPoint * 18) p.IndentLeft = 0; }
+                if (p.IndentFirstLine == -Emu.PerPoint * 18)
+                { p.IndentFirstLine = 0; if (p.IndentLeft == Emu.PerPoint * 18) p.IndentLeft = 0; }
             }
     }
 

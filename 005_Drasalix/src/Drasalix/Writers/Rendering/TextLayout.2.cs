@@ -327,7 +327,7 @@ public static class TextLayout
         float usedHeight = textTopAbs;
         // Until a line has been measured, the obstacle band is taken as the first run's font size,
         // or 10pt when there are no runs.
-        float lineHeight = (float)((para.Runs.FirstOrDefault()?.Style.FontSizePt ?? 10d) * 1d);
+        float lineHeight = (float)(para.Runs.FirstOrDefault()?.Style.FontSizePt ?? 10d);
         FitToObstacles();
         float x = 0;
         foreach (var piece in pieces)
