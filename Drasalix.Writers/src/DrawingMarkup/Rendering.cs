@@ -198,7 +198,7 @@ namespace DrawingMarkup
       paint.IsAntialias = true;
       paint.Style = SkiaSharp.SKPaintStyle.Stroke;
       paint.Color = State.StrokeStyle.Color;
-      paint.StrokeWidth = System.Math.Max(1f, width);
+      paint.StrokeWidth = width;
       paint.StrokeCap = SkiaSharp.SKStrokeCap.Round;
       paint.StrokeJoin = SkiaSharp.SKStrokeJoin.Round;
       try
