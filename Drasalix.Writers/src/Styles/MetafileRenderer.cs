@@ -362,7 +362,7 @@ internal sealed class MetafileRenderer : CanvasRenderer
                 var txtRef = ReadPoint(ctrlBase);
                 int count = ReadInt32(ctrlBase + 8);
                 int off = ReadInt32(ctrlBase + 12);
-                int dxOff = ReadInt32(ctrlBase + 32);
+                int dxOff = ReadInt32(ctrlBase + 36);
                 if (count <= 0 || off <= 0 || offset + off >= offset + size) break;
                 string text = type == 84
                     ? Encoding.Unicode.GetString(data, offset + off, Math.Min(count * 2, size - off))

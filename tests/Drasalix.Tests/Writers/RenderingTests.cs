@@ -144,7 +144,7 @@ public class RenderingTests
     }
 
     [Fact]
-    public void WmfRenderer_DrawsAFilledRectangle()
+    public void MetafileRenderers_DrawAWmfRectangleAndEmfTextAtItsSpacing()
     {
         // Placeable WMF, frame 0,0-200,100: a red solid brush selected, then Rectangle(50,25)-(150,75).
         var w = new BinaryWriter(new MemoryStream());
@@ -170,5 +170,17 @@ public class RenderingTests
         Assert.Equal((200, 100), (bmp.Width, bmp.Height));
         Assert.Equal(SKColors.Red, bmp.GetPixel(100, 50));
         Assert.NotEqual(SKColors.Red, bmp.GetPixel(20, 50));
+
+        // EMF, bounds 0,0-199,99: ExtTextOutW "IW" at 10,20 with a zero clip rectangle and the
+        // spacing array 150, 10, so the W stands 150 units right of the I.
+        var e = new BinaryWriter(new MemoryStream());
+        e.Write(1u); e.Write(88u); foreach (var v in new[] { 0, 0, 199, 99 }) e.Write(v); e.Write(new byte[16]); e.Write(0x464D4520u); e.Write(new byte[44]);
+        e.Write(84u); e.Write(88u); e.Write(new byte[16]); e.Write(1); e.Write(0f); e.Write(0f);
+        foreach (var v in new[] { 10, 20, 2, 84, 0, 0, 0, 0, 0, 76, 150, 10 }) e.Write(v);
+        e.Write(System.Text.Encoding.Unicode.GetBytes("IW"));
+        e.Write(14u); e.Write(20u); e.Write(new byte[12]);
+        using var emf = MetafileConverter.Render(((MemoryStream)e.BaseStream).ToArray(), 200);
+        bool Ink(int x0, int x1) => Enumerable.Range(x0, x1 - x0).Any(x => Enumerable.Range(15, 30).Any(y => emf.GetPixel(x, y).Alpha > 128));
+        Assert.True(Ink(5, 30) && Ink(155, 185) && !Ink(30, 150));
     }
 }
